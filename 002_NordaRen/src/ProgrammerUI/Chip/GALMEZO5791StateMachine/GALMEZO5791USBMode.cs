@@ -1,0 +1,1399 @@
+using NordaRen.Chip.ChipParameter;
+using NordaRen.Chip.GALMEZO5701StateMachine;
+using Prism.Events;
+using System.Diagnostics;
+
+namespace NordaRen.Chip.GALMEZO5791StateMachine
+{
+    internal class GALMEZO5791USBMode : GALMEZO5791
+    {
+        public GALMEZO5791USBMode(IEventAggregator eventAggregator) : base(eventAggregator)
+        {
+
+        }
+        public void HID_Write(byte[] bytes) {
+            byte[] bytes1 = new byte[bytes.Length + 1];
+            byte headLength1 = 0x01;
+
+            bytes1[0] = headLength1;
+            Array.Copy(bytes, 0, bytes1, 1, bytes.Length);
+
+            _USB_Hid.Write(bytes1);
+        }
+
+        public override void ConnectVDD(VDD_Index vDD_Index, Power_Index power_Index)
+        {
+            if (!USBOpen())
+                return;
+            try
+            {
+                ClearSendBuf();
+                FillSendBuf(0x10, (byte)vDD_Index,(byte) power_Index, 0);
+                HID_Write(GALMEZO5791_Command);
+
+            }
+            catch
+            { }
+        }
+
+        public override void ConnectVSPI(VDD_Index vDD_Index)
+        {
+            if (!USBOpen())
+                return;
+            try
+            {
+                ClearSendBuf();
+                FillSendBuf(0x11, (byte)vDD_Index, 0, 0);
+                HID_Write(GALMEZO5791_Command);
+            }
+            catch
+            { }
+        }
+
+        public override void DisconnectVDD(VDD_Index vDD_Index)
+        {
+            if (!USBOpen())
+                return;
+            try
+            {
+                ClearSendBuf();
+                FillSendBuf(0x12, (byte)vDD_Index, 0, 0); //12：关闭外部VDD供电
+                HID_Write(GALMEZO5791_Command);
+            }
+            catch
+            { }
+        }
+
+        public override void ChangeProtocol(GALMEZO5791CommMethod galmeZo5791CommMethod)
+        {
+            if (!USBOpen())
+                return;
+            try
+            {
+                ClearSendBuf();
+                FillSendBuf(0x13, (byte)galmeZo5791CommMethod, 0, 0);
+                HID_Write(GALMEZO5791_Command);
+            }
+            catch { }
+        }
+
+        public override bool WriteRegister(byte registerAddress, ushort data)
+        {
+            if (!USBOpen())
+                return false;
+            try
+            {
+                bool flag = false;
+                ClearSendBuf();
+                ClearReceiveBuf();
+                //"write"
+                FillSendBuf(0x55, registerAddress, (byte)(data >> 8), (byte)data);
+                for (int i = 0; i < WorkRetryTime; i++)
+                {
+                    HID_Write(GALMEZO5791_Command);
+                    Stopwatch timeout = Stopwatch.StartNew();
+                    bool flag1 = false;
+                    while (timeout.ElapsedMilliseconds < WorkTimeOutTime)
+                    {
+                        if (ReceiveBuf[0] == 0xAA && ReceiveBuf[1] == 0x01 && ReceiveBuf[4] == CalculateCRC(ReceiveBuf) >> 8 && ReceiveBuf[5] == (byte)CalculateCRC(ReceiveBuf))
+                        {
+                            flag1 = true;
+                            break;
+                        }
+                    }
+                    if (flag1 == true)
+                    {
+                        flag = true; ;
+                        break;
+                    }
+                   }
+                ClearReceiveBuf();
+                return flag;
+
+            }
+            catch
+            { 
+                return false;
+            }
+        }
+
+        public override bool ReadRegister(byte registerAddress, ref ushort data)
+        {
+            if (!USBOpen())
+                return false;
+            try
+            {
+                bool flag = false;
+                ClearSendBuf();
+                ClearReceiveBuf();
+                //"read"
+                FillSendBuf(0x56, registerAddress, 0, 0);
+                for (int i = 0; i < WorkRetryTime; i++)
+                {
+                    HID_Write(GALMEZO5791_Command);
+                    Stopwatch timeout = Stopwatch.StartNew();
+                    bool flag1 = false;
+                    while (timeout.ElapsedMilliseconds < WorkTimeOutTime)
+                    {
+                        if (ReceiveBuf[0] == 0xAA && ReceiveBuf[1] == registerAddress && ReceiveBuf[4] == CalculateCRC(ReceiveBuf) >> 8 && ReceiveBuf[5] == (byte)CalculateCRC(ReceiveBuf))
+                        {
+                            flag1 = true;
+                            break;
+                        }
+                    }
+                    if (flag1 == true)
+                    {
+                        data = (ushort)((ReceiveBuf[2] << 8) | ReceiveBuf[3]);
+                        flag = true;
+                        break;
+                    }
+                }
+                ClearReceiveBuf();
+                return flag;
+            }
+            catch { 
+                return false; 
+            }
+        }
+
+        public override bool GetMagneticField(ref ushort xMag,ref ushort yMag)
+        {
+            if (!USBOpen())
+                return false;
+            try
+            {
+                bool flag = false;
+                ClearSendBuf();
+                ClearReceiveBuf();
+                FillSendBuf(0x5E, 0x00, 0, 0);
+                HID_Write(GALMEZO5791_Command);
+                Stopwatch timeout = Stopwatch.StartNew();
+                bool flag1 = false;
+                while (timeout.ElapsedMilliseconds < WorkTimeOutTime)
+                {
+                    if (ReceiveBuf[0] == 0xAA && ReceiveBuf[1] == 0x29 && ReceiveBuf[6] == CalculateMagDataCRC(ReceiveBuf) >> 8 && ReceiveBuf[7] == (byte)CalculateMagDataCRC(ReceiveBuf))
+                    {
+                        flag1 = true;
+                        break;
+                    }
+                 }
+                if (flag1 == true)
+                {
+                    xMag = (ushort)(ReceiveBuf[2] << 8 | ReceiveBuf[3]);
+                    yMag = (ushort)(ReceiveBuf[4] << 8 | ReceiveBuf[5]);
+                    flag = true;
+                }
+                ClearReceiveBuf();
+                return flag;
+            }
+            catch {
+                return false;
+
+            }
+        }
+
+        public override bool GetFirmwareVersion(ref ushort version1 ,ref ushort version2)
+        {
+            if (!USBOpen())
+                return false;
+            try
+            {
+                bool flag = false;
+                ClearSendBuf();
+                ClearReceiveBuf();
+                FillSendBuf(0x14, 0x00, 0, 0);
+                for (int i = 0; i < WorkRetryTime; i++)
+                {
+                    HID_Write(GALMEZO5791_Command);
+                    Stopwatch timeout = Stopwatch.StartNew();
+                    bool flag1 = false;
+                    while (timeout.ElapsedMilliseconds < WorkTimeOutTime)
+                    {
+                        if (ReceiveBuf[0] == 0xAA && ReceiveBuf[1] == 0x14 && ReceiveBuf[6] == CalculateMagDataCRC(ReceiveBuf) >> 8 && ReceiveBuf[7] == (byte)CalculateMagDataCRC(ReceiveBuf))
+                        {
+                            flag1 = true;
+                            break;
+                        }
+                    }
+                    if (flag1 == true)
+                    {
+                        version1 = (ushort)((ReceiveBuf[2] << 8) | ReceiveBuf[3]);
+                        version2 = (ushort)((ReceiveBuf[4] << 8) | ReceiveBuf[5]);
+                        flag = true;
+                        break;
+                    }
+                }
+
+                ClearReceiveBuf();
+                return flag;
+            }
+            catch
+            {
+                return false;
+            }
+        }
+
+        public override bool RegisterParaSave(RegisterStruct registerStruct)
+        {
+            if (!USBOpen())
+                return false;
+            try
+            {
+                bool flag = false;
+                ClearSendBuf();
+                ClearReceiveBuf();
+                FillSendBuf23(0x15,registerStruct);
+                for (int i = 0; i < WorkRetryTime; i++)
+                {
+                    HID_Write(GALMEZO5791_Command);
+                    Stopwatch timeout = Stopwatch.StartNew();
+                    bool flag1 = false;
+                    //以50ms为超时触发条件
+                    while (timeout.ElapsedMilliseconds < 50)
+                    {
+                        if (ReceiveBuf[0] == 0xAA && ReceiveBuf[2] == 0x01 && ReceiveBuf[4] == CalculateCRC(ReceiveBuf) >> 8 && ReceiveBuf[5] == (byte)CalculateCRC(ReceiveBuf))
+                        {
+                            flag1 = true;
+                            break;
+                        }
+                    }
+                    if (flag1 == true)
+                    {
+                        flag = true; ;
+                        break;
+                    }
+                }
+
+                ClearReceiveBuf();
+                return flag;
+            }
+            catch
+            {
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// 启动校准
+        /// </summary>
+        /// <returns></returns>
+        public override bool CalibrateStart()
+        {
+            if (!USBOpen())
+                return false;
+            try
+            { 
+                ushort data = 0;
+                //"启动校准"
+                ClearSendBuf();
+                FillSendBuf(0x57, 0x00, 0, 0);
+                HID_Write(GALMEZO5791_Command);
+                Thread.Sleep((int)DelayMsTime);
+                ReadRegister(0x02, ref data);
+                return ((data & 0x1f) == 4);
+            }
+            catch { return false; }
+        }
+
+        public override bool CalibrateStop()
+        {
+            if (!USBOpen())
+                return false;
+            try
+            {
+                ushort data = 0;
+                //"退出校准"
+                ClearSendBuf();
+                FillSendBuf(0x58, 0x00, 0, 0);
+                HID_Write(GALMEZO5791_Command);
+                Thread.Sleep((int)DelayMsTime);
+                ReadRegister(0x02, ref data);
+                return ((data & 0x1f) == 0);
+            }
+            catch { return false; }
+        }
+
+        public override bool OutputEnable()
+        {
+            if(!USBOpen())
+                return false;
+            try
+            {
+                ushort data = 0;
+                ClearSendBuf();
+                //"激活输出"
+                FillSendBuf(0x5A, 0x00, 0, 0);
+                HID_Write(GALMEZO5791_Command);
+                Thread.Sleep((int)DelayMsTime);
+                ReadRegister(0x02, ref data);
+                return ((data & 0x1f) == 0x02);
+            }
+            catch { return false; }
+        }
+
+        public override bool OutputDisable()
+        {
+            if (!USBOpen())
+                return false;
+            try
+            {
+                ushort data = 0;
+                ClearSendBuf();
+                //"未激活"
+                FillSendBuf(0x5B, 0x00, 0, 0);
+                HID_Write(GALMEZO5791_Command);
+                Thread.Sleep((int)DelayMsTime);
+                ReadRegister(0x02, ref data);
+                return ((data & 0x1f) == 0x00);
+            }
+            catch { return false; }
+        }
+
+        /// <summary>
+        /// 停止偏移补偿对齐
+        /// </summary>
+        /// <returns></returns>
+        public override bool OffsetAlignStop()
+        {
+            if (!USBOpen())
+                return false;
+            try
+            {
+                ushort data = 0;
+                ClearSendBuf();
+                //"退出偏移补偿对齐"
+                FillSendBuf(0x5C, 0x00, 0, 0);
+                HID_Write(GALMEZO5791_Command);
+                Thread.Sleep((int)DelayMsTime);
+                ReadRegister(0x02, ref data);
+                return ((data & 0x1f) == 0);
+            }
+            catch { return false; }
+        }
+
+        public override void DisConnected()
+        {
+        }
+
+        public override IAP_Status GALMEZO5791_Enter_IAP()
+        {
+            if (!USBOpen())
+                return IAP_Status.RETRY_ERROR;
+            try
+            {
+                ClearSendBuf();
+                FillSendBuf(0x5D, 0x00, 0, 0);
+                for (byte i = 0; i < IAPRetryTime; i++)
+                {
+                    HID_Write(GALMEZO5791_Command);
+                    Stopwatch timeout = Stopwatch.StartNew();
+                    bool flag = false;
+                    while (timeout.ElapsedMilliseconds < IAPTimeOutTime)
+                    {
+                        if (ReceiveBuf[0] == GALMEZO5791_Command[0] && ReceiveBuf[4] == CalculateCRC(ReceiveBuf) >> 8 && ReceiveBuf[5] == (byte)CalculateCRC(ReceiveBuf))
+                        {
+                            flag = true;
+                            break;
+                        }
+                    }
+                    if (flag == true)
+                    {
+                        ClearReceiveBuf();
+                        return IAP_Status.OK;
+                    }
+                }
+                return IAP_Status.RETRY_ERROR;
+            }
+            catch
+            {
+                return IAP_Status.TRANS_ERROR;
+            }
+        }
+
+        public override IAP_Status GALMEZO5791_Quit_IAP()
+        {
+            if (!USBOpen())
+                return IAP_Status.RETRY_ERROR;
+            try
+            {
+                ClearIAPSendBuf();
+                FillIAPSendBuf(0x93, 0x00, 0x00);
+                HID_Write(IAP_Command);
+                return IAP_Status.OK;
+            }
+            catch
+            {
+                return IAP_Status.TRANS_ERROR;
+            }
+
+        }
+
+        public override IAP_Status GALMEZO5791_IAP_Start()
+        {
+            if (!USBOpen())
+                return IAP_Status.RETRY_ERROR;
+            try
+            {
+                ClearIAPSendBuf();
+                FillIAPSendBuf(0x90, 0x01, 0x00);
+                for (byte i = 0; i < IAPRetryTime; i++)
+                {
+                    HID_Write(IAP_Command);
+                    Stopwatch timeout = Stopwatch.StartNew();
+                    bool flag = false;
+                    while (timeout.ElapsedMilliseconds < IAPTimeOutTime)
+                    {
+                        if (IAP_Command[0] == ReceiveBuf[0] && CheckCRC(IAP_Command, ReceiveBuf, 6, CheckCRCSum))
+                        {
+                            flag = true;
+                            break;
+                        }
+                    }
+                    if (flag == true)
+                    {
+                        ClearReceiveBuf();
+                        return IAP_Status.OK;
+                    }
+                }
+                return IAP_Status.RETRY_ERROR;
+            }
+            catch
+            {
+                return IAP_Status.TRANS_ERROR;
+            }
+        }
+
+        public override IAP_Status GALMEZO5791_IAP_Write(byte[] writeData)
+        {
+            if (!USBOpen())
+                return IAP_Status.RETRY_ERROR;
+
+            ushort CRC16;
+            int p = 0;
+            int writeCount = ((writeData.Length % SendLength != 0) ? (writeData.Length / SendLength + 1) : (writeData.Length / SendLength));
+            int leftLength;
+            for (int i = 0; i < writeCount; i++)
+            {
+                leftLength = ((writeData.Length - (p + 1) * SendLength) > 0) ? SendLength + 6 : (6 + writeData.Length - p * SendLength);
+                ClearIAPSendBuf();
+                IAP_Command[0] = 0x91;
+                IAP_Command[1] = 0x01;
+                IAP_Command[2] = (byte)p;
+                IAP_Command[3] = (byte)(leftLength - 6);
+                Array.Copy(writeData, p * SendLength, IAP_Command, 4, leftLength - 6);
+                CRC16 = CheckCRCSum(IAP_Command, 6);
+                IAP_Command[62] = (byte)(CRC16 >> 8);
+                IAP_Command[63] = (byte)(CRC16 & 0xff);
+                try
+                {
+                    bool flag = false;
+                    for (int j = 0; j < IAPRetryTime; j++)
+                    {
+                        HID_Write(IAP_Command);
+                        Stopwatch timeout = Stopwatch.StartNew();
+                        while (timeout.ElapsedMilliseconds < IAPTimeOutTime)
+                        {
+                            if (ReceiveBuf[0] == IAP_Command[0] && ReceiveBuf[2] == IAP_Command[2] && CheckCRC(IAP_Command, ReceiveBuf, 6, leftLength, CheckCRCSum))
+                            {
+                                ReceiveBuf[0] = 0x00;
+                                ReceiveBuf[2] = 0x00;
+                                p++;
+                                flag = true;
+                                break;
+                            }
+                        }
+                        if (flag == true)
+                        {
+                            break;
+                        }
+                        if (j == IAPRetryTime - 1)
+                        {
+                            return IAP_Status.RETRY_ERROR;
+                        }
+                    }
+                }
+                catch
+                {
+                    return IAP_Status.TRANS_ERROR;
+                }
+            }
+            return IAP_Status.OK;
+        }
+
+        public override IAP_Status GALMEZO5791_IAP_End()
+        {
+            if (!USBOpen())
+                return IAP_Status.RETRY_ERROR;
+            try
+            {
+                ClearIAPSendBuf();
+                FillIAPSendBuf(0x92, 0x01, 0x00);
+                for (byte i = 0; i < IAPRetryTime; i++)
+                {
+                    HID_Write(IAP_Command);
+                    Stopwatch timeout = Stopwatch.StartNew();
+                    bool flag = false;
+                    while (timeout.ElapsedMilliseconds < IAPTimeOutTime)
+                    {
+                        if (IAP_Command[0] == ReceiveBuf[0] && CheckCRC(IAP_Command, ReceiveBuf, 6, CheckCRCSum))
+                        {
+                            flag = true;
+                            break;
+                        }
+                    }
+                    if (flag == true)
+                    {
+                        ClearReceiveBuf();
+                        return IAP_Status.OK;
+                    }
+                }
+                return IAP_Status.RETRY_ERROR;
+            }
+            catch
+            {
+                return IAP_Status.TRANS_ERROR;
+            }
+        }
+
+        public override IAP_Status SCB_Enter_IAP()
+        {
+            if (!USBOpen())
+                return IAP_Status.RETRY_ERROR;
+            try
+            {
+                ClearSendBuf();
+                FillSendBuf(0x75, 0x00, 0, 0);
+                byte i = 0x00;
+                while (i < IAPRetryTime)
+                {
+                    HID_Write(GALMEZO5791_Command);
+                    Thread.Sleep(2000);
+                    ClearReceiveBuf();
+                    return IAP_Status.OK;
+                }
+                return IAP_Status.RETRY_ERROR;
+            }
+            catch
+            {
+                return IAP_Status.TRANS_ERROR;
+            }
+        }
+
+        public override IAP_Status SCB_Quit_IAP()
+        {
+            if (!USBOpen())
+                return IAP_Status.RETRY_ERROR;
+            try
+            {
+                int leftLength = 0;
+                byte[] IAPEndCommand = new byte[6] { 0x74, 0x00, 0x01, 0x00, 0x00, 0x00 };
+                calSum(ref IAPEndCommand);
+                leftLength = IAPEndCommand.Length;
+                for (byte i = 0; i < IAPRetryTime; i++)
+                {
+                    HID_Write(IAPEndCommand);
+                    Stopwatch timeout = Stopwatch.StartNew();
+                    bool flag = false;
+                    while (timeout.ElapsedMilliseconds < IAPTimeOutTime)
+                    {
+                        if (IAPEndCommand[0] == ReceiveBuf[0] && checkSum(ReceiveBuf, leftLength))
+                        {
+                            flag = true;
+                            break;
+                        }
+                    }
+
+                    if (flag == true)
+                    {
+                        return IAP_Status.OK;
+                    }
+                    ClearReceiveBuf();
+                }
+                return IAP_Status.RETRY_ERROR;
+            }
+            catch
+            {
+                return IAP_Status.TRANS_ERROR;
+            }
+        }
+
+        public override IAP_Status SCB_IAP_Start()
+        {
+            if (!USBOpen())
+                return IAP_Status.RETRY_ERROR;
+            try
+            {
+                int leftLength = 0;
+                byte[] IAPStartCommand = new byte[6] { 0x70, 0x00, 0x01, 0x00, 0x00, 0x00 };
+                calSum(ref IAPStartCommand);
+                leftLength = IAPStartCommand.Length;
+                IAP_Process = 0;
+                for (byte i = 0; i < IAPRetryTime; i++)
+                {
+                    HID_Write(IAPStartCommand);
+                    Stopwatch timeout = Stopwatch.StartNew();
+                    bool flag = false;
+                    while (timeout.ElapsedMilliseconds < IAPTimeOutTime)
+                    {
+                        if (IAPStartCommand[0] == ReceiveBuf[0] && checkSum(ReceiveBuf, leftLength))
+                        {
+                            flag = true;
+                            break;
+                        }
+                    }
+                    if (flag == true)
+                    {
+                        return IAP_Status.OK;
+                    }
+                    if (i == IAPRetryTime - 1)
+                    {
+                        return IAP_Status.RETRY_ERROR;
+                    }
+                    ClearReceiveBuf();
+                }
+            }
+            catch
+            {
+                return IAP_Status.TRANS_ERROR;
+            }
+            return IAP_Status.OK;
+        }
+
+        public override IAP_Status SCB_IAP_Write(byte[] writeData)
+        {
+            if (!USBOpen())
+                return IAP_Status.RETRY_ERROR;
+
+            int writeLength = 0, receivedDataLength = 0;
+            int p = 0;
+            int writeCount = ((writeData.Length % SendLength != 0) ? (writeData.Length / SendLength + 1) : (writeData.Length / SendLength));
+            for (int i = 0; i < writeCount; i++)
+            {
+                byte[] IAPWriteCommand;
+                if ((writeData.Length - (p + 1) * SendLength) > 0)
+                {
+
+                    IAPWriteCommand = new byte[5 + SendLength];
+                    IAPWriteCommand[0] = 0x71;
+                    IAPWriteCommand[1] = (byte)p;
+                    IAPWriteCommand[2] = SendLength;
+                    receivedDataLength = 5 + SendLength;
+
+                    Array.Copy(writeData, p * SendLength, IAPWriteCommand, 3, SendLength);
+                    calSum(ref IAPWriteCommand);
+                    writeLength += SendLength;
+                    try
+                    {
+                        bool flag = false;
+                        for (int j = 0; j < IAPRetryTime; j++)
+                        {
+                            HID_Write(IAPWriteCommand);
+                            Stopwatch timeout = Stopwatch.StartNew();
+                            while (timeout.ElapsedMilliseconds < IAPTimeOutTime)
+                            {
+                                if (ReceiveBuf[0] == IAPWriteCommand[0] && ReceiveBuf[1] == IAPWriteCommand[1] && checkSum(ReceiveBuf, receivedDataLength))
+                                {
+                                    ReceiveBuf[0] = 0x00;
+                                    ReceiveBuf[1] = 0x00;
+                                    IAP_Process = (1d * writeLength) * (50) / (writeData.Length);
+                                    flag = true;
+                                    break;
+                                }
+                            }
+                            if (flag == true)
+                            {
+                                break;
+                            }
+                            if (j == IAPRetryTime - 1)
+                            {
+                                return IAP_Status.RETRY_ERROR;
+                            }
+                            ClearReceiveBuf();
+                        }
+                    }
+                    catch
+                    {
+                        return IAP_Status.TRANS_ERROR;
+                    }
+                }
+                else
+                {
+                    IAPWriteCommand = new byte[5 + writeData.Length - p * SendLength];
+                    IAPWriteCommand[0] = 0x71;
+                    IAPWriteCommand[1] = (byte)p;
+                    IAPWriteCommand[2] = (byte)(writeData.Length - p * SendLength);
+                    receivedDataLength = 5 + writeData.Length - p * SendLength;
+                    Array.Copy(writeData, p * SendLength, IAPWriteCommand, 3, writeData.Length - p * SendLength);
+                    calSum(ref IAPWriteCommand);
+                    writeLength += writeData.Length - p * SendLength;
+                    try
+                    {
+                        bool flag = false;
+                        for (int j = 0; j < IAPRetryTime; j++)
+                        {
+                            HID_Write(IAPWriteCommand);
+                            Stopwatch timeout = Stopwatch.StartNew();
+                            while (timeout.ElapsedMilliseconds < IAPTimeOutTime)
+                            {
+                                if (ReceiveBuf[0] == IAPWriteCommand[0] && ReceiveBuf[1] == IAPWriteCommand[1] && checkSum(ReceiveBuf, receivedDataLength))
+                                {
+                                    IAP_Process = (1d * writeLength) * (50) / (writeData.Length);
+                                    ReceiveBuf[0] = 0x00;
+                                    ReceiveBuf[1] = 0x00;
+                                    flag = true;
+                                    break;
+                                }
+                            }
+                            if (flag == true)
+                            {
+                                break;
+                            }
+                            if (j == IAPRetryTime - 1)
+                            {
+                                return IAP_Status.RETRY_ERROR;
+                            }
+                            ClearReceiveBuf();
+                        }
+                    }
+                    catch
+                    {
+                        return IAP_Status.TRANS_ERROR;
+                    }
+                }
+                p++;
+            }
+            return IAP_Status.OK;
+        }
+
+        public override IAP_Status SCB_IAP_Check(byte[] checkData)
+        {
+            if (!USBOpen())
+                return IAP_Status.RETRY_ERROR;
+
+            int checkLength = 0, receivedDataLength = 0;
+            int checkRetryTime = 5;
+            int p = 0;
+            byte[] checkData1 = new byte[checkData.Length];
+            byte[] IAPCheckCommand = new byte[6] { 0x72, 0x00, 0x01, 0x00, 0x00, 0x00 };
+            int checkCount = ((checkData.Length % SendLength != 0) ? (checkData.Length / SendLength + 1) : (checkData.Length / SendLength));
+
+            for (int i = 0; i < checkCount; i++)
+            {
+                if ((checkData.Length - (p + 1) * SendLength) > 0)
+                {
+                    IAPCheckCommand[1] = (byte)p;
+                    IAPCheckCommand[3] = SendLength;
+                    receivedDataLength = SendLength + 5;
+
+                    checkLength += SendLength;
+                    calSum(ref IAPCheckCommand);
+                    try
+                    {
+                        bool flag = false;
+                        for (int j = 0; j < checkRetryTime; j++)
+                        {
+                            HID_Write(IAPCheckCommand);
+                            Stopwatch timeout = Stopwatch.StartNew();
+                            while (timeout.ElapsedMilliseconds < IAPTimeOutTime)
+                            {
+                                if (ReceiveBuf[0] == IAPCheckCommand[0] && ReceiveBuf[1] == IAPCheckCommand[1] && checkSum(ReceiveBuf, receivedDataLength))
+                                {
+                                    IAP_Process = 50 + (1d * checkLength) * (50) / checkData.Length;
+                                    ReceiveBuf[0] = 0x00;
+                                    ReceiveBuf[1] = 0x00;
+                                    flag = true;
+                                    break;
+                                }
+
+                            }
+                            if (flag == true)
+                            {
+                                break;
+                            }
+                            if (j == checkRetryTime - 1)
+                            {
+                                return IAP_Status.RETRY_ERROR;
+                            }
+                        }
+                        Array.Copy(ReceiveBuf, 3, checkData1, p * SendLength, SendLength);
+                    }
+                    catch
+                    {
+                        return IAP_Status.TRANS_ERROR;
+                    }
+                }
+                else
+                {
+                    IAPCheckCommand[1] = (byte)p;
+                    IAPCheckCommand[3] = (byte)(checkData.Length - p * SendLength);
+                    receivedDataLength = 5 + checkData.Length - p * SendLength;
+
+                    checkLength += (checkData.Length - p * SendLength);
+                    calSum(ref IAPCheckCommand);
+                    try
+                    {
+                        bool flag = false;
+                        for (int j = 0; j < checkRetryTime; j++)
+                        {
+                            HID_Write(IAPCheckCommand);
+                            Stopwatch timeout = Stopwatch.StartNew();
+                            while (timeout.ElapsedMilliseconds < IAPTimeOutTime)
+                            {
+                                if (ReceiveBuf[0] == IAPCheckCommand[0] && ReceiveBuf[1] == IAPCheckCommand[1] && checkSum(ReceiveBuf, receivedDataLength))
+                                {
+                                    IAP_Process = 50 + (1d * checkLength) * (50) / checkData.Length;
+                                    ReceiveBuf[0] = 0x00;
+                                    ReceiveBuf[1] = 0x00;
+                                    flag = true;
+                                    break;
+                                }
+                            }
+                            if (flag == true)
+                            {
+                                break;
+                            }
+                            if (j == checkRetryTime - 1)
+                            {
+                                return IAP_Status.RETRY_ERROR;
+                            }
+                        }
+                        Array.Copy(ReceiveBuf, 3, checkData1, p * SendLength, checkData.Length - p * SendLength);
+                    }
+                    catch
+                    {
+                        return IAP_Status.TRANS_ERROR;
+                    }
+                }
+                p++;
+            }
+            for (int i = 0; i < checkData.Length; i++)
+            {
+                if (checkData[i] != checkData1[i])
+                {
+                    return IAP_Status.CHECK_ERROR;
+                }
+            }
+            return IAP_Status.OK;
+        }
+
+        public override IAP_Status SCB_IAP_End()
+        {
+            if (!USBOpen())
+                return IAP_Status.RETRY_ERROR;
+            try
+            {
+                byte[] IAPEndCommand = new byte[6] { 0x73, 0x00, 0x01, 0x00, 0x00, 0x00 };
+                int leftLength = 0;
+                calSum(ref IAPEndCommand);
+                leftLength = IAPEndCommand.Length;
+                for (byte i = 0; i < IAPRetryTime; i++)
+                {
+                    HID_Write(IAPEndCommand);
+                    Stopwatch timeout = Stopwatch.StartNew();
+                    bool flag = false;
+                    while (timeout.ElapsedMilliseconds < IAPTimeOutTime)
+                    {
+                        if (ReceiveBuf[0] == IAPEndCommand[0] && checkSum(ReceiveBuf, leftLength))
+                        {
+                            flag = true;
+                            break;
+                        }
+                    }
+
+                    if (flag == true)
+                    {
+                        return IAP_Status.OK;
+                    }
+                    ClearReceiveBuf();
+                }
+                return IAP_Status.RETRY_ERROR;
+            }
+            catch
+            {
+                return IAP_Status.TRANS_ERROR;
+            }
+        }
+
+        // ===================== GALMEZO5701 继电器控制实现 =====================
+
+        /// <summary>
+        /// GALMEZO5701继电器激活
+        /// </summary>
+        public override bool GALMEZO5701_Enable(byte i2cAddrConfig)
+        {
+            if (!USBOpen()) return false;
+            try
+            {
+                ClearSendBuf();
+                ClearGALMEZO5701CmdReceiveBuf();
+                FillSendBuf(0x80, i2cAddrConfig, 0x00, 0x00);
+
+                for (int retry = 0; retry < WorkRetryTime; retry++)
+                {
+                    HID_Write(GALMEZO5791_Command);
+                    Stopwatch timeout = Stopwatch.StartNew();
+                    bool flag = false;
+                    while (timeout.ElapsedMilliseconds < WorkTimeOutTime)
+                    {
+                        if (GALMEZO5701_CmdReceiveBuf[0] == 0xAA &&
+                            GALMEZO5701_CmdReceiveBuf[1] == 0x80 &&
+                            GALMEZO5701_CmdReceiveBuf[4] == CalculateCRC(GALMEZO5701_CmdReceiveBuf) >> 8 &&
+                            GALMEZO5701_CmdReceiveBuf[5] == (byte)CalculateCRC(GALMEZO5701_CmdReceiveBuf))
+                        {
+                            flag = true;
+                            break;
+                        }
+                    }
+                    if (flag)
+                    {
+                        bool result = GALMEZO5701_CmdReceiveBuf[2] == 1;
+                        ClearGALMEZO5701CmdReceiveBuf();
+                        return result;
+                    }
+                }
+                ClearGALMEZO5701CmdReceiveBuf();
+                return false;
+            }
+            catch { return false; }
+        }
+
+        /// <summary>
+        /// GALMEZO5701继电器关闭
+        /// </summary>
+        public override bool GALMEZO5701_Disable()
+        {
+            if (!USBOpen()) return false;
+            try
+            {
+                ClearSendBuf();
+                ClearGALMEZO5701CmdReceiveBuf();
+                FillSendBuf(0x81, 0x00, 0x00, 0x00);
+
+                for (int retry = 0; retry < WorkRetryTime; retry++)
+                {
+                    HID_Write(GALMEZO5791_Command);
+                    Stopwatch timeout = Stopwatch.StartNew();
+                    bool flag = false;
+                    while (timeout.ElapsedMilliseconds < WorkTimeOutTime)
+                    {
+                        if (GALMEZO5701_CmdReceiveBuf[0] == 0xAA &&
+                            GALMEZO5701_CmdReceiveBuf[1] == 0x81 &&
+                            GALMEZO5701_CmdReceiveBuf[4] == CalculateCRC(GALMEZO5701_CmdReceiveBuf) >> 8 &&
+                            GALMEZO5701_CmdReceiveBuf[5] == (byte)CalculateCRC(GALMEZO5701_CmdReceiveBuf))
+                        {
+                            flag = true;
+                            break;
+                        }
+                    }
+                    if (flag)
+                    {
+                        ClearGALMEZO5701CmdReceiveBuf();
+                        return true;
+                    }
+                }
+                ClearGALMEZO5701CmdReceiveBuf();
+                return false;
+            }
+            catch { return false; }
+        }
+
+        /// <summary>
+        /// GALMEZO5701写寄存器
+        /// </summary>
+        public override bool GALMEZO5701_WriteReg(byte regAddr, ushort data)
+        {
+            if (!USBOpen()) return false;
+            try
+            {
+                ClearSendBuf();
+                ClearGALMEZO5701CmdReceiveBuf();
+                FillSendBuf(0x82, regAddr, (byte)(data >> 8), (byte)data);
+
+                for (int retry = 0; retry < WorkRetryTime; retry++)
+                {
+                    HID_Write(GALMEZO5791_Command);
+                    Stopwatch timeout = Stopwatch.StartNew();
+                    bool flag = false;
+                    while (timeout.ElapsedMilliseconds < WorkTimeOutTime)
+                    {
+                        if (GALMEZO5701_CmdReceiveBuf[0] == 0xAA &&
+                            GALMEZO5701_CmdReceiveBuf[1] == 0x82 &&
+                            GALMEZO5701_CmdReceiveBuf[4] == CalculateCRC(GALMEZO5701_CmdReceiveBuf) >> 8 &&
+                            GALMEZO5701_CmdReceiveBuf[5] == (byte)CalculateCRC(GALMEZO5701_CmdReceiveBuf))
+                        {
+                            flag = true;
+                            break;
+                        }
+                    }
+                    if (flag)
+                    {
+                        bool result = GALMEZO5701_CmdReceiveBuf[2] == 1;
+                        ClearGALMEZO5701CmdReceiveBuf();
+                        return result;
+                    }
+                }
+                ClearGALMEZO5701CmdReceiveBuf();
+                return false;
+            }
+            catch { return false; }
+        }
+
+        /// <summary>
+        /// GALMEZO5701读寄存器
+        /// </summary>
+        public override bool GALMEZO5701_ReadReg(byte regAddr, ref ushort data)
+        {
+            if (!USBOpen()) return false;
+            try
+            {
+                ClearSendBuf();
+                ClearGALMEZO5701CmdReceiveBuf();
+                FillSendBuf(0x83, regAddr, 0x00, 0x00);
+
+                for (int retry = 0; retry < WorkRetryTime; retry++)
+                {
+                    HID_Write(GALMEZO5791_Command);
+                    Stopwatch timeout = Stopwatch.StartNew();
+                    bool flag = false;
+                    while (timeout.ElapsedMilliseconds < WorkTimeOutTime)
+                    {
+                        if (GALMEZO5701_CmdReceiveBuf[0] == 0xAA &&
+                            GALMEZO5701_CmdReceiveBuf[1] == 0x83 &&
+                            GALMEZO5701_CmdReceiveBuf[5] == CalculateCRC5(GALMEZO5701_CmdReceiveBuf) >> 8 &&
+                            GALMEZO5701_CmdReceiveBuf[6] == (byte)CalculateCRC5(GALMEZO5701_CmdReceiveBuf))
+                        {
+                            flag = true;
+                            break;
+                        }
+                    }
+                    if (flag)
+                    {
+                        if (GALMEZO5701_CmdReceiveBuf[2] != 1)
+                        {
+                            ClearGALMEZO5701CmdReceiveBuf();
+                            return false;
+                        }
+                        data = (ushort)((GALMEZO5701_CmdReceiveBuf[3] << 8) | GALMEZO5701_CmdReceiveBuf[4]);
+                        ClearGALMEZO5701CmdReceiveBuf();
+                        return true;
+                    }
+                }
+                ClearGALMEZO5701CmdReceiveBuf();
+                return false;
+            }
+            catch { return false; }
+        }
+
+        /// <summary>
+        /// GALMEZO5701读芯片ID
+        /// </summary>
+        public override bool GALMEZO5701_ReadChipId(ref ushort chipId)
+        {
+            if (!USBOpen()) return false;
+            try
+            {
+                ClearSendBuf();
+                ClearGALMEZO5701CmdReceiveBuf();
+                FillSendBuf(0x84, 0x00, 0x00, 0x00);
+
+                for (int retry = 0; retry < WorkRetryTime; retry++)
+                {
+                    HID_Write(GALMEZO5791_Command);
+                    Stopwatch timeout = Stopwatch.StartNew();
+                    bool flag = false;
+                    while (timeout.ElapsedMilliseconds < WorkTimeOutTime)
+                    {
+                        if (GALMEZO5701_CmdReceiveBuf[0] == 0xAA &&
+                            GALMEZO5701_CmdReceiveBuf[1] == 0x84 &&
+                            GALMEZO5701_CmdReceiveBuf[5] == CalculateCRC5(GALMEZO5701_CmdReceiveBuf) >> 8 &&
+                            GALMEZO5701_CmdReceiveBuf[6] == (byte)CalculateCRC5(GALMEZO5701_CmdReceiveBuf))
+                        {
+                            flag = true;
+                            break;
+                        }
+                    }
+                    if (flag)
+                    {
+                        if (GALMEZO5701_CmdReceiveBuf[2] != 1)
+                        {
+                            ClearGALMEZO5701CmdReceiveBuf();
+                            return false;
+                        }
+                        chipId = (ushort)((GALMEZO5701_CmdReceiveBuf[3] << 8) | GALMEZO5701_CmdReceiveBuf[4]);
+                        ClearGALMEZO5701CmdReceiveBuf();
+                        return true;
+                    }
+                }
+                ClearGALMEZO5701CmdReceiveBuf();
+                return false;
+            }
+            catch { return false; }
+        }
+
+        /// <summary>
+        /// GALMEZO5701软复位
+        /// </summary>
+        public override bool GALMEZO5701_SoftReset()
+        {
+            if (!USBOpen()) return false;
+            try
+            {
+                ClearSendBuf();
+                ClearGALMEZO5701CmdReceiveBuf();
+                FillSendBuf(0x85, 0x00, 0x00, 0x00);
+
+                for (int retry = 0; retry < WorkRetryTime; retry++)
+                {
+                    HID_Write(GALMEZO5791_Command);
+                    Stopwatch timeout = Stopwatch.StartNew();
+                    bool flag = false;
+                    while (timeout.ElapsedMilliseconds < WorkTimeOutTime)
+                    {
+                        if (GALMEZO5701_CmdReceiveBuf[0] == 0xAA &&
+                            GALMEZO5701_CmdReceiveBuf[1] == 0x85 &&
+                            GALMEZO5701_CmdReceiveBuf[4] == CalculateCRC(GALMEZO5701_CmdReceiveBuf) >> 8 &&
+                            GALMEZO5701_CmdReceiveBuf[5] == (byte)CalculateCRC(GALMEZO5701_CmdReceiveBuf))
+                        {
+                            flag = true;
+                            break;
+                        }
+                    }
+                    if (flag)
+                    {
+                        bool result = GALMEZO5701_CmdReceiveBuf[2] == 1;
+                        ClearGALMEZO5701CmdReceiveBuf();
+                        return result;
+                    }
+                }
+                ClearGALMEZO5701CmdReceiveBuf();
+                return false;
+            }
+            catch { return false; }
+        }
+
+        /// <summary>
+        /// GALMEZO5701连续模式
+        /// </summary>
+        public override bool GALMEZO5701_Continuous(byte selMask, ushort intervalMs)
+        {
+            if (!USBOpen()) return false;
+            try
+            {
+                ClearSendBuf();
+                ClearGALMEZO5701CmdReceiveBuf();
+                FillSendBuf(0x86, selMask, (byte)(intervalMs >> 8), (byte)intervalMs);
+                HID_Write(GALMEZO5791_Command);
+
+                Stopwatch timeout = Stopwatch.StartNew();
+                while (timeout.ElapsedMilliseconds < 300)
+                {
+                    if (GALMEZO5701_CmdReceiveBuf[0] == 0xAA &&
+                        GALMEZO5701_CmdReceiveBuf[1] == 0x86 &&
+                        GALMEZO5701_CmdReceiveBuf[4] == CalculateCRC(GALMEZO5701_CmdReceiveBuf) >> 8 &&
+                        GALMEZO5701_CmdReceiveBuf[5] == (byte)CalculateCRC(GALMEZO5701_CmdReceiveBuf))
+                    {
+                        bool result = GALMEZO5701_CmdReceiveBuf[2] == 1;
+                        ClearGALMEZO5701CmdReceiveBuf();
+                        return result;
+                    }
+                }
+                ClearGALMEZO5701CmdReceiveBuf();
+                return false;
+            }
+            catch { return false; }
+        }
+
+        /// <summary>
+        /// GALMEZO5701单次转换
+        /// </summary>
+        public override bool GALMEZO5701_Single(byte selMask, ref byte[] data)
+        {
+            if (!USBOpen()) return false;
+            try
+            {
+                ClearSendBuf();
+                ClearGALMEZO5701CmdReceiveBuf();
+                FillSendBuf(0x87, selMask, 0x00, 0x00);
+
+                for (int retry = 0; retry < WorkRetryTime; retry++)
+                {
+                    HID_Write(GALMEZO5791_Command);
+                    Stopwatch timeout = Stopwatch.StartNew();
+                    while (timeout.ElapsedMilliseconds < 200)
+                    {
+                        if (GALMEZO5701_CmdReceiveBuf[0] == 0xAA && GALMEZO5701_CmdReceiveBuf[1] == 0x87 && GALMEZO5701_CmdReceiveBuf.Length >= 6)
+                        {
+                            if (GALMEZO5701_CmdReceiveBuf[2] == 0)
+                            {
+                                if (GALMEZO5701_CmdReceiveBuf[4] == CalculateCRC(GALMEZO5701_CmdReceiveBuf) >> 8 &&
+                                    GALMEZO5701_CmdReceiveBuf[5] == (byte)CalculateCRC(GALMEZO5701_CmdReceiveBuf))
+                                {
+                                    ClearGALMEZO5701CmdReceiveBuf();
+                                    return false;
+                                }
+                            }
+                            else
+                            {
+                                int dataLen = 0;
+                                for (int b = 0; b < 4; b++)
+                                {
+                                    if ((selMask & (1 << b)) != 0) dataLen++;
+                                }
+                                dataLen *= 2;
+
+                                int totalDataLen = 3 + dataLen;
+                                ushort sum = 0;
+                                for (int b = 0; b < totalDataLen; b++) sum += GALMEZO5701_CmdReceiveBuf[b];
+
+                                ushort checksum = (ushort)((GALMEZO5701_CmdReceiveBuf[3 + dataLen] << 8) | GALMEZO5701_CmdReceiveBuf[4 + dataLen]);
+                                if (sum == checksum)
+                                {
+                                    data = new byte[dataLen];
+                                    Array.Copy(GALMEZO5701_CmdReceiveBuf, 3, data, 0, dataLen);
+                                    ClearGALMEZO5701CmdReceiveBuf();
+                                    return true;
+                                }
+                            }
+                        }
+                    }
+                    ClearGALMEZO5701CmdReceiveBuf();
+                }
+                return false;
+            }
+            catch { return false; }
+        }
+
+        /// <summary>
+        /// GALMEZO5701唤醒
+        /// </summary>
+        public override bool GALMEZO5701_Wakeup(byte selMask)
+        {
+            if (!USBOpen()) return false;
+            try
+            {
+                ClearSendBuf();
+                ClearGALMEZO5701CmdReceiveBuf();
+                FillSendBuf(0x88, selMask, 0x00, 0x00);
+
+                for (int retry = 0; retry < WorkRetryTime; retry++)
+                {
+                    HID_Write(GALMEZO5791_Command);
+                    Stopwatch timeout = Stopwatch.StartNew();
+                    bool flag = false;
+                    while (timeout.ElapsedMilliseconds < WorkTimeOutTime)
+                    {
+                        if (GALMEZO5701_CmdReceiveBuf[0] == 0xAA &&
+                            GALMEZO5701_CmdReceiveBuf[1] == 0x88 &&
+                            GALMEZO5701_CmdReceiveBuf[4] == CalculateCRC(GALMEZO5701_CmdReceiveBuf) >> 8 &&
+                            GALMEZO5701_CmdReceiveBuf[5] == (byte)CalculateCRC(GALMEZO5701_CmdReceiveBuf))
+                        {
+                            flag = true;
+                            break;
+                        }
+                    }
+                    if (flag)
+                    {
+                        bool result = GALMEZO5701_CmdReceiveBuf[2] == 1;
+                        ClearGALMEZO5701CmdReceiveBuf();
+                        return result;
+                    }
+                }
+                ClearGALMEZO5701CmdReceiveBuf();
+                return false;
+            }
+            catch { return false; }
+        }
+
+        /// <summary>
+        /// GALMEZO5701进入空闲
+        /// </summary>
+        public override bool GALMEZO5701_Idle()
+        {
+            if (!USBOpen()) return false;
+            try
+            {
+                ClearSendBuf();
+                ClearGALMEZO5701CmdReceiveBuf();
+                FillSendBuf(0x89, 0x00, 0x00, 0x00);
+                HID_Write(GALMEZO5791_Command);
+
+                Stopwatch timeout = Stopwatch.StartNew();
+                while (timeout.ElapsedMilliseconds < 300)
+                {
+                    if (GALMEZO5701_CmdReceiveBuf[0] == 0xAA &&
+                        GALMEZO5701_CmdReceiveBuf[1] == 0x89 &&
+                        GALMEZO5701_CmdReceiveBuf[4] == CalculateCRC(GALMEZO5701_CmdReceiveBuf) >> 8 &&
+                        GALMEZO5701_CmdReceiveBuf[5] == (byte)CalculateCRC(GALMEZO5701_CmdReceiveBuf))
+                    {
+                        bool result = GALMEZO5701_CmdReceiveBuf[2] == 1;
+                        ClearGALMEZO5701CmdReceiveBuf();
+                        return result;
+                    }
+                }
+                ClearGALMEZO5701CmdReceiveBuf();
+                return false;
+            }
+            catch { return false; }
+        }
+
+        /// <summary>
+        /// GALMEZO5701读取帧数据
+        /// </summary>
+        public override bool GALMEZO5701_ReadFrame(byte selMask, ref byte[] data)
+        {
+            if (!USBOpen()) return false;
+            try
+            {
+                ClearSendBuf();
+                ClearGALMEZO5701CmdReceiveBuf();
+                FillSendBuf(0x8A, selMask, 0x00, 0x00);
+
+                for (int retry = 0; retry < WorkRetryTime; retry++)
+                {
+                    HID_Write(GALMEZO5791_Command);
+                    Stopwatch timeout = Stopwatch.StartNew();
+                    while (timeout.ElapsedMilliseconds < WorkTimeOutTime)
+                    {
+                        if (GALMEZO5701_CmdReceiveBuf[0] == 0xAA && GALMEZO5701_CmdReceiveBuf[1] == 0x8A && GALMEZO5701_CmdReceiveBuf.Length >= 6)
+                        {
+                            if (GALMEZO5701_CmdReceiveBuf[2] == 0)
+                            {
+                                if (GALMEZO5701_CmdReceiveBuf[4] == CalculateCRC(GALMEZO5701_CmdReceiveBuf) >> 8 &&
+                                    GALMEZO5701_CmdReceiveBuf[5] == (byte)CalculateCRC(GALMEZO5701_CmdReceiveBuf))
+                                {
+                                    ClearGALMEZO5701CmdReceiveBuf();
+                                    return false;
+                                }
+                            }
+                            else
+                            {
+                                int dataLen = 0;
+                                for (int b = 0; b < 4; b++)
+                                {
+                                    if ((selMask & (1 << b)) != 0) dataLen++;
+                                }
+                                dataLen *= 2;
+
+                                int totalDataLen = 3 + dataLen;
+                                ushort sum = 0;
+                                for (int b = 0; b < totalDataLen; b++) sum += GALMEZO5701_CmdReceiveBuf[b];
+
+                                ushort checksum = (ushort)((GALMEZO5701_CmdReceiveBuf[3 + dataLen] << 8) | GALMEZO5701_CmdReceiveBuf[4 + dataLen]);
+                                if (sum == checksum)
+                                {
+                                    data = new byte[dataLen];
+                                    Array.Copy(GALMEZO5701_CmdReceiveBuf, 3, data, 0, dataLen);
+                                    ClearGALMEZO5701CmdReceiveBuf();
+                                    return true;
+                                }
+                            }
+                        }
+                    }
+                    ClearGALMEZO5701CmdReceiveBuf();
+                }
+                return false;
+            }
+            catch { return false; }
+        }
+    }
+}

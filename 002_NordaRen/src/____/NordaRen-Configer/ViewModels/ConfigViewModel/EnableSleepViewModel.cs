@@ -1,0 +1,53 @@
+using NordaRen.Events;
+using Prism.Commands;
+using Prism.Events;
+using Prism.Mvvm;
+using System;
+
+namespace NordaRen.ViewModels.ConfigViewModel
+{
+    internal class EnableSleepViewModel:BindableBase
+    {
+        /// <summary>
+        /// 功能控制——睡眠模式使能状态的变更
+        /// </summary>
+        public DelegateCommand SleepEnableChangedCommand { get; init; }
+
+        private bool _isSleepEnable=true;
+        public bool IsSleepEnable
+        {
+            get { return _isSleepEnable; }
+            set { SetProperty(ref _isSleepEnable, value); }
+        }
+
+        private readonly IEventAggregator eventAggregator;
+        public EnableSleepViewModel(IEventAggregator eventAggregator) 
+        { 
+            this.eventAggregator = eventAggregator;
+            // 功能控制——睡眠模式使能状态的变更
+            SleepEnableChangedCommand = new DelegateCommand(SleepEnableChanged);
+        }
+
+        
+        /// <summary>
+        /// 功能控制——睡眠模式使能状态的变更
+        /// </summary>
+        private void SleepEnableChanged()
+        {
+            UInt16 num = 0;
+            if (IsSleepEnable)
+            {
+                num = 1;
+            }
+            else
+            {
+                num = 0;
+            }
+            eventAggregator.GetEvent<TransUshortDataEvent>().Publish(new UshortDataEventArgs()
+            {
+                Data = num,
+                Source = "EnableSleepView"
+            });
+        }
+    }
+}
