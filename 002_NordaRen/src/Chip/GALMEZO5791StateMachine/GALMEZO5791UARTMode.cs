@@ -1,5 +1,6 @@
 using Prism.Events;
 using System;
+using System.Diagnostics;
 using System.IO.Ports;
 using System.Threading;
 using NordaRen.Events;
@@ -408,6 +409,298 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
         public override void DisConnected()
         {
             _SerialPort.DataReceived -= SerialPort_DataReceived;
+        }
+
+        /// <summary>
+        /// GALMEZO5791进入烧写模式
+        /// </summary>
+        public override IAP_Status GALMEZO5791_Enter_IAP()
+        {
+            if (!SerialPortOpen())
+            {
+                return IAP_Status.RETRY_ERROR;
+            }
+
+            ClearSendBuf();
+            FillSendBuf(0x5D, 0x00, 0x00, 0x00);
+            try
+            {
+                bool ret = SendAndWait(GALMEZO5791_Command, IAPRetryTime, () => ReceiveBuf[0] == GALMEZO5791_Command[0]
+                            && ReceiveBuf[4] == CalculateCRC(ReceiveBuf) >> 8 && ReceiveBuf[5] == (byte)CalculateCRC(ReceiveBuf));
+                ClearReceiveBuf();          // 清除接收缓存
+                return ret ? IAP_Status.OK : IAP_Status.RETRY_ERROR;
+            }
+            catch
+            {
+                return IAP_Status.TRANS_ERROR;
+            }
+        }
+
+        /// <summary>
+        /// GALMEZO5791退出烧写模式
+        /// </summary>
+        public override IAP_Status GALMEZO5791_Quit_IAP()
+        {
+            if (!SerialPortOpen())
+            {
+                return IAP_Status.RETRY_ERROR;
+            }
+
+            ClearIAPSendBuf();
+            FillIAPSendBuf(0x93, 0x00, 0x00);
+            try
+            {
+                _SerialPort.Write(IAP_Command, 0, IAP_Command.Length);                              // 发送数据，无应答
+                return IAP_Status.OK;
+            }
+            catch
+            {
+                return IAP_Status.TRANS_ERROR;
+            }
+        }
+
+        /// <summary>
+        /// GALMEZO5791烧写初始化
+        /// </summary>
+        public override IAP_Status GALMEZO5791_IAP_Start()
+        {
+            return GALMEZO5791_IAP_Command(0x90);
+        }
+
+        /// <summary>
+        /// GALMEZO5791写烧写数据，每包SendLength字节
+        /// </summary>
+        public override IAP_Status GALMEZO5791_IAP_Write(byte[] writeData)
+        {
+            if (!SerialPortOpen())
+            {
+                return IAP_Status.RETRY_ERROR;
+            }
+
+            for (int p = 0; p * SendLength < writeData.Length; p++)
+            {
+                int length = Math.Min(SendLength, writeData.Length - p * SendLength);
+                ClearIAPSendBuf();
+                IAP_Command[0] = 0x91;
+                IAP_Command[1] = 0x01;
+                IAP_Command[2] = (byte)p;
+                IAP_Command[3] = (byte)length;
+                Array.Copy(writeData, p * SendLength, IAP_Command, 4, length);
+                ushort crc = CheckCRCSum(IAP_Command, 6);
+                IAP_Command[62] = (byte)(crc >> 8);
+                IAP_Command[63] = (byte)(crc & 0xff);
+                try
+                {
+                    if (!SendAndWait(IAP_Command, IAPRetryTime, () => ReceiveBuf[0] == IAP_Command[0] && ReceiveBuf[2] == IAP_Command[2]
+                            && CheckCRC(IAP_Command, ReceiveBuf, 6, CheckCRCSum)))
+                    {
+                        return IAP_Status.RETRY_ERROR;
+                    }
+                }
+                catch
+                {
+                    return IAP_Status.TRANS_ERROR;
+                }
+            }
+            return IAP_Status.OK;
+        }
+
+        /// <summary>
+        /// GALMEZO5791烧写结束
+        /// </summary>
+        public override IAP_Status GALMEZO5791_IAP_End()
+        {
+            return GALMEZO5791_IAP_Command(0x92);
+        }
+
+        /// <summary>
+        /// SCB进入烧写模式，等待SCB重启
+        /// </summary>
+        public override IAP_Status SCB_Enter_IAP()
+        {
+            if (!SerialPortOpen())
+            {
+                return IAP_Status.RETRY_ERROR;
+            }
+
+            ClearSendBuf();
+            FillSendBuf(0x75, 0x00, 0x00, 0x00);
+            try
+            {
+                _SerialPort.Write(GALMEZO5791_Command, 0, GALMEZO5791_Command.Length);
+                Thread.Sleep(2000);
+                ClearReceiveBuf();
+                return IAP_Status.OK;
+            }
+            catch
+            {
+                return IAP_Status.TRANS_ERROR;
+            }
+        }
+
+        /// <summary>
+        /// SCB退出烧写模式
+        /// </summary>
+        public override IAP_Status SCB_Quit_IAP()
+        {
+            return SCB_IAP_Command(0x74);
+        }
+
+        /// <summary>
+        /// SCB烧写初始化
+        /// </summary>
+        public override IAP_Status SCB_IAP_Start()
+        {
+            IAP_Process = 0;
+            return SCB_IAP_Command(0x70);
+        }
+
+        /// <summary>
+        /// SCB写烧写数据，进度0到50
+        /// </summary>
+        public override IAP_Status SCB_IAP_Write(byte[] writeData)
+        {
+            if (!SerialPortOpen())
+            {
+                return IAP_Status.RETRY_ERROR;
+            }
+
+            for (int p = 0; p * SendLength < writeData.Length; p++)
+            {
+                int length = Math.Min(SendLength, writeData.Length - p * SendLength);
+                byte[] IAPWriteCommand = new byte[5 + length];
+                IAPWriteCommand[0] = 0x71;
+                IAPWriteCommand[1] = (byte)p;
+                IAPWriteCommand[2] = (byte)length;
+                Array.Copy(writeData, p * SendLength, IAPWriteCommand, 3, length);
+                calSum(ref IAPWriteCommand);
+                try
+                {
+                    if (!SendAndWait(IAPWriteCommand, IAPRetryTime, () => ReceiveBuf[0] == IAPWriteCommand[0] && ReceiveBuf[1] == IAPWriteCommand[1]
+                            && checkSum(ReceiveBuf, IAPWriteCommand.Length)))
+                    {
+                        return IAP_Status.RETRY_ERROR;
+                    }
+                }
+                catch
+                {
+                    return IAP_Status.TRANS_ERROR;
+                }
+                IAP_Process = (1d * (p * SendLength + length)) * (50) / (writeData.Length);
+            }
+            return IAP_Status.OK;
+        }
+
+        /// <summary>
+        /// SCB读回Flash并与烧写数据比对，进度50到100
+        /// </summary>
+        public override IAP_Status SCB_IAP_Check(byte[] checkData)
+        {
+            if (!SerialPortOpen())
+            {
+                return IAP_Status.RETRY_ERROR;
+            }
+
+            int checkRetryTime = 5;
+            byte[] checkData1 = new byte[checkData.Length];
+            for (int p = 0; p * SendLength < checkData.Length; p++)
+            {
+                int length = Math.Min(SendLength, checkData.Length - p * SendLength);
+                byte[] IAPCheckCommand = new byte[6] { 0x72, (byte)p, 0x01, (byte)length, 0x00, 0x00 };
+                calSum(ref IAPCheckCommand);
+                try
+                {
+                    if (!SendAndWait(IAPCheckCommand, checkRetryTime, () => ReceiveBuf[0] == IAPCheckCommand[0] && ReceiveBuf[1] == IAPCheckCommand[1]
+                            && checkSum(ReceiveBuf, 5 + length)))
+                    {
+                        return IAP_Status.RETRY_ERROR;
+                    }
+                    Array.Copy(ReceiveBuf, 3, checkData1, p * SendLength, length);
+                }
+                catch
+                {
+                    return IAP_Status.TRANS_ERROR;
+                }
+                IAP_Process = 50 + (1d * (p * SendLength + length)) * (50) / checkData.Length;
+            }
+            return checkData.SequenceEqual(checkData1) ? IAP_Status.OK : IAP_Status.CHECK_ERROR;
+        }
+
+        /// <summary>
+        /// SCB烧写结束
+        /// </summary>
+        public override IAP_Status SCB_IAP_End()
+        {
+            return SCB_IAP_Command(0x73);
+        }
+
+        /// <summary>
+        /// 发送GALMEZO5791烧写的64字节指令并等待同指令应答
+        /// </summary>
+        private IAP_Status GALMEZO5791_IAP_Command(byte command)
+        {
+            if (!SerialPortOpen())
+            {
+                return IAP_Status.RETRY_ERROR;
+            }
+
+            ClearIAPSendBuf();
+            FillIAPSendBuf(command, 0x01, 0x00);
+            try
+            {
+                bool ret = SendAndWait(IAP_Command, IAPRetryTime, () => IAP_Command[0] == ReceiveBuf[0] && CheckCRC(IAP_Command, ReceiveBuf, 6, CheckCRCSum));
+                ClearReceiveBuf();          // 清除接收缓存
+                return ret ? IAP_Status.OK : IAP_Status.RETRY_ERROR;
+            }
+            catch
+            {
+                return IAP_Status.TRANS_ERROR;
+            }
+        }
+
+        /// <summary>
+        /// 发送SCB烧写的6字节指令并等待同指令应答
+        /// </summary>
+        private IAP_Status SCB_IAP_Command(byte command)
+        {
+            if (!SerialPortOpen())
+            {
+                return IAP_Status.RETRY_ERROR;
+            }
+
+            byte[] IAPCommand = new byte[6] { command, 0x00, 0x01, 0x00, 0x00, 0x00 };
+            calSum(ref IAPCommand);
+            try
+            {
+                return SendAndWait(IAPCommand, IAPRetryTime, () => IAPCommand[0] == ReceiveBuf[0] && checkSum(ReceiveBuf, IAPCommand.Length))
+                    ? IAP_Status.OK : IAP_Status.RETRY_ERROR;
+            }
+            catch
+            {
+                return IAP_Status.TRANS_ERROR;
+            }
+        }
+
+        /// <summary>
+        /// 发送指令，在IAPTimeOutTime内等待应答满足条件，不满足则重发
+        /// </summary>
+        private bool SendAndWait(byte[] command, int retryTime, Func<bool> isAnswered)
+        {
+            for (int i = 0; i < retryTime; i++)
+            {
+                ClearReceiveBuf();
+                _SerialPort.Write(command, 0, command.Length);                                         // 发送数据
+                Stopwatch timeout = Stopwatch.StartNew();
+                while (timeout.ElapsedMilliseconds < IAPTimeOutTime)
+                {
+                    if (isAnswered())
+                    {
+                        return true;
+                    }
+                    Thread.Sleep(1);
+                }
+            }
+            return false;
         }
 
         /// <summary>

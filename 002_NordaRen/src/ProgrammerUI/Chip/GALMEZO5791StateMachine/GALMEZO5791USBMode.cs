@@ -1,5 +1,3 @@
-using NordaRen.Chip.ChipParameter;
-using NordaRen.Chip.GALMEZO5701StateMachine;
 using Prism.Events;
 using System.Diagnostics;
 

@@ -196,7 +196,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
 
     #region GALMEZO5701 USB虚拟串口方法
     /// <summary>使能KTH5701</summary>
-    public bool GALMEZO5701_Enable(byte i2cAddrConfig)
+    public bool GALMEZO5701_Enable(byte i2cAddrConfig = 0)
       => _GALMEZO5791.GALMEZO5701_Enable(i2cAddrConfig);
     /// <summary>关闭KTH5701（不使能）</summary>
     public bool GALMEZO5701_Disable()
