@@ -26,5 +26,7 @@ public partial class MainWindow : Window
 
         // 菜单切换后自动关闭抽屉
         menuBar.SelectionChanged += (o, e) => drawerHost.IsLeftDrawerOpen = false;
+        // 菜单切换后导航到对应页面
+        menuBar.SelectionChanged += (o, e) => (DataContext as ViewModels.MainWindowViewModel)?.NavigateCommand.Execute(menuBar.SelectedItem as Common.Models.MenuBar);
     }
 }

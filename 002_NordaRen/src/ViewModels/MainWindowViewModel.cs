@@ -1,0 +1,379 @@
+using System.Collections.ObjectModel;
+using System.IO;
+using Newtonsoft.Json;
+using NordaRen.Chip.GALMEZO5791StateMachine;
+using NordaRen.Common;
+using NordaRen.Common.Models;
+using NordaRen.Events;
+using NordaRen.RegionManager;
+using NordaRen.Services;
+using Prism.Commands;
+using Prism.Events;
+using Prism.Mvvm;
+using Prism.Regions;
+using Prism.Services.Dialogs;
+using System.Windows;
+
+namespace NordaRen.ViewModels
+{
+    /// <summary>
+    /// 主窗口视图模型：菜单导航、芯片状态轮询、寄存器列表
+    /// </summary>
+    internal class MainWindowViewModel : BindableBase, IConfigureService, IinitialService
+    {
+        /// <summary>
+        /// 芯片状态轮询的放行信号：Reset阻断轮询以独占芯片，Set恢复
+        /// </summary>
+        public static ManualResetEvent ReadChipIDResetEvent = new ManualResetEvent(true);
+
+        /// <summary>
+        /// 配置界面发布来源对应的寄存器字段（地址，位偏移）
+        /// </summary>
+        private static readonly Dictionary<string, (byte Address, byte BitBias)> ConfigFields = new Dictionary<string, (byte, byte)>
+        {
+            { "SelectPlaneView", (0x03, 14) }, { "SetOnOffAxisView", (0x03, 9) }, { "RotationDirectionView", (0x03, 7) },
+            { "IntervalOutMethodView", (0x03, 8) }, { "VirtualABView", (0x03, 10) }, { "SetToothNumberView", (0x03, 0) },
+            { "WakeUpThresholdView", (0x03, 11) }, { "SetEnterSleepTimeView", (0x04, 0) }, { "EnableSleepView", (0x04, 7) },
+            { "SetSleepSampleTimeView", (0x04, 8) }, { "SetDeathRangeView", (0x04, 14) }, { "SetWorkSampleFrequencyView", (0x06, 0) },
+            { "SetFilterTimeView", (0x06, 2) }, { "SetHighSpeedJudgeView", (0x06, 10) }, { "FilterEnableView", (0x07, 0) },
+            { "WakeUpABDelayView", (0x07, 1) }
+        };
+
+        /// <summary>
+        /// 全部菜单（按权限过滤后显示）
+        /// </summary>
+        private static readonly MenuBar[] AllMenuBars =
+        {
+            new MenuBar { Title = "寄存器", NameSpace = "RegisterView" },
+            new MenuBar { Title = "功能配置", NameSpace = "ConfigView" },
+            new MenuBar { Title = "GALMEZO5791 产测", NameSpace = "ProductionTestView" },
+            new MenuBar { Title = "GALMEZO5701 筛选", NameSpace = "GALMEZO5701ScreeningView" },
+            new MenuBar { Title = "GALMEZO5701 角度误差对比", NameSpace = "GALMEZO5701AngleErrorView" }
+        };
+
+        private readonly IRegionManager regionManager;
+        private readonly IDialogService dialogService;
+        private readonly IEventAggregator eventAggregator;
+        private readonly IUserService userService;
+        private readonly GALMEZO5791Context galmeZo5791;
+        private bool _isPolling;
+        private string _currentView;
+
+        private bool _isGALMEZO5791Connected;
+        private string _galmeZo5791Status = "未连接";
+        private ushort _planeMagneticField;
+        private short _xMagneticField;
+        private short _yMagneticField;
+        private double _calculatedPlaneMagneticField;
+        private string _currentUserRole;
+
+        public MainWindowViewModel(IRegionManager regionManager, IDialogService dialogService, IEventAggregator eventAggregator, IUserService userService)
+        {
+            this.regionManager = regionManager;
+            this.dialogService = dialogService;
+            this.eventAggregator = eventAggregator;
+            this.userService = userService;
+            galmeZo5791 = GALMEZO5791Context.GetInstance();
+
+            RegisterInfos = LoadRegisterInfos();
+            NavigateCommand = new DelegateCommand<MenuBar>(Navigate);
+            FirmwareUpdateCommand = new DelegateCommand(ShowFirmwareUpdate, () => userService.HasPermission("FirmwareUpdateView"));
+            OffAxisCalibrationCommand = new DelegateCommand(ShowOffAxisCalibration, () => userService.HasPermission("EnterOffAxisCalibrationView"));
+            LogoutCommand = new DelegateCommand(Logout);
+            ReadAllRegistersCommand = new DelegateCommand(() => Task.Run(ReadAllRegisters));
+
+            userService.UserRoleChanged += UpdateUserRole;
+            eventAggregator.GetEvent<TransChipStatusDataEvent>().Subscribe(args => GALMEZO5791Status = args.Data);
+            eventAggregator.GetEvent<TransUshortDataEvent>().Subscribe(WriteConfigField);
+        }
+
+        #region 属性
+        /// <summary>
+        /// GALMEZO5791是否已连接
+        /// </summary>
+        public bool IsGALMEZO5791Connected
+        {
+            get => _isGALMEZO5791Connected;
+            set => SetProperty(ref _isGALMEZO5791Connected, value);
+        }
+
+        /// <summary>
+        /// 芯片状态文字
+        /// </summary>
+        public string GALMEZO5791Status
+        {
+            get => _galmeZo5791Status;
+            set => SetProperty(ref _galmeZo5791Status, value);
+        }
+
+        /// <summary>
+        /// 平面磁场强度（寄存器PlaneOrXMag）
+        /// </summary>
+        public ushort PlaneMagneticField
+        {
+            get => _planeMagneticField;
+            set => SetProperty(ref _planeMagneticField, value);
+        }
+
+        /// <summary>
+        /// X轴磁场
+        /// </summary>
+        public short XMagneticField
+        {
+            get => _xMagneticField;
+            set => SetProperty(ref _xMagneticField, value);
+        }
+
+        /// <summary>
+        /// Y轴磁场
+        /// </summary>
+        public short YMagneticField
+        {
+            get => _yMagneticField;
+            set => SetProperty(ref _yMagneticField, value);
+        }
+
+        /// <summary>
+        /// 由X/Y计算的平面磁场强度
+        /// </summary>
+        public double CalculatedPlaneMagneticField
+        {
+            get => _calculatedPlaneMagneticField;
+            set => SetProperty(ref _calculatedPlaneMagneticField, value);
+        }
+
+        /// <summary>
+        /// 当前用户角色显示名称
+        /// </summary>
+        public string CurrentUserRole
+        {
+            get => _currentUserRole;
+            set => SetProperty(ref _currentUserRole, value);
+        }
+
+        /// <summary>
+        /// 当前角色可见的菜单
+        /// </summary>
+        public ObservableCollection<MenuBar> MenuBars { get; } = new ObservableCollection<MenuBar>();
+
+        /// <summary>
+        /// GALMEZO5791寄存器列表
+        /// </summary>
+        public ObservableCollection<RegisterInfo> RegisterInfos { get; }
+
+        public DelegateCommand<MenuBar> NavigateCommand { get; }
+        public DelegateCommand FirmwareUpdateCommand { get; }
+        public DelegateCommand OffAxisCalibrationCommand { get; }
+        public DelegateCommand LogoutCommand { get; }
+        public DelegateCommand ReadAllRegistersCommand { get; }
+        #endregion
+
+        /// <summary>
+        /// 启动后导航到第一个菜单页面
+        /// </summary>
+        public void Configure()
+        {
+            Navigate(MenuBars.FirstOrDefault());
+        }
+
+        /// <summary>
+        /// 每次登录后初始化：启动轮询（仅一次），读取全部寄存器，GALMEZO5701页面重新使能
+        /// </summary>
+        public void Initial()
+        {
+            if (!_isPolling)
+            {
+                _isPolling = true;
+                Task.Factory.StartNew(PollChip, TaskCreationOptions.LongRunning);
+            }
+            Task.Run(() =>
+            {
+                ReadAllRegisters();
+                if (_currentView == "GALMEZO5701ScreeningView" || _currentView == "GALMEZO5701AngleErrorView")
+                {
+                    eventAggregator.GetEvent<SCBModeSyncEvent>().Publish(galmeZo5791.GALMEZO5701_Enable(0));
+                }
+            });
+        }
+
+        /// <summary>
+        /// 后台轮询芯片类型、状态与磁场
+        /// </summary>
+        private void PollChip()
+        {
+            while (true)
+            {
+                ReadChipIDResetEvent.WaitOne();
+                try
+                {
+                    ushort chipType = 0, status = 0, xMag = 0, yMag = 0, planeMag = 0;
+                    IsGALMEZO5791Connected = galmeZo5791.ReadRegister((byte)Register_ADD.Chip_Type_ADD, ref chipType)
+                        && chipType == (ushort)Chip_Type.GALMEZO5791;
+                    if (!IsGALMEZO5791Connected)
+                    {
+                        GALMEZO5791Status = "未连接";
+                    }
+                    else
+                    {
+                        if (galmeZo5791.ReadRegister((byte)Register_ADD.Status_ADD, ref status))
+                        {
+                            GALMEZO5791Status = StatusText((Chip_Status)status);
+                        }
+                        if (galmeZo5791.GetMagneticField(ref xMag, ref yMag))
+                        {
+                            XMagneticField = (short)xMag;
+                            YMagneticField = (short)yMag;
+                            CalculatedPlaneMagneticField = Math.Round(Math.Sqrt(XMagneticField * XMagneticField + YMagneticField * YMagneticField), 2);
+                        }
+                        if (galmeZo5791.ReadRegister((byte)Register_ADD.PlaneOrXMag_ADD, ref planeMag))
+                        {
+                            PlaneMagneticField = planeMag;
+                        }
+                    }
+                }
+                catch
+                {
+                    // 通信方式尚未建立或正在切换
+                    IsGALMEZO5791Connected = false;
+                }
+                Thread.Sleep(500);
+            }
+        }
+
+        /// <summary>
+        /// 状态寄存器的标志转换为文字
+        /// </summary>
+        private static string StatusText(Chip_Status status)
+        {
+            var names = new List<string>();
+            if (status.HasFlag(Chip_Status.Programing)) names.Add("编程中");
+            if (status.HasFlag(Chip_Status.Outputting)) names.Add("输出中");
+            if (status.HasFlag(Chip_Status.AxisCalibrating)) names.Add("离轴校准中");
+            if (status.HasFlag(Chip_Status.Sleeping)) names.Add("睡眠中");
+            if (status.HasFlag(Chip_Status.Error_Magnetic)) names.Add("磁场异常");
+            if (status.HasFlag(Chip_Status.Non_Magnetic)) names.Add("无磁场");
+            return names.Count == 0 ? "空闲" : string.Join("，", names);
+        }
+
+        /// <summary>
+        /// 读取全部寄存器
+        /// </summary>
+        private void ReadAllRegisters()
+        {
+            ReadChipIDResetEvent.Reset();
+            foreach (var registerInfo in RegisterInfos)
+            {
+                ushort data = 0;
+                registerInfo.Status = galmeZo5791._GALMEZO5791 != null && galmeZo5791.ReadRegister(registerInfo.Address, ref data);
+                if (registerInfo.Status)
+                {
+                    registerInfo.Value = data;
+                }
+            }
+            ReadChipIDResetEvent.Set();
+        }
+
+        /// <summary>
+        /// 配置界面的设定写入对应寄存器字段
+        /// </summary>
+        private void WriteConfigField(UshortDataEventArgs args)
+        {
+            if (!ConfigFields.TryGetValue(args.Source ?? "", out var field))
+            {
+                return;
+            }
+            var bitsInfo = RegisterInfos.SelectMany(r => r.RegisterBitsList).First(b => b.Address == field.Address && b.BitBias == field.BitBias);
+            bitsInfo.Value = args.Data;
+            ReadChipIDResetEvent.Reset();
+            bitsInfo.RegisterInfo.Status = galmeZo5791.WriteRegister(bitsInfo.Address, bitsInfo.RegisterInfo.Value);
+            ReadChipIDResetEvent.Set();
+        }
+
+        /// <summary>
+        /// 加载寄存器定义，关联字段与所属寄存器并生成位列表
+        /// </summary>
+        private static ObservableCollection<RegisterInfo> LoadRegisterInfos()
+        {
+            string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Config", "GALMEZO5791Registers.json");
+            var registerInfos = JsonConvert.DeserializeObject<ObservableCollection<RegisterInfo>>(File.ReadAllText(path));
+            foreach (var registerInfo in registerInfos)
+            {
+                foreach (var bitsInfo in registerInfo.RegisterBitsList)
+                {
+                    bitsInfo.RegisterInfo = registerInfo;
+                    for (byte i = 0; i < bitsInfo.BitNum; i++)
+                    {
+                        bitsInfo.RegisterBitList.Add(new RegisterBitInfo(i, 0) { RegisterBitsInfo = bitsInfo });
+                    }
+                }
+                registerInfo.Value = registerInfo.ResetValue;
+            }
+            return registerInfos;
+        }
+
+        /// <summary>
+        /// 按角色重建菜单
+        /// </summary>
+        private void UpdateUserRole()
+        {
+            CurrentUserRole = userService.GetCurrentUserRoleDisplayName();
+            MenuBars.Clear();
+            foreach (var menuBar in AllMenuBars.Where(m => userService.HasPermission(m.NameSpace)))
+            {
+                MenuBars.Add(menuBar);
+            }
+            FirmwareUpdateCommand.RaiseCanExecuteChanged();
+            OffAxisCalibrationCommand.RaiseCanExecuteChanged();
+        }
+
+        /// <summary>
+        /// 页面导航
+        /// </summary>
+        private void Navigate(MenuBar menuBar)
+        {
+            if (menuBar == null)
+            {
+                return;
+            }
+            _currentView = menuBar.NameSpace;
+            regionManager.Regions[PrismManager.MainViewRegionName].RequestNavigate(menuBar.NameSpace);
+        }
+
+        /// <summary>
+        /// 打开SCB固件更新对话框，前后通知GALMEZO5701页面
+        /// </summary>
+        private void ShowFirmwareUpdate()
+        {
+            eventAggregator.GetEvent<FirmwareUpdateEvent>().Publish(true);
+            dialogService.ShowDialog("FirmwareUpdateView", null, _ => { });
+            eventAggregator.GetEvent<FirmwareUpdateEvent>().Publish(false);
+        }
+
+        /// <summary>
+        /// 打开离轴校准对话框
+        /// </summary>
+        private void ShowOffAxisCalibration()
+        {
+            dialogService.ShowDialog("EnterOffAxisCalibrationView", null, _ => { });
+        }
+
+        /// <summary>
+        /// 切换用户：登出后重新登录，取消则退出程序
+        /// </summary>
+        private void Logout()
+        {
+            userService.Logout();
+            dialogService.ShowDialog("LoginView", null, result =>
+            {
+                if (result.Result == ButtonResult.OK)
+                {
+                    Configure();
+                }
+                else
+                {
+                    Application.Current.Shutdown();
+                }
+            });
+        }
+    }
+}
