@@ -177,7 +177,7 @@ namespace NordaRen.ViewModels
         }
 
         /// <summary>
-        /// 每次登录后初始化：启动轮询（仅一次），读取全部寄存器，GALMEZO5701页面重新使能
+        /// 每次登录后初始化：启动轮询（仅一次）；GALMEZO5701页面重新使能，其它页面读取全部寄存器
         /// </summary>
         public void Initial()
         {
@@ -188,10 +188,13 @@ namespace NordaRen.ViewModels
             }
             Task.Run(() =>
             {
-                ReadAllRegisters();
                 if (_currentView == "GALMEZO5701ScreeningView" || _currentView == "GALMEZO5701AngleErrorView")
                 {
                     eventAggregator.GetEvent<SCBModeSyncEvent>().Publish(galmeZo5791.GALMEZO5701_Enable(0));
+                }
+                else
+                {
+                    ReadAllRegisters();
                 }
             });
         }
@@ -264,7 +267,7 @@ namespace NordaRen.ViewModels
             foreach (var registerInfo in RegisterInfos)
             {
                 ushort data = 0;
-                registerInfo.Status = galmeZo5791._GALMEZO5791 != null && galmeZo5791.ReadRegister(registerInfo.Address, ref data);
+                registerInfo.Status = galmeZo5791.ReadRegister(registerInfo.Address, ref data);
                 if (registerInfo.Status)
                 {
                     registerInfo.Value = data;
@@ -358,18 +361,19 @@ namespace NordaRen.ViewModels
         }
 
         /// <summary>
-        /// 切换用户：登出后重新登录，取消则退出程序
+        /// 切换用户：登出后重新登录，保留当前页面（新角色无权访问时除外），取消则退出程序
         /// </summary>
         private void Logout()
         {
             userService.Logout();
             dialogService.ShowDialog("LoginView", null, result =>
             {
-                if (result.Result == ButtonResult.OK)
+                if (result.Result == ButtonResult.OK && !userService.HasPermission(_currentView))
                 {
+                    // 新角色无权访问当前页面时回到第一个菜单页面
                     Configure();
                 }
-                else
+                else if (result.Result != ButtonResult.OK)
                 {
                     Application.Current.Shutdown();
                 }
