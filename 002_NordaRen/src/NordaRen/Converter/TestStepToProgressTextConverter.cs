@@ -24,6 +24,7 @@ namespace NordaRen.Converter
                     TestStep.AxisCalibration => "离轴校准中...",
                     TestStep.RegisterSave => "保存配置中...",
                     TestStep.ToothTest => "对齿测试中...",
+                    TestStep.PlaneMagTest => "平面磁场测试中...",
                     _ => "准备中..."
                 };
             }
