@@ -284,8 +284,8 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
     public void Dispose()
     {
       eventAggregator = null;
-      _SerialPort.Dispose();
-      _USB_Hid.Dispose();
+      _SerialPort?.Dispose();
+      _USB_Hid?.Dispose();
       _SerialPort = null;
       _USB_Hid = null;
     }

@@ -270,7 +270,7 @@ namespace NordaRen.ViewModels.Dialogs
             }
 
             // 释放旧连接
-            try { galmeZo5791._GALMEZO5791.Dispose(); } catch { }
+            try { galmeZo5791.DisConnected(); galmeZo5791._GALMEZO5791.Dispose(); } catch { }
             
             // 配置通信模式
             if (IsUARTNorUSB)
