@@ -110,7 +110,7 @@ namespace NordaRen.Tests
         }
 
         [Fact]
-        public void IntervalFrameReachesSubscribersSigned()
+        public async Task IntervalFrameReachesSubscribersSigned()
         {
             var received = new TaskCompletionSource<IntDataEventArgs>();
             events.GetEvent<TransIntDataEvent>().Subscribe(e => received.TrySetResult(e));
@@ -118,8 +118,8 @@ namespace NordaRen.Tests
             Assert.True(context.OutputEnable());
             board.SendInterval(-5);
 
-            Assert.True(received.Task.Wait(2000));
-            Assert.Equal(-5, received.Task.Result.Data);
+            Assert.Same(received.Task, await Task.WhenAny(received.Task, Task.Delay(2000)));
+            Assert.Equal(-5, (await received.Task).Data);
         }
 
         [Fact]
