@@ -9,10 +9,14 @@ using System.Windows.Markup;
 namespace MaterialDesignThemes.Wpf
 {
   /// <summary>
-  /// 着色区域（标题栏等），即普通的内容控件
+  /// 着色区域（标题栏等）：以 Background 和 Padding 绘制内容
   /// </summary>
   public class ColorZone : ContentControl
   {
+    static ColorZone()
+    {
+      DefaultStyleKeyProperty.OverrideMetadata(typeof(ColorZone), new FrameworkPropertyMetadata(typeof(ColorZone)));
+    }
   }
 
   /// <summary>

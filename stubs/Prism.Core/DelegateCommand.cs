@@ -12,12 +12,19 @@ namespace Prism.Commands
   {
     private readonly HashSet<string> _observed = new HashSet<string>();
     private readonly HashSet<INotifyPropertyChanged> _owners = new HashSet<INotifyPropertyChanged>();
+    private readonly SynchronizationContext _synchronizationContext = SynchronizationContext.Current;
 
     public event EventHandler CanExecuteChanged;
 
+    /// <summary>
+    /// 在创建命令时的同步上下文（界面线程）上通知，工作线程调用时投递过去
+    /// </summary>
     public void RaiseCanExecuteChanged()
     {
-      CanExecuteChanged?.Invoke(this, EventArgs.Empty);
+      if (_synchronizationContext != null && _synchronizationContext != SynchronizationContext.Current)
+        _synchronizationContext.Post(_ => CanExecuteChanged?.Invoke(this, EventArgs.Empty), null);
+      else
+        CanExecuteChanged?.Invoke(this, EventArgs.Empty);
     }
 
     public abstract bool CanExecute(object parameter);

@@ -22,9 +22,9 @@ namespace NordaRen.ViewModels
     internal class MainWindowViewModel : BindableBase, IConfigureService, IinitialService
     {
         /// <summary>
-        /// 芯片状态轮询的放行信号：Reset阻断轮询以独占芯片，Set恢复
+        /// 芯片状态轮询的放行信号：Reset等进行中的一轮轮询结束后阻断轮询以独占芯片，Set恢复
         /// </summary>
-        public static ManualResetEvent ReadChipIDResetEvent = new ManualResetEvent(true);
+        public static ChipPollGate ReadChipIDResetEvent = new ChipPollGate(true);
 
         /// <summary>
         /// 配置界面发布来源对应的寄存器字段（地址，位偏移）
@@ -177,10 +177,11 @@ namespace NordaRen.ViewModels
         }
 
         /// <summary>
-        /// 每次登录后初始化：启动轮询（仅一次）；GALMEZO5701页面重新使能，其它页面读取全部寄存器
+        /// 每次登录后初始化：启动轮询（仅一次）；GALMEZO5701页面重新使能（轮询保持暂停），其它页面读取全部寄存器后放行轮询
         /// </summary>
         public void Initial()
         {
+            ReadChipIDResetEvent.Reset();
             if (!_isPolling)
             {
                 _isPolling = true;
@@ -210,25 +211,40 @@ namespace NordaRen.ViewModels
                 try
                 {
                     ushort chipType = 0, status = 0, xMag = 0, yMag = 0, planeMag = 0;
-                    IsGALMEZO5791Connected = galmeZo5791.ReadRegister((byte)Register_ADD.Chip_Type_ADD, ref chipType)
-                        && chipType == (ushort)Chip_Type.GALMEZO5791;
+                    bool connected = false, statusRead = false, magRead = false, planeRead = false;
+                    // 只有芯片通信在锁内，属性更新在锁外
+                    if (!ReadChipIDResetEvent.RunPass(() =>
+                    {
+                        connected = galmeZo5791.ReadRegister((byte)Register_ADD.Chip_Type_ADD, ref chipType)
+                            && chipType == (ushort)Chip_Type.GALMEZO5791;
+                        if (connected)
+                        {
+                            statusRead = galmeZo5791.ReadRegister((byte)Register_ADD.Status_ADD, ref status);
+                            magRead = galmeZo5791.GetMagneticField(ref xMag, ref yMag);
+                            planeRead = galmeZo5791.ReadRegister((byte)Register_ADD.PlaneOrXMag_ADD, ref planeMag);
+                        }
+                    }))
+                    {
+                        continue;
+                    }
+                    IsGALMEZO5791Connected = connected;
                     if (!IsGALMEZO5791Connected)
                     {
                         GALMEZO5791Status = "未连接";
                     }
                     else
                     {
-                        if (galmeZo5791.ReadRegister((byte)Register_ADD.Status_ADD, ref status))
+                        if (statusRead)
                         {
                             GALMEZO5791Status = StatusText((Chip_Status)status);
                         }
-                        if (galmeZo5791.GetMagneticField(ref xMag, ref yMag))
+                        if (magRead)
                         {
                             XMagneticField = (short)xMag;
                             YMagneticField = (short)yMag;
                             CalculatedPlaneMagneticField = Math.Round(Math.Sqrt(XMagneticField * XMagneticField + YMagneticField * YMagneticField), 2);
                         }
-                        if (galmeZo5791.ReadRegister((byte)Register_ADD.PlaneOrXMag_ADD, ref planeMag))
+                        if (planeRead)
                         {
                             PlaneMagneticField = planeMag;
                         }
@@ -361,10 +377,14 @@ namespace NordaRen.ViewModels
         }
 
         /// <summary>
-        /// 切换用户：登出后重新登录，保留当前页面（新角色无权访问时除外），取消则退出程序
+        /// 切换用户：暂停轮询并断开、关闭共享串口后重新登录（登录对话框可重选串口，Initial读取后放行轮询），
+        /// 保留当前页面（新角色无权访问时除外），取消则退出程序
         /// </summary>
         private void Logout()
         {
+            ReadChipIDResetEvent.Reset();
+            galmeZo5791.DisConnected();
+            SerialPortService.GetSerialPortInstance().Close();
             userService.Logout();
             dialogService.ShowDialog("LoginView", null, result =>
             {

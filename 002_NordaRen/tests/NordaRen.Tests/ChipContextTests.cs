@@ -1,4 +1,5 @@
 using NordaRen.Chip.GALMEZO5791StateMachine;
+using NordaRen.Common;
 using NordaRen.Events;
 using NordaRen.Services;
 using Prism.Events;
@@ -120,6 +121,41 @@ namespace NordaRen.Tests
 
             Assert.Same(received.Task, await Task.WhenAny(received.Task, Task.Delay(2000)));
             Assert.Equal(-5, (await received.Task).Data);
+        }
+
+        [Fact]
+        public async Task WritesBetweenResetAndSetDoNotCollideWithPolling()
+        {
+            // 与MainWindowViewModel.PollChip相同的一轮轮询，写入方式同RegisterInfo：Reset、WriteRegister、Set
+            var gate = new ChipPollGate(true);
+            int passes = 0;
+            var stop = new CancellationTokenSource();
+            var poll = Task.Factory.StartNew(() =>
+            {
+                while (!stop.IsCancellationRequested)
+                {
+                    gate.WaitOne();
+                    ushort chipType = 0, x = 0, y = 0;
+                    if (gate.RunPass(() => Assert.True(context.ReadRegister((byte)Register_ADD.Chip_Type_ADD, ref chipType) && context.GetMagneticField(ref x, ref y))))
+                    {
+                        passes++;
+                    }
+                    Thread.Sleep(10);
+                }
+            }, TaskCreationOptions.LongRunning);
+
+            var random = new Random(5791);
+            for (ushort i = 0; i < 15; i++)
+            {
+                Thread.Sleep(random.Next(60));
+                gate.Reset();
+                Assert.True(context.WriteRegister((byte)Register_ADD.Config_ADD, i));
+                gate.Set();
+            }
+            stop.Cancel();
+            await poll;
+            Assert.True(passes > 0);
+            Assert.Equal(14, Read(Register_ADD.Config_ADD));
         }
 
         [Fact]
