@@ -31,6 +31,10 @@ namespace ScbStandIn
         /// SCB是否处于bootloader（0x75进入，0x74退出）
         /// </summary>
         private bool _scbIap;
+        /// <summary>
+        /// 芯片VDD1是否断开（0x12断开，0x10接上）；断电的芯片不应答
+        /// </summary>
+        private bool _chipUnpowered;
 
         /// <summary>
         /// 伪终端从端路径，作为程序的串口名
@@ -123,7 +127,7 @@ namespace ScbStandIn
         };
 
         /// <summary>
-        /// 校验指令帧，改变状态并应答；校验不符不应答
+        /// 校验指令帧，改变状态并应答；校验不符或芯片断电时不应答
         /// </summary>
         private void Answer(byte[] f)
         {
@@ -133,6 +137,14 @@ namespace ScbStandIn
                 return;
             }
             byte c = f[0], p = f[1];
+            if (c is 0x10 or 0x12 && p == 1)
+            {
+                _chipUnpowered = c == 0x12;
+            }
+            if (_chipUnpowered && c is 0x15 or (>= 0x55 and <= 0x5E) or (>= 0x90 and <= 0x93))
+            {
+                return;
+            }
             switch (c)
             {
                 case 0x55:

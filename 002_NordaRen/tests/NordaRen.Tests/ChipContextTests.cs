@@ -81,6 +81,18 @@ namespace NordaRen.Tests
         }
 
         [Fact]
+        public void StopCommandsFailWhenTheChipDoesNotAnswer()
+        {
+            // 芯片VDD1断电后不应答：读不到状态寄存器时不能报告已退出
+            context.DisconnectVDD(VDD_Index.VDD1_Index);
+            Assert.False(context.CalibrateStop());
+            Assert.False(context.OutputDisable());
+            Assert.False(context.OffsetAlignStop());
+            context.ConnectVDD(VDD_Index.VDD1_Index, Power_Index.Power3V3);
+            Assert.True(context.OffsetAlignStop());
+        }
+
+        [Fact]
         public void SavedParametersAreReadBack()
         {
             var registers = new RegisterStruct { reg_config = 0x1234, reg_config4 = 0x0003, reg_cal_status = 0x0001, reg_SecondYOffset = 0xFF10 };

@@ -324,8 +324,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
                 UInt16 data = 0;
                 _SerialPort.Write(GALMEZO5791_Command, 0, GALMEZO5791_Command.Length);                    // 发送数据
                 Thread.Sleep((int)UARTDelayMsTime);                                                 // 延时一段时间以便接收数据
-                ReadRegister(0x02, ref data);
-                return ((data & 0x1f) == 0x00);
+                return ReadRegister(0x02, ref data) && ((data & 0x1f) == 0x00);
             }
             catch { }
             return false;
@@ -373,8 +372,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
                 UInt16 data = 0;
                 _SerialPort.Write(GALMEZO5791_Command, 0, GALMEZO5791_Command.Length);                    // 发送数据
                 Thread.Sleep((int)UARTDelayMsTime);                                                 // 延时一段时间以便接收数据
-                ReadRegister(0x02, ref data);
-                return ((data & 0x1f) == 0x00);
+                return ReadRegister(0x02, ref data) && ((data & 0x1f) == 0x00);
             }
             catch { }
             return false;
@@ -399,8 +397,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
 
                 _SerialPort.Write(GALMEZO5791_Command, 0, GALMEZO5791_Command.Length);                    // 发送数据
                 Thread.Sleep((int)UARTDelayMsTime);                                                 // 延时一段时间以便接收数据
-                ReadRegister(0x02, ref data);
-                return ((data & 0x1f) == 0x00);
+                return ReadRegister(0x02, ref data) && ((data & 0x1f) == 0x00);
             }
             catch { }
             return false;

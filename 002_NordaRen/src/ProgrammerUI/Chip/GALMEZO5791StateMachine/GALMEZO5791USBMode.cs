@@ -305,8 +305,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
                 FillSendBuf(0x58, 0x00, 0, 0);
                 HID_Write(GALMEZO5791_Command);
                 Thread.Sleep((int)DelayMsTime);
-                ReadRegister(0x02, ref data);
-                return ((data & 0x1f) == 0);
+                return ReadRegister(0x02, ref data) && ((data & 0x1f) == 0);
             }
             catch { return false; }
         }
@@ -341,8 +340,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
                 FillSendBuf(0x5B, 0x00, 0, 0);
                 HID_Write(GALMEZO5791_Command);
                 Thread.Sleep((int)DelayMsTime);
-                ReadRegister(0x02, ref data);
-                return ((data & 0x1f) == 0x00);
+                return ReadRegister(0x02, ref data) && ((data & 0x1f) == 0x00);
             }
             catch { return false; }
         }
@@ -363,8 +361,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
                 FillSendBuf(0x5C, 0x00, 0, 0);
                 HID_Write(GALMEZO5791_Command);
                 Thread.Sleep((int)DelayMsTime);
-                ReadRegister(0x02, ref data);
-                return ((data & 0x1f) == 0);
+                return ReadRegister(0x02, ref data) && ((data & 0x1f) == 0);
             }
             catch { return false; }
         }

@@ -97,9 +97,8 @@ namespace NordaRen.ViewModels.Dialogs
                             //线程休眠，方便退出
                             resetEvent.WaitOne();
                             //读取芯片状态，判断芯片是否退出校准状态
-                            galmeZo5791.ReadRegister(0x02, ref Galmezo5791_Status);
                             //退出校准状态
-                            if (Galmezo5791_Status == 0)
+                            if (galmeZo5791.ReadRegister(0x02, ref Galmezo5791_Status) && Galmezo5791_Status == 0)
                             {
                                 //刷新按钮
                                 CalibrateBtnName = "开始校准";
