@@ -108,7 +108,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
 
     private double _IAP_Progress;
 
-    protected double IAP_Process
+    protected double IAP_Progress
     {
       get { return _IAP_Progress ; }
       set { 
@@ -134,23 +134,23 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
     /// <summary>
     /// 给某个电压数值
     /// </summary>
-    /// <param name="vDD_Index"></param>
-    /// <param name="power_Index"></param>
-    public abstract void ConnectVDD(VDD_Index vDD_Index, Power_Index power_Index);
+    /// <param name="vddIndex"></param>
+    /// <param name="powerIndex"></param>
+    public abstract void ConnectVDD(VDD_Index vddIndex, Power_Index powerIndex);
     /// <summary>
     /// 连接VSPI电压
     /// </summary>
-    /// <param name="vDD_Index"></param>
-    public abstract void ConnectVSPI(VDD_Index vDD_Index);
+    /// <param name="vddIndex"></param>
+    public abstract void ConnectVSPI(VDD_Index vddIndex);
 
-    public abstract void DisconnectVDD(VDD_Index vDD_Index);
+    public abstract void DisconnectVDD(VDD_Index vddIndex);
 
     /// <summary>
     /// 通讯协议转换
     /// </summary>
-    /// <param name="galmeZo5791CommMethod"></param>
+    /// <param name="commMethod"></param>
     /// <returns></returns>
-    public abstract void ChangeProtocol(GALMEZO5791CommMethod galmeZo5791CommMethod);
+    public abstract void ChangeProtocol(GALMEZO5791CommMethod commMethod);
 
     /// <summary>
     /// 写寄存器数值
@@ -599,15 +599,15 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
     /// <param name="cmdBytes"></param>
     /// <param name="rxBytes"></param>
     /// <param name="checkLength"></param>
-    /// <param name="rtCrc"></param>
+    /// <param name="calculateCrc"></param>
     /// <returns></returns>
-    protected bool CheckCRC(byte[] cmdBytes, byte[] rxBytes, int checkLength, CRC rtCrc)
+    protected bool CheckCRC(byte[] cmdBytes, byte[] rxBytes, int checkLength, CRC calculateCrc)
     {
       if (cmdBytes[0] == rxBytes[0])
       {
-        ushort crcSum = rtCrc(rxBytes, checkLength);
-        ushort Crc = (ushort)(rxBytes[62] << 8 | rxBytes[63] & 0xFF);
-        if (crcSum == Crc)
+        ushort crcSum = calculateCrc(rxBytes, checkLength);
+        ushort receivedCrc = (ushort)(rxBytes[62] << 8 | rxBytes[63] & 0xFF);
+        if (crcSum == receivedCrc)
         {
           return true;
         }
@@ -628,15 +628,15 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
     /// <param name="rxBytes"></param>
     /// <param name="checkLength"></param>
     /// <param name="rxlength"></param>
-    /// <param name="rtCrc"></param>
+    /// <param name="calculateCrc"></param>
     /// <returns></returns>
-    protected bool CheckCRC(byte[] cmdBytes, byte[] rxBytes, int checkLength,int rxlength, CRC rtCrc)
+    protected bool CheckCRC(byte[] cmdBytes, byte[] rxBytes, int checkLength,int rxlength, CRC calculateCrc)
     {
       if (cmdBytes[0] == rxBytes[0])
       {
-        ushort crcSum = rtCrc(rxBytes, checkLength);
-        ushort Crc = (ushort)(rxBytes[62] << 8 | rxBytes[63] & 0xFF);
-        if (crcSum == Crc)
+        ushort crcSum = calculateCrc(rxBytes, checkLength);
+        ushort receivedCrc = (ushort)(rxBytes[62] << 8 | rxBytes[63] & 0xFF);
+        if (crcSum == receivedCrc)
         {
           return true;
 

@@ -29,25 +29,25 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
     /// <summary>
     /// 芯片上电
     /// </summary>
-    public void ConnectVDD(VDD_Index vDD_Index, Power_Index power_Index)
+    public void ConnectVDD(VDD_Index vddIndex, Power_Index powerIndex)
     {
-      _GALMEZO5791.ConnectVDD(vDD_Index, power_Index);
+      _GALMEZO5791.ConnectVDD(vddIndex, powerIndex);
     }
-    public void ConnectVSPI(VDD_Index vDD_Index)
+    public void ConnectVSPI(VDD_Index vddIndex)
     {
-      _GALMEZO5791.ConnectVSPI(vDD_Index);
+      _GALMEZO5791.ConnectVSPI(vddIndex);
     }
-    public void DisconnectVDD(VDD_Index vDD_Index)
+    public void DisconnectVDD(VDD_Index vddIndex)
     {
-      _GALMEZO5791.DisconnectVDD(vDD_Index);
+      _GALMEZO5791.DisconnectVDD(vddIndex);
     }
     /// <summary>
     /// 通讯协议转换
     /// </summary>
-    /// <param name="galmeZo5791CommMethod"></param>
-    public void ChangeProtocol(GALMEZO5791CommMethod galmeZo5791CommMethod)
+    /// <param name="commMethod"></param>
+    public void ChangeProtocol(GALMEZO5791CommMethod commMethod)
     {
-      _GALMEZO5791.ChangeProtocol(galmeZo5791CommMethod);
+      _GALMEZO5791.ChangeProtocol(commMethod);
     }
     /// <summary>
     /// 写寄存器数值
@@ -238,10 +238,10 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
     /// <summary>
     /// 通信方式转换
     /// </summary>
-    /// <param name="kH5791State"></param>
-    public void ChangeCommunicationMode(GALMEZO5791 kH5791State)
+    /// <param name="communicationMode"></param>
+    public void ChangeCommunicationMode(GALMEZO5791 communicationMode)
     {
-      _GALMEZO5791 = kH5791State;
+      _GALMEZO5791 = communicationMode;
       _GALMEZO5791.SetContext(this);
     }
   }

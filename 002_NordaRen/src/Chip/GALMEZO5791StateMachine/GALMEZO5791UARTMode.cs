@@ -22,7 +22,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
         /// <summary>
         /// GALMEZO5791点亮芯片VDD
         /// </summary>
-        public override void ConnectVDD(VDD_Index vDD_Index, Power_Index power_Index)
+        public override void ConnectVDD(VDD_Index vddIndex, Power_Index powerIndex)
         {
             // 串口没打开的话直接返回
             if (!SerialPortOpen())
@@ -31,7 +31,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
             }
 
             ClearSendBuf();
-            FillSendBuf(0x10, (byte)vDD_Index, (byte)power_Index, 0x00);
+            FillSendBuf(0x10, (byte)vddIndex, (byte)powerIndex, 0x00);
 
             try
             {
@@ -43,7 +43,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
         /// <summary>
         /// GALMEZO5791的VSPI接上到设备VDD
         /// </summary>
-        public override void ConnectVSPI(VDD_Index vDD_Index)
+        public override void ConnectVSPI(VDD_Index vddIndex)
         {
             // 串口没打开的话直接返回
             if (!SerialPortOpen())
@@ -52,7 +52,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
             }
 
             ClearSendBuf();
-            FillSendBuf(0x11, (byte)vDD_Index, 0x00, 0x00);
+            FillSendBuf(0x11, (byte)vddIndex, 0x00, 0x00);
 
             try
             {
@@ -64,7 +64,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
         /// <summary>
         /// GALMEZO5791的VSPI断开
         /// </summary>
-        public override void DisconnectVDD(VDD_Index vDD_Index)
+        public override void DisconnectVDD(VDD_Index vddIndex)
         {
             // 串口没打开的话直接返回
             if (!SerialPortOpen())
@@ -73,7 +73,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
             }
 
             ClearSendBuf();
-            FillSendBuf(0x12, (byte)vDD_Index, 0x00, 0x00);
+            FillSendBuf(0x12, (byte)vddIndex, 0x00, 0x00);
             try
             {
                 _SerialPort.Write(GALMEZO5791_Command, 0, GALMEZO5791_Command.Length);
@@ -84,7 +84,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
         /// <summary>
         /// GALMEZO5791切换通讯协议
         /// </summary>
-        public override void ChangeProtocol(GALMEZO5791CommMethod galmeZo5791CommMethod)
+        public override void ChangeProtocol(GALMEZO5791CommMethod commMethod)
         {
             // 串口没打开的话直接返回
             if (!SerialPortOpen())
@@ -93,7 +93,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
             }
 
             ClearSendBuf();
-            FillSendBuf(0x13, (byte)galmeZo5791CommMethod, 0x00, 0x00);
+            FillSendBuf(0x13, (byte)commMethod, 0x00, 0x00);
             try
             {
                 _SerialPort.Write(GALMEZO5791_Command, 0, GALMEZO5791_Command.Length);
@@ -119,7 +119,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
             try
             {
                 _SerialPort.Write(GALMEZO5791_Command, 0, GALMEZO5791_Command.Length);                                              // 发送数据
-                Thread.Sleep((int)UARTDelayMsTime);                                                                         // 延时一段时间以便接收数据
+                Thread.Sleep(UARTDelayMsTime);                                                                         // 延时一段时间以便接收数据
                 bool ret = (ReceiveBuf[0] == 0xAA && ReceiveBuf[1] == 0x01
                             && ReceiveBuf[4] == CalculateCRC(ReceiveBuf) >> 8 && ReceiveBuf[5] == (byte)CalculateCRC(ReceiveBuf));  // 判断接收到的数据是否满足规定的格式
 
@@ -147,7 +147,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
             {
                 bool ret = false;
                 _SerialPort.Write(GALMEZO5791_Command, 0, GALMEZO5791_Command.Length);                    // 发送数据
-                Thread.Sleep((int)UARTDelayMsTime);                                               // 延时一段时间以便接收数据
+                Thread.Sleep(UARTDelayMsTime);                                               // 延时一段时间以便接收数据
 
                 if (ReceiveBuf[0] == 0xAA && ReceiveBuf[4] == CalculateCRC(ReceiveBuf) >> 8
                     && ReceiveBuf[5] == (byte)CalculateCRC(ReceiveBuf))
@@ -184,7 +184,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
             {
                 bool ret = false;
                 _SerialPort.Write(GALMEZO5791_Command, 0, GALMEZO5791_Command.Length);                  // 发送数据
-                Thread.Sleep((int)UARTDelayMsTime);                                             // 延时一段时间以便接收数据
+                Thread.Sleep(UARTDelayMsTime);                                             // 延时一段时间以便接收数据
 
                 if (ReceiveBuf[0] == 0xAA && ReceiveBuf[1] == 0x29 && ReceiveBuf[6] == CalculateMagDataCRC(ReceiveBuf) >> 8
                     && ReceiveBuf[7] == (byte)CalculateMagDataCRC(ReceiveBuf))
@@ -222,7 +222,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
             {
                 bool ret = false;
                 _SerialPort.Write(GALMEZO5791_Command, 0, GALMEZO5791_Command.Length);                  // 发送数据
-                Thread.Sleep((int)UARTDelayMsTime);                                             // 延时一段时间以便接收数据
+                Thread.Sleep(UARTDelayMsTime);                                             // 延时一段时间以便接收数据
 
                 if (ReceiveBuf[0] == 0xAA && ReceiveBuf[1] == 0x14 && ReceiveBuf[6] == CalculateMagDataCRC(ReceiveBuf) >> 8
                     && ReceiveBuf[7] == (byte)CalculateMagDataCRC(ReceiveBuf))
@@ -296,7 +296,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
                 UInt16 data = 0;
 
                 _SerialPort.Write(GALMEZO5791_Command, 0, GALMEZO5791_Command.Length);                     // 发送数据
-                Thread.Sleep((int)UARTDelayMsTime);                                                  // 延时一段时间以便接收数据
+                Thread.Sleep(UARTDelayMsTime);                                                  // 延时一段时间以便接收数据
                 ReadRegister(0x02, ref data);
                 return ((data & 0x1f) == 0x04);
                                                                        
@@ -323,7 +323,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
             {
                 UInt16 data = 0;
                 _SerialPort.Write(GALMEZO5791_Command, 0, GALMEZO5791_Command.Length);                    // 发送数据
-                Thread.Sleep((int)UARTDelayMsTime);                                                 // 延时一段时间以便接收数据
+                Thread.Sleep(UARTDelayMsTime);                                                 // 延时一段时间以便接收数据
                 return ReadRegister(0x02, ref data) && ((data & 0x1f) == 0x00);
             }
             catch { }
@@ -347,7 +347,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
                 UInt16 data = 0;
 
                 _SerialPort.Write(GALMEZO5791_Command, 0, GALMEZO5791_Command.Length);                    // 发送数据
-                Thread.Sleep((int)UARTDelayMsTime);                                                 // 延时一段时间以便接收数据
+                Thread.Sleep(UARTDelayMsTime);                                                 // 延时一段时间以便接收数据
                 ReadRegister(0x02, ref data);
                 return ((data & 0x1f) == 0x02);
             }
@@ -371,7 +371,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
             {
                 UInt16 data = 0;
                 _SerialPort.Write(GALMEZO5791_Command, 0, GALMEZO5791_Command.Length);                    // 发送数据
-                Thread.Sleep((int)UARTDelayMsTime);                                                 // 延时一段时间以便接收数据
+                Thread.Sleep(UARTDelayMsTime);                                                 // 延时一段时间以便接收数据
                 return ReadRegister(0x02, ref data) && ((data & 0x1f) == 0x00);
             }
             catch { }
@@ -396,7 +396,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
                 UInt16 data = 0;
 
                 _SerialPort.Write(GALMEZO5791_Command, 0, GALMEZO5791_Command.Length);                    // 发送数据
-                Thread.Sleep((int)UARTDelayMsTime);                                                 // 延时一段时间以便接收数据
+                Thread.Sleep(UARTDelayMsTime);                                                 // 延时一段时间以便接收数据
                 return ReadRegister(0x02, ref data) && ((data & 0x1f) == 0x00);
             }
             catch { }
@@ -548,7 +548,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
         /// </summary>
         public override IAP_Status SCB_IAP_Start()
         {
-            IAP_Process = 0;
+            IAP_Progress = 0;
             return SCB_IAP_Command(0x70);
         }
 
@@ -583,7 +583,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
                 {
                     return IAP_Status.TRANS_ERROR;
                 }
-                IAP_Process = (1d * (p * SendLength + length)) * (50) / (writeData.Length);
+                IAP_Progress = (1d * (p * SendLength + length)) * 50 / writeData.Length;
             }
             return IAP_Status.OK;
         }
@@ -599,7 +599,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
             }
 
             int checkRetryTime = 5;
-            byte[] checkData1 = new byte[checkData.Length];
+            byte[] readBackData = new byte[checkData.Length];
             for (int p = 0; p * SendLength < checkData.Length; p++)
             {
                 int length = Math.Min(SendLength, checkData.Length - p * SendLength);
@@ -612,15 +612,15 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
                     {
                         return IAP_Status.RETRY_ERROR;
                     }
-                    Array.Copy(ReceiveBuf, 3, checkData1, p * SendLength, length);
+                    Array.Copy(ReceiveBuf, 3, readBackData, p * SendLength, length);
                 }
                 catch
                 {
                     return IAP_Status.TRANS_ERROR;
                 }
-                IAP_Process = 50 + (1d * (p * SendLength + length)) * (50) / checkData.Length;
+                IAP_Progress = 50 + (1d * (p * SendLength + length)) * 50 / checkData.Length;
             }
-            return checkData.SequenceEqual(checkData1) ? IAP_Status.OK : IAP_Status.CHECK_ERROR;
+            return checkData.SequenceEqual(readBackData) ? IAP_Status.OK : IAP_Status.CHECK_ERROR;
         }
 
         /// <summary>

@@ -10,23 +10,22 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
 
         }
         public void HID_Write(byte[] bytes) {
-            byte[] bytes1 = new byte[bytes.Length + 1];
-            byte headLength1 = 0x01;
+            byte[] report = new byte[bytes.Length + 1];
 
-            bytes1[0] = headLength1;
-            Array.Copy(bytes, 0, bytes1, 1, bytes.Length);
+            report[0] = 0x01;
+            Array.Copy(bytes, 0, report, 1, bytes.Length);
 
-            _USB_Hid.Write(bytes1);
+            _USB_Hid.Write(report);
         }
 
-        public override void ConnectVDD(VDD_Index vDD_Index, Power_Index power_Index)
+        public override void ConnectVDD(VDD_Index vddIndex, Power_Index powerIndex)
         {
             if (!USBOpen())
                 return;
             try
             {
                 ClearSendBuf();
-                FillSendBuf(0x10, (byte)vDD_Index,(byte) power_Index, 0);
+                FillSendBuf(0x10, (byte)vddIndex,(byte) powerIndex, 0);
                 HID_Write(GALMEZO5791_Command);
 
             }
@@ -34,42 +33,42 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
             { }
         }
 
-        public override void ConnectVSPI(VDD_Index vDD_Index)
+        public override void ConnectVSPI(VDD_Index vddIndex)
         {
             if (!USBOpen())
                 return;
             try
             {
                 ClearSendBuf();
-                FillSendBuf(0x11, (byte)vDD_Index, 0, 0);
+                FillSendBuf(0x11, (byte)vddIndex, 0, 0);
                 HID_Write(GALMEZO5791_Command);
             }
             catch
             { }
         }
 
-        public override void DisconnectVDD(VDD_Index vDD_Index)
+        public override void DisconnectVDD(VDD_Index vddIndex)
         {
             if (!USBOpen())
                 return;
             try
             {
                 ClearSendBuf();
-                FillSendBuf(0x12, (byte)vDD_Index, 0, 0); //12：关闭外部VDD供电
+                FillSendBuf(0x12, (byte)vddIndex, 0, 0); //12：关闭外部VDD供电
                 HID_Write(GALMEZO5791_Command);
             }
             catch
             { }
         }
 
-        public override void ChangeProtocol(GALMEZO5791CommMethod galmeZo5791CommMethod)
+        public override void ChangeProtocol(GALMEZO5791CommMethod commMethod)
         {
             if (!USBOpen())
                 return;
             try
             {
                 ClearSendBuf();
-                FillSendBuf(0x13, (byte)galmeZo5791CommMethod, 0, 0);
+                FillSendBuf(0x13, (byte)commMethod, 0, 0);
                 HID_Write(GALMEZO5791_Command);
             }
             catch { }
@@ -81,7 +80,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
                 return false;
             try
             {
-                bool flag = false;
+                bool success = false;
                 ClearSendBuf();
                 ClearReceiveBuf();
                 //"write"
@@ -90,23 +89,23 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
                 {
                     HID_Write(GALMEZO5791_Command);
                     Stopwatch timeout = Stopwatch.StartNew();
-                    bool flag1 = false;
+                    bool answered = false;
                     while (timeout.ElapsedMilliseconds < WorkTimeOutTime)
                     {
                         if (ReceiveBuf[0] == 0xAA && ReceiveBuf[1] == 0x01 && ReceiveBuf[4] == CalculateCRC(ReceiveBuf) >> 8 && ReceiveBuf[5] == (byte)CalculateCRC(ReceiveBuf))
                         {
-                            flag1 = true;
+                            answered = true;
                             break;
                         }
                     }
-                    if (flag1 == true)
+                    if (answered)
                     {
-                        flag = true; ;
+                        success = true;
                         break;
                     }
                    }
                 ClearReceiveBuf();
-                return flag;
+                return success;
 
             }
             catch
@@ -121,7 +120,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
                 return false;
             try
             {
-                bool flag = false;
+                bool success = false;
                 ClearSendBuf();
                 ClearReceiveBuf();
                 //"read"
@@ -130,24 +129,24 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
                 {
                     HID_Write(GALMEZO5791_Command);
                     Stopwatch timeout = Stopwatch.StartNew();
-                    bool flag1 = false;
+                    bool answered = false;
                     while (timeout.ElapsedMilliseconds < WorkTimeOutTime)
                     {
                         if (ReceiveBuf[0] == 0xAA && ReceiveBuf[1] == registerAddress && ReceiveBuf[4] == CalculateCRC(ReceiveBuf) >> 8 && ReceiveBuf[5] == (byte)CalculateCRC(ReceiveBuf))
                         {
-                            flag1 = true;
+                            answered = true;
                             break;
                         }
                     }
-                    if (flag1 == true)
+                    if (answered)
                     {
                         data = (ushort)((ReceiveBuf[2] << 8) | ReceiveBuf[3]);
-                        flag = true;
+                        success = true;
                         break;
                     }
                 }
                 ClearReceiveBuf();
-                return flag;
+                return success;
             }
             catch { 
                 return false; 
@@ -160,29 +159,29 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
                 return false;
             try
             {
-                bool flag = false;
+                bool success = false;
                 ClearSendBuf();
                 ClearReceiveBuf();
                 FillSendBuf(0x5E, 0x00, 0, 0);
                 HID_Write(GALMEZO5791_Command);
                 Stopwatch timeout = Stopwatch.StartNew();
-                bool flag1 = false;
+                bool answered = false;
                 while (timeout.ElapsedMilliseconds < WorkTimeOutTime)
                 {
                     if (ReceiveBuf[0] == 0xAA && ReceiveBuf[1] == 0x29 && ReceiveBuf[6] == CalculateMagDataCRC(ReceiveBuf) >> 8 && ReceiveBuf[7] == (byte)CalculateMagDataCRC(ReceiveBuf))
                     {
-                        flag1 = true;
+                        answered = true;
                         break;
                     }
                  }
-                if (flag1 == true)
+                if (answered)
                 {
                     xMag = (ushort)(ReceiveBuf[2] << 8 | ReceiveBuf[3]);
                     yMag = (ushort)(ReceiveBuf[4] << 8 | ReceiveBuf[5]);
-                    flag = true;
+                    success = true;
                 }
                 ClearReceiveBuf();
-                return flag;
+                return success;
             }
             catch {
                 return false;
@@ -196,7 +195,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
                 return false;
             try
             {
-                bool flag = false;
+                bool success = false;
                 ClearSendBuf();
                 ClearReceiveBuf();
                 FillSendBuf(0x14, 0x00, 0, 0);
@@ -204,26 +203,26 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
                 {
                     HID_Write(GALMEZO5791_Command);
                     Stopwatch timeout = Stopwatch.StartNew();
-                    bool flag1 = false;
+                    bool answered = false;
                     while (timeout.ElapsedMilliseconds < WorkTimeOutTime)
                     {
                         if (ReceiveBuf[0] == 0xAA && ReceiveBuf[1] == 0x14 && ReceiveBuf[6] == CalculateMagDataCRC(ReceiveBuf) >> 8 && ReceiveBuf[7] == (byte)CalculateMagDataCRC(ReceiveBuf))
                         {
-                            flag1 = true;
+                            answered = true;
                             break;
                         }
                     }
-                    if (flag1 == true)
+                    if (answered)
                     {
                         version1 = (ushort)((ReceiveBuf[2] << 8) | ReceiveBuf[3]);
                         version2 = (ushort)((ReceiveBuf[4] << 8) | ReceiveBuf[5]);
-                        flag = true;
+                        success = true;
                         break;
                     }
                 }
 
                 ClearReceiveBuf();
-                return flag;
+                return success;
             }
             catch
             {
@@ -237,7 +236,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
                 return false;
             try
             {
-                bool flag = false;
+                bool success = false;
                 ClearSendBuf();
                 ClearReceiveBuf();
                 FillSendBuf23(0x15,registerStruct);
@@ -245,25 +244,25 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
                 {
                     HID_Write(GALMEZO5791_Command);
                     Stopwatch timeout = Stopwatch.StartNew();
-                    bool flag1 = false;
+                    bool answered = false;
                     //以50ms为超时触发条件
                     while (timeout.ElapsedMilliseconds < 50)
                     {
                         if (ReceiveBuf[0] == 0xAA && ReceiveBuf[2] == 0x01 && ReceiveBuf[4] == CalculateCRC(ReceiveBuf) >> 8 && ReceiveBuf[5] == (byte)CalculateCRC(ReceiveBuf))
                         {
-                            flag1 = true;
+                            answered = true;
                             break;
                         }
                     }
-                    if (flag1 == true)
+                    if (answered)
                     {
-                        flag = true; ;
+                        success = true;
                         break;
                     }
                 }
 
                 ClearReceiveBuf();
-                return flag;
+                return success;
             }
             catch
             {
@@ -286,7 +285,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
                 ClearSendBuf();
                 FillSendBuf(0x57, 0x00, 0, 0);
                 HID_Write(GALMEZO5791_Command);
-                Thread.Sleep((int)DelayMsTime);
+                Thread.Sleep(DelayMsTime);
                 ReadRegister(0x02, ref data);
                 return ((data & 0x1f) == 4);
             }
@@ -304,7 +303,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
                 ClearSendBuf();
                 FillSendBuf(0x58, 0x00, 0, 0);
                 HID_Write(GALMEZO5791_Command);
-                Thread.Sleep((int)DelayMsTime);
+                Thread.Sleep(DelayMsTime);
                 return ReadRegister(0x02, ref data) && ((data & 0x1f) == 0);
             }
             catch { return false; }
@@ -321,7 +320,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
                 //"激活输出"
                 FillSendBuf(0x5A, 0x00, 0, 0);
                 HID_Write(GALMEZO5791_Command);
-                Thread.Sleep((int)DelayMsTime);
+                Thread.Sleep(DelayMsTime);
                 ReadRegister(0x02, ref data);
                 return ((data & 0x1f) == 0x02);
             }
@@ -339,7 +338,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
                 //"未激活"
                 FillSendBuf(0x5B, 0x00, 0, 0);
                 HID_Write(GALMEZO5791_Command);
-                Thread.Sleep((int)DelayMsTime);
+                Thread.Sleep(DelayMsTime);
                 return ReadRegister(0x02, ref data) && ((data & 0x1f) == 0x00);
             }
             catch { return false; }
@@ -360,7 +359,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
                 //"退出偏移补偿对齐"
                 FillSendBuf(0x5C, 0x00, 0, 0);
                 HID_Write(GALMEZO5791_Command);
-                Thread.Sleep((int)DelayMsTime);
+                Thread.Sleep(DelayMsTime);
                 return ReadRegister(0x02, ref data) && ((data & 0x1f) == 0);
             }
             catch { return false; }
@@ -382,16 +381,16 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
                 {
                     HID_Write(GALMEZO5791_Command);
                     Stopwatch timeout = Stopwatch.StartNew();
-                    bool flag = false;
+                    bool answered = false;
                     while (timeout.ElapsedMilliseconds < IAPTimeOutTime)
                     {
                         if (ReceiveBuf[0] == GALMEZO5791_Command[0] && ReceiveBuf[4] == CalculateCRC(ReceiveBuf) >> 8 && ReceiveBuf[5] == (byte)CalculateCRC(ReceiveBuf))
                         {
-                            flag = true;
+                            answered = true;
                             break;
                         }
                     }
-                    if (flag == true)
+                    if (answered)
                     {
                         ClearReceiveBuf();
                         return IAP_Status.OK;
@@ -435,16 +434,16 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
                 {
                     HID_Write(IAP_Command);
                     Stopwatch timeout = Stopwatch.StartNew();
-                    bool flag = false;
+                    bool answered = false;
                     while (timeout.ElapsedMilliseconds < IAPTimeOutTime)
                     {
                         if (IAP_Command[0] == ReceiveBuf[0] && CheckCRC(IAP_Command, ReceiveBuf, 6, CheckCRCSum))
                         {
-                            flag = true;
+                            answered = true;
                             break;
                         }
                     }
-                    if (flag == true)
+                    if (answered)
                     {
                         ClearReceiveBuf();
                         return IAP_Status.OK;
@@ -463,41 +462,41 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
             if (!USBOpen())
                 return IAP_Status.RETRY_ERROR;
 
-            ushort CRC16;
+            ushort crc;
             int p = 0;
             int writeCount = ((writeData.Length % SendLength != 0) ? (writeData.Length / SendLength + 1) : (writeData.Length / SendLength));
-            int leftLength;
+            int frameLength;
             for (int i = 0; i < writeCount; i++)
             {
-                leftLength = ((writeData.Length - (p + 1) * SendLength) > 0) ? SendLength + 6 : (6 + writeData.Length - p * SendLength);
+                frameLength = ((writeData.Length - (p + 1) * SendLength) > 0) ? SendLength + 6 : (6 + writeData.Length - p * SendLength);
                 ClearIAPSendBuf();
                 IAP_Command[0] = 0x91;
                 IAP_Command[1] = 0x01;
                 IAP_Command[2] = (byte)p;
-                IAP_Command[3] = (byte)(leftLength - 6);
-                Array.Copy(writeData, p * SendLength, IAP_Command, 4, leftLength - 6);
-                CRC16 = CheckCRCSum(IAP_Command, 6);
-                IAP_Command[62] = (byte)(CRC16 >> 8);
-                IAP_Command[63] = (byte)(CRC16 & 0xff);
+                IAP_Command[3] = (byte)(frameLength - 6);
+                Array.Copy(writeData, p * SendLength, IAP_Command, 4, frameLength - 6);
+                crc = CheckCRCSum(IAP_Command, 6);
+                IAP_Command[62] = (byte)(crc >> 8);
+                IAP_Command[63] = (byte)(crc & 0xff);
                 try
                 {
-                    bool flag = false;
+                    bool answered = false;
                     for (int j = 0; j < IAPRetryTime; j++)
                     {
                         HID_Write(IAP_Command);
                         Stopwatch timeout = Stopwatch.StartNew();
                         while (timeout.ElapsedMilliseconds < IAPTimeOutTime)
                         {
-                            if (ReceiveBuf[0] == IAP_Command[0] && ReceiveBuf[2] == IAP_Command[2] && CheckCRC(IAP_Command, ReceiveBuf, 6, leftLength, CheckCRCSum))
+                            if (ReceiveBuf[0] == IAP_Command[0] && ReceiveBuf[2] == IAP_Command[2] && CheckCRC(IAP_Command, ReceiveBuf, 6, frameLength, CheckCRCSum))
                             {
                                 ReceiveBuf[0] = 0x00;
                                 ReceiveBuf[2] = 0x00;
                                 p++;
-                                flag = true;
+                                answered = true;
                                 break;
                             }
                         }
-                        if (flag == true)
+                        if (answered)
                         {
                             break;
                         }
@@ -527,16 +526,16 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
                 {
                     HID_Write(IAP_Command);
                     Stopwatch timeout = Stopwatch.StartNew();
-                    bool flag = false;
+                    bool answered = false;
                     while (timeout.ElapsedMilliseconds < IAPTimeOutTime)
                     {
                         if (IAP_Command[0] == ReceiveBuf[0] && CheckCRC(IAP_Command, ReceiveBuf, 6, CheckCRCSum))
                         {
-                            flag = true;
+                            answered = true;
                             break;
                         }
                     }
-                    if (flag == true)
+                    if (answered)
                     {
                         ClearReceiveBuf();
                         return IAP_Status.OK;
@@ -580,25 +579,23 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
                 return IAP_Status.RETRY_ERROR;
             try
             {
-                int leftLength = 0;
-                byte[] IAPEndCommand = new byte[6] { 0x74, 0x00, 0x01, 0x00, 0x00, 0x00 };
-                calSum(ref IAPEndCommand);
-                leftLength = IAPEndCommand.Length;
+                byte[] IAPQuitCommand = new byte[6] { 0x74, 0x00, 0x01, 0x00, 0x00, 0x00 };
+                calSum(ref IAPQuitCommand);
                 for (byte i = 0; i < IAPRetryTime; i++)
                 {
-                    HID_Write(IAPEndCommand);
+                    HID_Write(IAPQuitCommand);
                     Stopwatch timeout = Stopwatch.StartNew();
-                    bool flag = false;
+                    bool answered = false;
                     while (timeout.ElapsedMilliseconds < IAPTimeOutTime)
                     {
-                        if (IAPEndCommand[0] == ReceiveBuf[0] && checkSum(ReceiveBuf, leftLength))
+                        if (IAPQuitCommand[0] == ReceiveBuf[0] && checkSum(ReceiveBuf, IAPQuitCommand.Length))
                         {
-                            flag = true;
+                            answered = true;
                             break;
                         }
                     }
 
-                    if (flag == true)
+                    if (answered)
                     {
                         return IAP_Status.OK;
                     }
@@ -618,25 +615,23 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
                 return IAP_Status.RETRY_ERROR;
             try
             {
-                int leftLength = 0;
                 byte[] IAPStartCommand = new byte[6] { 0x70, 0x00, 0x01, 0x00, 0x00, 0x00 };
                 calSum(ref IAPStartCommand);
-                leftLength = IAPStartCommand.Length;
-                IAP_Process = 0;
+                IAP_Progress = 0;
                 for (byte i = 0; i < IAPRetryTime; i++)
                 {
                     HID_Write(IAPStartCommand);
                     Stopwatch timeout = Stopwatch.StartNew();
-                    bool flag = false;
+                    bool answered = false;
                     while (timeout.ElapsedMilliseconds < IAPTimeOutTime)
                     {
-                        if (IAPStartCommand[0] == ReceiveBuf[0] && checkSum(ReceiveBuf, leftLength))
+                        if (IAPStartCommand[0] == ReceiveBuf[0] && checkSum(ReceiveBuf, IAPStartCommand.Length))
                         {
-                            flag = true;
+                            answered = true;
                             break;
                         }
                     }
-                    if (flag == true)
+                    if (answered)
                     {
                         return IAP_Status.OK;
                     }
@@ -679,7 +674,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
                     writeLength += SendLength;
                     try
                     {
-                        bool flag = false;
+                        bool answered = false;
                         for (int j = 0; j < IAPRetryTime; j++)
                         {
                             HID_Write(IAPWriteCommand);
@@ -690,12 +685,12 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
                                 {
                                     ReceiveBuf[0] = 0x00;
                                     ReceiveBuf[1] = 0x00;
-                                    IAP_Process = (1d * writeLength) * (50) / (writeData.Length);
-                                    flag = true;
+                                    IAP_Progress = (1d * writeLength) * 50 / writeData.Length;
+                                    answered = true;
                                     break;
                                 }
                             }
-                            if (flag == true)
+                            if (answered)
                             {
                                 break;
                             }
@@ -723,7 +718,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
                     writeLength += writeData.Length - p * SendLength;
                     try
                     {
-                        bool flag = false;
+                        bool answered = false;
                         for (int j = 0; j < IAPRetryTime; j++)
                         {
                             HID_Write(IAPWriteCommand);
@@ -732,14 +727,14 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
                             {
                                 if (ReceiveBuf[0] == IAPWriteCommand[0] && ReceiveBuf[1] == IAPWriteCommand[1] && checkSum(ReceiveBuf, receivedDataLength))
                                 {
-                                    IAP_Process = (1d * writeLength) * (50) / (writeData.Length);
+                                    IAP_Progress = (1d * writeLength) * 50 / writeData.Length;
                                     ReceiveBuf[0] = 0x00;
                                     ReceiveBuf[1] = 0x00;
-                                    flag = true;
+                                    answered = true;
                                     break;
                                 }
                             }
-                            if (flag == true)
+                            if (answered)
                             {
                                 break;
                             }
@@ -768,7 +763,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
             int checkLength = 0, receivedDataLength = 0;
             int checkRetryTime = 5;
             int p = 0;
-            byte[] checkData1 = new byte[checkData.Length];
+            byte[] readBackData = new byte[checkData.Length];
             byte[] IAPCheckCommand = new byte[6] { 0x72, 0x00, 0x01, 0x00, 0x00, 0x00 };
             int checkCount = ((checkData.Length % SendLength != 0) ? (checkData.Length / SendLength + 1) : (checkData.Length / SendLength));
 
@@ -784,7 +779,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
                     calSum(ref IAPCheckCommand);
                     try
                     {
-                        bool flag = false;
+                        bool answered = false;
                         for (int j = 0; j < checkRetryTime; j++)
                         {
                             HID_Write(IAPCheckCommand);
@@ -793,15 +788,15 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
                             {
                                 if (ReceiveBuf[0] == IAPCheckCommand[0] && ReceiveBuf[1] == IAPCheckCommand[1] && checkSum(ReceiveBuf, receivedDataLength))
                                 {
-                                    IAP_Process = 50 + (1d * checkLength) * (50) / checkData.Length;
+                                    IAP_Progress = 50 + (1d * checkLength) * 50 / checkData.Length;
                                     ReceiveBuf[0] = 0x00;
                                     ReceiveBuf[1] = 0x00;
-                                    flag = true;
+                                    answered = true;
                                     break;
                                 }
 
                             }
-                            if (flag == true)
+                            if (answered)
                             {
                                 break;
                             }
@@ -810,7 +805,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
                                 return IAP_Status.RETRY_ERROR;
                             }
                         }
-                        Array.Copy(ReceiveBuf, 3, checkData1, p * SendLength, SendLength);
+                        Array.Copy(ReceiveBuf, 3, readBackData, p * SendLength, SendLength);
                     }
                     catch
                     {
@@ -827,7 +822,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
                     calSum(ref IAPCheckCommand);
                     try
                     {
-                        bool flag = false;
+                        bool answered = false;
                         for (int j = 0; j < checkRetryTime; j++)
                         {
                             HID_Write(IAPCheckCommand);
@@ -836,14 +831,14 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
                             {
                                 if (ReceiveBuf[0] == IAPCheckCommand[0] && ReceiveBuf[1] == IAPCheckCommand[1] && checkSum(ReceiveBuf, receivedDataLength))
                                 {
-                                    IAP_Process = 50 + (1d * checkLength) * (50) / checkData.Length;
+                                    IAP_Progress = 50 + (1d * checkLength) * 50 / checkData.Length;
                                     ReceiveBuf[0] = 0x00;
                                     ReceiveBuf[1] = 0x00;
-                                    flag = true;
+                                    answered = true;
                                     break;
                                 }
                             }
-                            if (flag == true)
+                            if (answered)
                             {
                                 break;
                             }
@@ -852,7 +847,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
                                 return IAP_Status.RETRY_ERROR;
                             }
                         }
-                        Array.Copy(ReceiveBuf, 3, checkData1, p * SendLength, checkData.Length - p * SendLength);
+                        Array.Copy(ReceiveBuf, 3, readBackData, p * SendLength, checkData.Length - p * SendLength);
                     }
                     catch
                     {
@@ -863,7 +858,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
             }
             for (int i = 0; i < checkData.Length; i++)
             {
-                if (checkData[i] != checkData1[i])
+                if (checkData[i] != readBackData[i])
                 {
                     return IAP_Status.CHECK_ERROR;
                 }
@@ -878,24 +873,22 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
             try
             {
                 byte[] IAPEndCommand = new byte[6] { 0x73, 0x00, 0x01, 0x00, 0x00, 0x00 };
-                int leftLength = 0;
                 calSum(ref IAPEndCommand);
-                leftLength = IAPEndCommand.Length;
                 for (byte i = 0; i < IAPRetryTime; i++)
                 {
                     HID_Write(IAPEndCommand);
                     Stopwatch timeout = Stopwatch.StartNew();
-                    bool flag = false;
+                    bool answered = false;
                     while (timeout.ElapsedMilliseconds < IAPTimeOutTime)
                     {
-                        if (ReceiveBuf[0] == IAPEndCommand[0] && checkSum(ReceiveBuf, leftLength))
+                        if (ReceiveBuf[0] == IAPEndCommand[0] && checkSum(ReceiveBuf, IAPEndCommand.Length))
                         {
-                            flag = true;
+                            answered = true;
                             break;
                         }
                     }
 
-                    if (flag == true)
+                    if (answered)
                     {
                         return IAP_Status.OK;
                     }
@@ -927,7 +920,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
                 {
                     HID_Write(GALMEZO5791_Command);
                     Stopwatch timeout = Stopwatch.StartNew();
-                    bool flag = false;
+                    bool answered = false;
                     while (timeout.ElapsedMilliseconds < WorkTimeOutTime)
                     {
                         if (GALMEZO5701_CmdReceiveBuf[0] == 0xAA &&
@@ -935,11 +928,11 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
                             GALMEZO5701_CmdReceiveBuf[4] == CalculateCRC(GALMEZO5701_CmdReceiveBuf) >> 8 &&
                             GALMEZO5701_CmdReceiveBuf[5] == (byte)CalculateCRC(GALMEZO5701_CmdReceiveBuf))
                         {
-                            flag = true;
+                            answered = true;
                             break;
                         }
                     }
-                    if (flag)
+                    if (answered)
                     {
                         bool result = GALMEZO5701_CmdReceiveBuf[2] == 1;
                         ClearGALMEZO5701CmdReceiveBuf();
@@ -968,7 +961,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
                 {
                     HID_Write(GALMEZO5791_Command);
                     Stopwatch timeout = Stopwatch.StartNew();
-                    bool flag = false;
+                    bool answered = false;
                     while (timeout.ElapsedMilliseconds < WorkTimeOutTime)
                     {
                         if (GALMEZO5701_CmdReceiveBuf[0] == 0xAA &&
@@ -976,11 +969,11 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
                             GALMEZO5701_CmdReceiveBuf[4] == CalculateCRC(GALMEZO5701_CmdReceiveBuf) >> 8 &&
                             GALMEZO5701_CmdReceiveBuf[5] == (byte)CalculateCRC(GALMEZO5701_CmdReceiveBuf))
                         {
-                            flag = true;
+                            answered = true;
                             break;
                         }
                     }
-                    if (flag)
+                    if (answered)
                     {
                         ClearGALMEZO5701CmdReceiveBuf();
                         return true;
@@ -1008,7 +1001,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
                 {
                     HID_Write(GALMEZO5791_Command);
                     Stopwatch timeout = Stopwatch.StartNew();
-                    bool flag = false;
+                    bool answered = false;
                     while (timeout.ElapsedMilliseconds < WorkTimeOutTime)
                     {
                         if (GALMEZO5701_CmdReceiveBuf[0] == 0xAA &&
@@ -1016,11 +1009,11 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
                             GALMEZO5701_CmdReceiveBuf[4] == CalculateCRC(GALMEZO5701_CmdReceiveBuf) >> 8 &&
                             GALMEZO5701_CmdReceiveBuf[5] == (byte)CalculateCRC(GALMEZO5701_CmdReceiveBuf))
                         {
-                            flag = true;
+                            answered = true;
                             break;
                         }
                     }
-                    if (flag)
+                    if (answered)
                     {
                         bool result = GALMEZO5701_CmdReceiveBuf[2] == 1;
                         ClearGALMEZO5701CmdReceiveBuf();
@@ -1049,7 +1042,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
                 {
                     HID_Write(GALMEZO5791_Command);
                     Stopwatch timeout = Stopwatch.StartNew();
-                    bool flag = false;
+                    bool answered = false;
                     while (timeout.ElapsedMilliseconds < WorkTimeOutTime)
                     {
                         if (GALMEZO5701_CmdReceiveBuf[0] == 0xAA &&
@@ -1057,11 +1050,11 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
                             GALMEZO5701_CmdReceiveBuf[5] == CalculateCRC5(GALMEZO5701_CmdReceiveBuf) >> 8 &&
                             GALMEZO5701_CmdReceiveBuf[6] == (byte)CalculateCRC5(GALMEZO5701_CmdReceiveBuf))
                         {
-                            flag = true;
+                            answered = true;
                             break;
                         }
                     }
-                    if (flag)
+                    if (answered)
                     {
                         if (GALMEZO5701_CmdReceiveBuf[2] != 1)
                         {
@@ -1095,7 +1088,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
                 {
                     HID_Write(GALMEZO5791_Command);
                     Stopwatch timeout = Stopwatch.StartNew();
-                    bool flag = false;
+                    bool answered = false;
                     while (timeout.ElapsedMilliseconds < WorkTimeOutTime)
                     {
                         if (GALMEZO5701_CmdReceiveBuf[0] == 0xAA &&
@@ -1103,11 +1096,11 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
                             GALMEZO5701_CmdReceiveBuf[5] == CalculateCRC5(GALMEZO5701_CmdReceiveBuf) >> 8 &&
                             GALMEZO5701_CmdReceiveBuf[6] == (byte)CalculateCRC5(GALMEZO5701_CmdReceiveBuf))
                         {
-                            flag = true;
+                            answered = true;
                             break;
                         }
                     }
-                    if (flag)
+                    if (answered)
                     {
                         if (GALMEZO5701_CmdReceiveBuf[2] != 1)
                         {
@@ -1141,7 +1134,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
                 {
                     HID_Write(GALMEZO5791_Command);
                     Stopwatch timeout = Stopwatch.StartNew();
-                    bool flag = false;
+                    bool answered = false;
                     while (timeout.ElapsedMilliseconds < WorkTimeOutTime)
                     {
                         if (GALMEZO5701_CmdReceiveBuf[0] == 0xAA &&
@@ -1149,11 +1142,11 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
                             GALMEZO5701_CmdReceiveBuf[4] == CalculateCRC(GALMEZO5701_CmdReceiveBuf) >> 8 &&
                             GALMEZO5701_CmdReceiveBuf[5] == (byte)CalculateCRC(GALMEZO5701_CmdReceiveBuf))
                         {
-                            flag = true;
+                            answered = true;
                             break;
                         }
                     }
-                    if (flag)
+                    if (answered)
                     {
                         bool result = GALMEZO5701_CmdReceiveBuf[2] == 1;
                         ClearGALMEZO5701CmdReceiveBuf();
@@ -1274,7 +1267,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
                 {
                     HID_Write(GALMEZO5791_Command);
                     Stopwatch timeout = Stopwatch.StartNew();
-                    bool flag = false;
+                    bool answered = false;
                     while (timeout.ElapsedMilliseconds < WorkTimeOutTime)
                     {
                         if (GALMEZO5701_CmdReceiveBuf[0] == 0xAA &&
@@ -1282,11 +1275,11 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
                             GALMEZO5701_CmdReceiveBuf[4] == CalculateCRC(GALMEZO5701_CmdReceiveBuf) >> 8 &&
                             GALMEZO5701_CmdReceiveBuf[5] == (byte)CalculateCRC(GALMEZO5701_CmdReceiveBuf))
                         {
-                            flag = true;
+                            answered = true;
                             break;
                         }
                     }
-                    if (flag)
+                    if (answered)
                     {
                         bool result = GALMEZO5701_CmdReceiveBuf[2] == 1;
                         ClearGALMEZO5701CmdReceiveBuf();
