@@ -1,3 +1,4 @@
+using NordaRen.Chip.GALMEZO5791StateMachine;
 using NordaRen.Common.Models;
 using System.Collections.Generic;
 using System.Linq;
@@ -65,7 +66,7 @@ public class ConfigurationConverter : IConfigurationConverter
         }
 
         // 将计算出的0x03值赋给寄存器
-        registerConfig[0x03] = register0x03;
+        registerConfig[(byte)Register_ADD.Config_ADD] = register0x03;
 
         // 0x04 - 未用寄存器保存，睡眠相关
         ushort register0x04 = 0; // 初始化为0
@@ -88,7 +89,7 @@ public class ConfigurationConverter : IConfigurationConverter
         register0x04 |= (ushort)((deathRangeValue & 0x03) << 14);
 
         // 将计算出的0x04值赋给寄存器
-        registerConfig[0x04] = register0x04;
+        registerConfig[(byte)Register_ADD.Config2_ADD] = register0x04;
 
         // 0x06 - 带宽控制区域
         ushort register0x06 = 0; // 初始化为0
@@ -109,7 +110,7 @@ public class ConfigurationConverter : IConfigurationConverter
         register0x06 |= (ushort)((highSpeedJudgeValue & 0x3F) << 10);
 
         // 将计算出的0x06值赋给寄存器
-        registerConfig[0x06] = register0x06;
+        registerConfig[(byte)Register_ADD.Config3_ADD] = register0x06;
 
         // 0x07 - 其它控制区域
         ushort register0x07 = 0; // 初始化为0
@@ -127,7 +128,7 @@ public class ConfigurationConverter : IConfigurationConverter
         }
 
         // 将计算出的0x07值赋给寄存器
-        registerConfig[0x07] = register0x07;
+        registerConfig[(byte)Register_ADD.Config4_ADD] = register0x07;
 
         return registerConfig;
     }
@@ -141,7 +142,7 @@ public ProductionConfig ConvertFromRegisterConfig(Dictionary<byte, ushort> regis
     var productionConfig = new ProductionConfig();
 
     // 0x03 - IO端口低11位，沉睡起始评估
-    if (registerConfig.TryGetValue(0x03, out ushort register0x03))
+    if (registerConfig.TryGetValue((byte)Register_ADD.Config_ADD, out ushort register0x03))
     {
         // Bit[6:0] - 齿数
         byte toothNumValue = (byte)(register0x03 & 0x7F);
@@ -169,7 +170,7 @@ public ProductionConfig ConvertFromRegisterConfig(Dictionary<byte, ushort> regis
     }
 
     // 0x04 - 未用寄存器保存，睡眠相关
-    if (registerConfig.TryGetValue(0x04, out ushort register0x04))
+    if (registerConfig.TryGetValue((byte)Register_ADD.Config2_ADD, out ushort register0x04))
     {
         // Bit[6:0] - 睡眠时间
         byte enterSleepTimeValue = (byte)(register0x04 & 0x7F);
@@ -187,7 +188,7 @@ public ProductionConfig ConvertFromRegisterConfig(Dictionary<byte, ushort> regis
     }
 
     // 0x06 - 带宽控制区域
-    if (registerConfig.TryGetValue(0x06, out ushort register0x06))
+    if (registerConfig.TryGetValue((byte)Register_ADD.Config3_ADD, out ushort register0x06))
     {
         // Bit[1:0] - 工作采样频率
         byte frequencyValue = (byte)(register0x06 & 0x03);
@@ -203,7 +204,7 @@ public ProductionConfig ConvertFromRegisterConfig(Dictionary<byte, ushort> regis
     }
 
     // 0x07 - 其它控制区域
-    if (registerConfig.TryGetValue(0x07, out ushort register0x07))
+    if (registerConfig.TryGetValue((byte)Register_ADD.Config4_ADD, out ushort register0x07))
     {
         // Bit[0] - 过滤窗口使能
         productionConfig.FilterEnable = (register0x07 & (1 << 0)) != 0;

@@ -31,12 +31,12 @@ namespace NordaRen.ViewModels
         /// </summary>
         private static readonly Dictionary<string, (byte Address, byte BitBias)> ConfigFields = new Dictionary<string, (byte, byte)>
         {
-            { "SelectPlaneView", (0x03, 14) }, { "SetOnOffAxisView", (0x03, 9) }, { "RotationDirectionView", (0x03, 7) },
-            { "IntervalOutMethodView", (0x03, 8) }, { "VirtualABView", (0x03, 10) }, { "SetToothNumberView", (0x03, 0) },
-            { "WakeUpThresholdView", (0x03, 11) }, { "SetEnterSleepTimeView", (0x04, 0) }, { "EnableSleepView", (0x04, 7) },
-            { "SetSleepSampleTimeView", (0x04, 8) }, { "SetDeathRangeView", (0x04, 14) }, { "SetWorkSampleFrequencyView", (0x06, 0) },
-            { "SetFilterTimeView", (0x06, 2) }, { "SetHighSpeedJudgeView", (0x06, 10) }, { "FilterEnableView", (0x07, 0) },
-            { "WakeUpABDelayView", (0x07, 1) }
+            { "SelectPlaneView", ((byte)Register_ADD.Config_ADD, 14) }, { "SetOnOffAxisView", ((byte)Register_ADD.Config_ADD, 9) }, { "RotationDirectionView", ((byte)Register_ADD.Config_ADD, 7) },
+            { "IntervalOutMethodView", ((byte)Register_ADD.Config_ADD, 8) }, { "VirtualABView", ((byte)Register_ADD.Config_ADD, 10) }, { "SetToothNumberView", ((byte)Register_ADD.Config_ADD, 0) },
+            { "WakeUpThresholdView", ((byte)Register_ADD.Config_ADD, 11) }, { "SetEnterSleepTimeView", ((byte)Register_ADD.Config2_ADD, 0) }, { "EnableSleepView", ((byte)Register_ADD.Config2_ADD, 7) },
+            { "SetSleepSampleTimeView", ((byte)Register_ADD.Config2_ADD, 8) }, { "SetDeathRangeView", ((byte)Register_ADD.Config2_ADD, 14) }, { "SetWorkSampleFrequencyView", ((byte)Register_ADD.Config3_ADD, 0) },
+            { "SetFilterTimeView", ((byte)Register_ADD.Config3_ADD, 2) }, { "SetHighSpeedJudgeView", ((byte)Register_ADD.Config3_ADD, 10) }, { "FilterEnableView", ((byte)Register_ADD.Config4_ADD, 0) },
+            { "WakeUpABDelayView", ((byte)Register_ADD.Config4_ADD, 1) }
         };
 
         /// <summary>

@@ -653,7 +653,7 @@ namespace NordaRen.ViewModels
                 finished = WaitUntil(() =>
                 {
                     ushort status = ushort.MaxValue;
-                    return _galmezo5791Context.ReadRegister((byte)Register_ADD.Status_ADD, ref status) && status == 0;
+                    return _galmezo5791Context.ReadRegister((byte)Register_ADD.Status_ADD, ref status) && status == (ushort)Chip_Status.Idle;
                 }, ct);
             }
             finally

@@ -31,7 +31,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
             }
 
             ClearSendBuf();
-            FillSendBuf(0x10, (byte)vddIndex, (byte)powerIndex, 0x00);
+            FillSendBuf((byte)CommandName.ConnectVDD, (byte)vddIndex, (byte)powerIndex, 0x00);
 
             try
             {
@@ -52,7 +52,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
             }
 
             ClearSendBuf();
-            FillSendBuf(0x11, (byte)vddIndex, 0x00, 0x00);
+            FillSendBuf((byte)CommandName.ConnectVSPI, (byte)vddIndex, 0x00, 0x00);
 
             try
             {
@@ -73,7 +73,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
             }
 
             ClearSendBuf();
-            FillSendBuf(0x12, (byte)vddIndex, 0x00, 0x00);
+            FillSendBuf((byte)CommandName.DisconnectVDD, (byte)vddIndex, 0x00, 0x00);
             try
             {
                 _SerialPort.Write(GALMEZO5791_Command, 0, GALMEZO5791_Command.Length);
@@ -93,7 +93,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
             }
 
             ClearSendBuf();
-            FillSendBuf(0x13, (byte)commMethod, 0x00, 0x00);
+            FillSendBuf((byte)CommandName.ChangeProtocol, (byte)commMethod, 0x00, 0x00);
             try
             {
                 _SerialPort.Write(GALMEZO5791_Command, 0, GALMEZO5791_Command.Length);
@@ -115,7 +115,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
             }
 
             ClearSendBuf();
-            FillSendBuf(0x55, registerAddress, (byte)(data >> 8), (byte)data);
+            FillSendBuf((byte)CommandName.WriteRegister, registerAddress, (byte)(data >> 8), (byte)data);
             try
             {
                 _SerialPort.Write(GALMEZO5791_Command, 0, GALMEZO5791_Command.Length);                                              // 发送数据
@@ -142,7 +142,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
             }
 
             ClearSendBuf();
-            FillSendBuf(0x56, registerAddress, 0x00, 0x00);
+            FillSendBuf((byte)CommandName.ReadRegister, registerAddress, 0x00, 0x00);
             try
             {
                 bool ret = false;
@@ -178,7 +178,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
             }
 
             ClearSendBuf();
-            FillSendBuf(0x5E, 0x00, 0x00, 0x00);//数据发送类型
+            FillSendBuf((byte)CommandName.GetMagneticField, 0x00, 0x00, 0x00);//数据发送类型
 
             try
             {
@@ -216,7 +216,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
             }
 
             ClearSendBuf();
-            FillSendBuf(0x14, 0x00, 0x00, 0x00);//数据发送类型
+            FillSendBuf((byte)CommandName.GetFirmwareVersion, 0x00, 0x00, 0x00);//数据发送类型
 
             try
             {
@@ -224,7 +224,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
                 _SerialPort.Write(GALMEZO5791_Command, 0, GALMEZO5791_Command.Length);                  // 发送数据
                 Thread.Sleep(UARTDelayMsTime);                                             // 延时一段时间以便接收数据
 
-                if (ReceiveBuf[0] == 0xAA && ReceiveBuf[1] == 0x14 && ReceiveBuf[6] == CalculateMagDataCRC(ReceiveBuf) >> 8
+                if (ReceiveBuf[0] == 0xAA && ReceiveBuf[1] == (byte)CommandName.GetFirmwareVersion && ReceiveBuf[6] == CalculateMagDataCRC(ReceiveBuf) >> 8
                     && ReceiveBuf[7] == (byte)CalculateMagDataCRC(ReceiveBuf))
                 {
                     version1 = (UInt16)((ReceiveBuf[2] << 8) | ReceiveBuf[3]);
@@ -257,7 +257,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
             {
                 bool ret = false;
                 ClearSendBuf();
-                FillSendBuf23(0x15, registerStruct);
+                FillSendBuf23((byte)CommandName.RegisterParaSave, registerStruct);
 
                 _SerialPort.Write(GALMEZO5791_Command, 0, GALMEZO5791_Command.Length);                    // 发送数据
                 Thread.Sleep(50);                                                               // 延时一段时间以便接收数据
@@ -290,15 +290,15 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
             }
 
             ClearSendBuf();
-            FillSendBuf(0x57, 0x00, 0x00, 0x00);
+            FillSendBuf((byte)CommandName.CalibrateStart, 0x00, 0x00, 0x00);
             try
             {
                 UInt16 data = 0;
 
                 _SerialPort.Write(GALMEZO5791_Command, 0, GALMEZO5791_Command.Length);                     // 发送数据
                 Thread.Sleep(UARTDelayMsTime);                                                  // 延时一段时间以便接收数据
-                ReadRegister(0x02, ref data);
-                return ((data & 0x1f) == 0x04);
+                ReadRegister((byte)Register_ADD.Status_ADD, ref data);
+                return ((data & 0x1f) == (int)Chip_Status.AxisCalibrating);
                                                                        
             }
             catch { }
@@ -316,7 +316,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
             }
 
             ClearSendBuf();
-            FillSendBuf(0x58, 0x00, 0x00, 0x00);
+            FillSendBuf((byte)CommandName.CalibrateStop, 0x00, 0x00, 0x00);
             
             
             try
@@ -324,7 +324,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
                 UInt16 data = 0;
                 _SerialPort.Write(GALMEZO5791_Command, 0, GALMEZO5791_Command.Length);                    // 发送数据
                 Thread.Sleep(UARTDelayMsTime);                                                 // 延时一段时间以便接收数据
-                return ReadRegister(0x02, ref data) && ((data & 0x1f) == 0x00);
+                return ReadRegister((byte)Register_ADD.Status_ADD, ref data) && ((data & 0x1f) == (int)Chip_Status.Idle);
             }
             catch { }
             return false;
@@ -341,15 +341,15 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
             }
 
             ClearSendBuf();
-            FillSendBuf(0x5A, 0x00, 0x00, 0x00);
+            FillSendBuf((byte)CommandName.OutputEnable, 0x00, 0x00, 0x00);
             try
             {
                 UInt16 data = 0;
 
                 _SerialPort.Write(GALMEZO5791_Command, 0, GALMEZO5791_Command.Length);                    // 发送数据
                 Thread.Sleep(UARTDelayMsTime);                                                 // 延时一段时间以便接收数据
-                ReadRegister(0x02, ref data);
-                return ((data & 0x1f) == 0x02);
+                ReadRegister((byte)Register_ADD.Status_ADD, ref data);
+                return ((data & 0x1f) == (int)Chip_Status.Outputting);
             }
             catch { }
             return false;
@@ -366,13 +366,13 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
             }
 
             ClearSendBuf();
-            FillSendBuf(0x5B, 0x00, 0x00, 0x00);
+            FillSendBuf((byte)CommandName.OutputDisable, 0x00, 0x00, 0x00);
             try
             {
                 UInt16 data = 0;
                 _SerialPort.Write(GALMEZO5791_Command, 0, GALMEZO5791_Command.Length);                    // 发送数据
                 Thread.Sleep(UARTDelayMsTime);                                                 // 延时一段时间以便接收数据
-                return ReadRegister(0x02, ref data) && ((data & 0x1f) == 0x00);
+                return ReadRegister((byte)Register_ADD.Status_ADD, ref data) && ((data & 0x1f) == (int)Chip_Status.Idle);
             }
             catch { }
             return false;
@@ -389,7 +389,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
             }
 
             ClearSendBuf();
-            FillSendBuf(0x5C, 0x00, 0x00, 0x00);
+            FillSendBuf((byte)CommandName.OffsetAlignStop, 0x00, 0x00, 0x00);
             
             try
             {
@@ -397,7 +397,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
 
                 _SerialPort.Write(GALMEZO5791_Command, 0, GALMEZO5791_Command.Length);                    // 发送数据
                 Thread.Sleep(UARTDelayMsTime);                                                 // 延时一段时间以便接收数据
-                return ReadRegister(0x02, ref data) && ((data & 0x1f) == 0x00);
+                return ReadRegister((byte)Register_ADD.Status_ADD, ref data) && ((data & 0x1f) == (int)Chip_Status.Idle);
             }
             catch { }
             return false;
@@ -419,7 +419,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
             }
 
             ClearSendBuf();
-            FillSendBuf(0x5D, 0x00, 0x00, 0x00);
+            FillSendBuf((byte)CommandName.GALMEZO5791_EnterIAP, 0x00, 0x00, 0x00);
             try
             {
                 bool ret = SendAndWait(GALMEZO5791_Command, IAPRetryTime, () => ReceiveBuf[0] == GALMEZO5791_Command[0]
@@ -444,7 +444,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
             }
 
             ClearIAPSendBuf();
-            FillIAPSendBuf(0x93, 0x00, 0x00);
+            FillIAPSendBuf((byte)CommandName.GALMEZO5791_QuitIAP, 0x00, 0x00);
             try
             {
                 _SerialPort.Write(IAP_Command, 0, IAP_Command.Length);                              // 发送数据，无应答
@@ -461,7 +461,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
         /// </summary>
         public override IAP_Status GALMEZO5791_IAP_Start()
         {
-            return GALMEZO5791_IAP_Command(0x90);
+            return GALMEZO5791_IAP_Command((byte)CommandName.GALMEZO5791_IAPStart);
         }
 
         /// <summary>
@@ -478,7 +478,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
             {
                 int length = Math.Min(SendLength, writeData.Length - p * SendLength);
                 ClearIAPSendBuf();
-                IAP_Command[0] = 0x91;
+                IAP_Command[0] = (byte)CommandName.GALMEZO5791_IAPWrite;
                 IAP_Command[1] = 0x01;
                 IAP_Command[2] = (byte)p;
                 IAP_Command[3] = (byte)length;
@@ -507,7 +507,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
         /// </summary>
         public override IAP_Status GALMEZO5791_IAP_End()
         {
-            return GALMEZO5791_IAP_Command(0x92);
+            return GALMEZO5791_IAP_Command((byte)CommandName.GALMEZO5791_IAPEnd);
         }
 
         /// <summary>
@@ -521,7 +521,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
             }
 
             ClearSendBuf();
-            FillSendBuf(0x75, 0x00, 0x00, 0x00);
+            FillSendBuf((byte)CommandName.SCB_EnterIAP, 0x00, 0x00, 0x00);
             try
             {
                 _SerialPort.Write(GALMEZO5791_Command, 0, GALMEZO5791_Command.Length);
@@ -540,7 +540,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
         /// </summary>
         public override IAP_Status SCB_Quit_IAP()
         {
-            return SCB_IAP_Command(0x74);
+            return SCB_IAP_Command((byte)CommandName.SCB_QuitIAP);
         }
 
         /// <summary>
@@ -549,7 +549,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
         public override IAP_Status SCB_IAP_Start()
         {
             IAP_Progress = 0;
-            return SCB_IAP_Command(0x70);
+            return SCB_IAP_Command((byte)CommandName.SCB_IAPStart);
         }
 
         /// <summary>
@@ -566,7 +566,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
             {
                 int length = Math.Min(SendLength, writeData.Length - p * SendLength);
                 byte[] IAPWriteCommand = new byte[5 + length];
-                IAPWriteCommand[0] = 0x71;
+                IAPWriteCommand[0] = (byte)CommandName.SCB_IAPWrite;
                 IAPWriteCommand[1] = (byte)p;
                 IAPWriteCommand[2] = (byte)length;
                 Array.Copy(writeData, p * SendLength, IAPWriteCommand, 3, length);
@@ -603,7 +603,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
             for (int p = 0; p * SendLength < checkData.Length; p++)
             {
                 int length = Math.Min(SendLength, checkData.Length - p * SendLength);
-                byte[] IAPCheckCommand = new byte[6] { 0x72, (byte)p, 0x01, (byte)length, 0x00, 0x00 };
+                byte[] IAPCheckCommand = new byte[6] { (byte)CommandName.SCB_IAPCheck, (byte)p, 0x01, (byte)length, 0x00, 0x00 };
                 calSum(ref IAPCheckCommand);
                 try
                 {
@@ -628,7 +628,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
         /// </summary>
         public override IAP_Status SCB_IAP_End()
         {
-            return SCB_IAP_Command(0x73);
+            return SCB_IAP_Command((byte)CommandName.SCB_IAPEnd);
         }
 
         /// <summary>

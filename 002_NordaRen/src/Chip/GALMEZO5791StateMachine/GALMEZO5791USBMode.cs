@@ -25,7 +25,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
             try
             {
                 ClearSendBuf();
-                FillSendBuf(0x10, (byte)vddIndex,(byte) powerIndex, 0);
+                FillSendBuf((byte)CommandName.ConnectVDD, (byte)vddIndex,(byte) powerIndex, 0);
                 HID_Write(GALMEZO5791_Command);
 
             }
@@ -40,7 +40,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
             try
             {
                 ClearSendBuf();
-                FillSendBuf(0x11, (byte)vddIndex, 0, 0);
+                FillSendBuf((byte)CommandName.ConnectVSPI, (byte)vddIndex, 0, 0);
                 HID_Write(GALMEZO5791_Command);
             }
             catch
@@ -54,7 +54,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
             try
             {
                 ClearSendBuf();
-                FillSendBuf(0x12, (byte)vddIndex, 0, 0); //12：关闭外部VDD供电
+                FillSendBuf((byte)CommandName.DisconnectVDD, (byte)vddIndex, 0, 0); //关闭外部VDD供电
                 HID_Write(GALMEZO5791_Command);
             }
             catch
@@ -68,7 +68,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
             try
             {
                 ClearSendBuf();
-                FillSendBuf(0x13, (byte)commMethod, 0, 0);
+                FillSendBuf((byte)CommandName.ChangeProtocol, (byte)commMethod, 0, 0);
                 HID_Write(GALMEZO5791_Command);
             }
             catch { }
@@ -84,7 +84,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
                 ClearSendBuf();
                 ClearReceiveBuf();
                 //"write"
-                FillSendBuf(0x55, registerAddress, (byte)(data >> 8), (byte)data);
+                FillSendBuf((byte)CommandName.WriteRegister, registerAddress, (byte)(data >> 8), (byte)data);
                 for (int i = 0; i < WorkRetryTime; i++)
                 {
                     HID_Write(GALMEZO5791_Command);
@@ -124,7 +124,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
                 ClearSendBuf();
                 ClearReceiveBuf();
                 //"read"
-                FillSendBuf(0x56, registerAddress, 0, 0);
+                FillSendBuf((byte)CommandName.ReadRegister, registerAddress, 0, 0);
                 for (int i = 0; i < WorkRetryTime; i++)
                 {
                     HID_Write(GALMEZO5791_Command);
@@ -162,7 +162,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
                 bool success = false;
                 ClearSendBuf();
                 ClearReceiveBuf();
-                FillSendBuf(0x5E, 0x00, 0, 0);
+                FillSendBuf((byte)CommandName.GetMagneticField, 0x00, 0, 0);
                 HID_Write(GALMEZO5791_Command);
                 Stopwatch timeout = Stopwatch.StartNew();
                 bool answered = false;
@@ -198,7 +198,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
                 bool success = false;
                 ClearSendBuf();
                 ClearReceiveBuf();
-                FillSendBuf(0x14, 0x00, 0, 0);
+                FillSendBuf((byte)CommandName.GetFirmwareVersion, 0x00, 0, 0);
                 for (int i = 0; i < WorkRetryTime; i++)
                 {
                     HID_Write(GALMEZO5791_Command);
@@ -206,7 +206,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
                     bool answered = false;
                     while (timeout.ElapsedMilliseconds < WorkTimeOutTime)
                     {
-                        if (ReceiveBuf[0] == 0xAA && ReceiveBuf[1] == 0x14 && ReceiveBuf[6] == CalculateMagDataCRC(ReceiveBuf) >> 8 && ReceiveBuf[7] == (byte)CalculateMagDataCRC(ReceiveBuf))
+                        if (ReceiveBuf[0] == 0xAA && ReceiveBuf[1] == (byte)CommandName.GetFirmwareVersion && ReceiveBuf[6] == CalculateMagDataCRC(ReceiveBuf) >> 8 && ReceiveBuf[7] == (byte)CalculateMagDataCRC(ReceiveBuf))
                         {
                             answered = true;
                             break;
@@ -239,7 +239,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
                 bool success = false;
                 ClearSendBuf();
                 ClearReceiveBuf();
-                FillSendBuf23(0x15,registerStruct);
+                FillSendBuf23((byte)CommandName.RegisterParaSave,registerStruct);
                 for (int i = 0; i < WorkRetryTime; i++)
                 {
                     HID_Write(GALMEZO5791_Command);
@@ -283,11 +283,11 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
                 ushort data = 0;
                 //"启动校准"
                 ClearSendBuf();
-                FillSendBuf(0x57, 0x00, 0, 0);
+                FillSendBuf((byte)CommandName.CalibrateStart, 0x00, 0, 0);
                 HID_Write(GALMEZO5791_Command);
                 Thread.Sleep(DelayMsTime);
-                ReadRegister(0x02, ref data);
-                return ((data & 0x1f) == 4);
+                ReadRegister((byte)Register_ADD.Status_ADD, ref data);
+                return ((data & 0x1f) == (int)Chip_Status.AxisCalibrating);
             }
             catch { return false; }
         }
@@ -301,10 +301,10 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
                 ushort data = 0;
                 //"退出校准"
                 ClearSendBuf();
-                FillSendBuf(0x58, 0x00, 0, 0);
+                FillSendBuf((byte)CommandName.CalibrateStop, 0x00, 0, 0);
                 HID_Write(GALMEZO5791_Command);
                 Thread.Sleep(DelayMsTime);
-                return ReadRegister(0x02, ref data) && ((data & 0x1f) == 0);
+                return ReadRegister((byte)Register_ADD.Status_ADD, ref data) && ((data & 0x1f) == (int)Chip_Status.Idle);
             }
             catch { return false; }
         }
@@ -318,11 +318,11 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
                 ushort data = 0;
                 ClearSendBuf();
                 //"激活输出"
-                FillSendBuf(0x5A, 0x00, 0, 0);
+                FillSendBuf((byte)CommandName.OutputEnable, 0x00, 0, 0);
                 HID_Write(GALMEZO5791_Command);
                 Thread.Sleep(DelayMsTime);
-                ReadRegister(0x02, ref data);
-                return ((data & 0x1f) == 0x02);
+                ReadRegister((byte)Register_ADD.Status_ADD, ref data);
+                return ((data & 0x1f) == (int)Chip_Status.Outputting);
             }
             catch { return false; }
         }
@@ -336,10 +336,10 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
                 ushort data = 0;
                 ClearSendBuf();
                 //"未激活"
-                FillSendBuf(0x5B, 0x00, 0, 0);
+                FillSendBuf((byte)CommandName.OutputDisable, 0x00, 0, 0);
                 HID_Write(GALMEZO5791_Command);
                 Thread.Sleep(DelayMsTime);
-                return ReadRegister(0x02, ref data) && ((data & 0x1f) == 0x00);
+                return ReadRegister((byte)Register_ADD.Status_ADD, ref data) && ((data & 0x1f) == (int)Chip_Status.Idle);
             }
             catch { return false; }
         }
@@ -357,10 +357,10 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
                 ushort data = 0;
                 ClearSendBuf();
                 //"退出偏移补偿对齐"
-                FillSendBuf(0x5C, 0x00, 0, 0);
+                FillSendBuf((byte)CommandName.OffsetAlignStop, 0x00, 0, 0);
                 HID_Write(GALMEZO5791_Command);
                 Thread.Sleep(DelayMsTime);
-                return ReadRegister(0x02, ref data) && ((data & 0x1f) == 0);
+                return ReadRegister((byte)Register_ADD.Status_ADD, ref data) && ((data & 0x1f) == (int)Chip_Status.Idle);
             }
             catch { return false; }
         }
@@ -376,7 +376,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
             try
             {
                 ClearSendBuf();
-                FillSendBuf(0x5D, 0x00, 0, 0);
+                FillSendBuf((byte)CommandName.GALMEZO5791_EnterIAP, 0x00, 0, 0);
                 for (byte i = 0; i < IAPRetryTime; i++)
                 {
                     HID_Write(GALMEZO5791_Command);
@@ -411,7 +411,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
             try
             {
                 ClearIAPSendBuf();
-                FillIAPSendBuf(0x93, 0x00, 0x00);
+                FillIAPSendBuf((byte)CommandName.GALMEZO5791_QuitIAP, 0x00, 0x00);
                 HID_Write(IAP_Command);
                 return IAP_Status.OK;
             }
@@ -429,7 +429,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
             try
             {
                 ClearIAPSendBuf();
-                FillIAPSendBuf(0x90, 0x01, 0x00);
+                FillIAPSendBuf((byte)CommandName.GALMEZO5791_IAPStart, 0x01, 0x00);
                 for (byte i = 0; i < IAPRetryTime; i++)
                 {
                     HID_Write(IAP_Command);
@@ -470,7 +470,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
             {
                 frameLength = ((writeData.Length - (p + 1) * SendLength) > 0) ? SendLength + 6 : (6 + writeData.Length - p * SendLength);
                 ClearIAPSendBuf();
-                IAP_Command[0] = 0x91;
+                IAP_Command[0] = (byte)CommandName.GALMEZO5791_IAPWrite;
                 IAP_Command[1] = 0x01;
                 IAP_Command[2] = (byte)p;
                 IAP_Command[3] = (byte)(frameLength - 6);
@@ -521,7 +521,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
             try
             {
                 ClearIAPSendBuf();
-                FillIAPSendBuf(0x92, 0x01, 0x00);
+                FillIAPSendBuf((byte)CommandName.GALMEZO5791_IAPEnd, 0x01, 0x00);
                 for (byte i = 0; i < IAPRetryTime; i++)
                 {
                     HID_Write(IAP_Command);
@@ -556,7 +556,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
             try
             {
                 ClearSendBuf();
-                FillSendBuf(0x75, 0x00, 0, 0);
+                FillSendBuf((byte)CommandName.SCB_EnterIAP, 0x00, 0, 0);
                 byte i = 0x00;
                 while (i < IAPRetryTime)
                 {
@@ -579,7 +579,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
                 return IAP_Status.RETRY_ERROR;
             try
             {
-                byte[] IAPQuitCommand = new byte[6] { 0x74, 0x00, 0x01, 0x00, 0x00, 0x00 };
+                byte[] IAPQuitCommand = new byte[6] { (byte)CommandName.SCB_QuitIAP, 0x00, 0x01, 0x00, 0x00, 0x00 };
                 calSum(ref IAPQuitCommand);
                 for (byte i = 0; i < IAPRetryTime; i++)
                 {
@@ -615,7 +615,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
                 return IAP_Status.RETRY_ERROR;
             try
             {
-                byte[] IAPStartCommand = new byte[6] { 0x70, 0x00, 0x01, 0x00, 0x00, 0x00 };
+                byte[] IAPStartCommand = new byte[6] { (byte)CommandName.SCB_IAPStart, 0x00, 0x01, 0x00, 0x00, 0x00 };
                 calSum(ref IAPStartCommand);
                 IAP_Progress = 0;
                 for (byte i = 0; i < IAPRetryTime; i++)
@@ -664,7 +664,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
                 {
 
                     IAPWriteCommand = new byte[5 + SendLength];
-                    IAPWriteCommand[0] = 0x71;
+                    IAPWriteCommand[0] = (byte)CommandName.SCB_IAPWrite;
                     IAPWriteCommand[1] = (byte)p;
                     IAPWriteCommand[2] = SendLength;
                     receivedDataLength = 5 + SendLength;
@@ -709,7 +709,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
                 else
                 {
                     IAPWriteCommand = new byte[5 + writeData.Length - p * SendLength];
-                    IAPWriteCommand[0] = 0x71;
+                    IAPWriteCommand[0] = (byte)CommandName.SCB_IAPWrite;
                     IAPWriteCommand[1] = (byte)p;
                     IAPWriteCommand[2] = (byte)(writeData.Length - p * SendLength);
                     receivedDataLength = 5 + writeData.Length - p * SendLength;
@@ -764,7 +764,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
             int checkRetryTime = 5;
             int p = 0;
             byte[] readBackData = new byte[checkData.Length];
-            byte[] IAPCheckCommand = new byte[6] { 0x72, 0x00, 0x01, 0x00, 0x00, 0x00 };
+            byte[] IAPCheckCommand = new byte[6] { (byte)CommandName.SCB_IAPCheck, 0x00, 0x01, 0x00, 0x00, 0x00 };
             int checkCount = ((checkData.Length % SendLength != 0) ? (checkData.Length / SendLength + 1) : (checkData.Length / SendLength));
 
             for (int i = 0; i < checkCount; i++)
@@ -872,7 +872,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
                 return IAP_Status.RETRY_ERROR;
             try
             {
-                byte[] IAPEndCommand = new byte[6] { 0x73, 0x00, 0x01, 0x00, 0x00, 0x00 };
+                byte[] IAPEndCommand = new byte[6] { (byte)CommandName.SCB_IAPEnd, 0x00, 0x01, 0x00, 0x00, 0x00 };
                 calSum(ref IAPEndCommand);
                 for (byte i = 0; i < IAPRetryTime; i++)
                 {
@@ -914,7 +914,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
             {
                 ClearSendBuf();
                 ClearGALMEZO5701CmdReceiveBuf();
-                FillSendBuf(0x80, i2cAddrConfig, 0x00, 0x00);
+                FillSendBuf((byte)CommandName.GALMEZO5701_Enable, i2cAddrConfig, 0x00, 0x00);
 
                 for (int retry = 0; retry < WorkRetryTime; retry++)
                 {
@@ -924,7 +924,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
                     while (timeout.ElapsedMilliseconds < WorkTimeOutTime)
                     {
                         if (GALMEZO5701_CmdReceiveBuf[0] == 0xAA &&
-                            GALMEZO5701_CmdReceiveBuf[1] == 0x80 &&
+                            GALMEZO5701_CmdReceiveBuf[1] == (byte)CommandName.GALMEZO5701_Enable &&
                             GALMEZO5701_CmdReceiveBuf[4] == CalculateCRC(GALMEZO5701_CmdReceiveBuf) >> 8 &&
                             GALMEZO5701_CmdReceiveBuf[5] == (byte)CalculateCRC(GALMEZO5701_CmdReceiveBuf))
                         {
@@ -955,7 +955,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
             {
                 ClearSendBuf();
                 ClearGALMEZO5701CmdReceiveBuf();
-                FillSendBuf(0x81, 0x00, 0x00, 0x00);
+                FillSendBuf((byte)CommandName.GALMEZO5701_Disable, 0x00, 0x00, 0x00);
 
                 for (int retry = 0; retry < WorkRetryTime; retry++)
                 {
@@ -965,7 +965,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
                     while (timeout.ElapsedMilliseconds < WorkTimeOutTime)
                     {
                         if (GALMEZO5701_CmdReceiveBuf[0] == 0xAA &&
-                            GALMEZO5701_CmdReceiveBuf[1] == 0x81 &&
+                            GALMEZO5701_CmdReceiveBuf[1] == (byte)CommandName.GALMEZO5701_Disable &&
                             GALMEZO5701_CmdReceiveBuf[4] == CalculateCRC(GALMEZO5701_CmdReceiveBuf) >> 8 &&
                             GALMEZO5701_CmdReceiveBuf[5] == (byte)CalculateCRC(GALMEZO5701_CmdReceiveBuf))
                         {
@@ -995,7 +995,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
             {
                 ClearSendBuf();
                 ClearGALMEZO5701CmdReceiveBuf();
-                FillSendBuf(0x82, regAddr, (byte)(data >> 8), (byte)data);
+                FillSendBuf((byte)CommandName.GALMEZO5701_WriteReg, regAddr, (byte)(data >> 8), (byte)data);
 
                 for (int retry = 0; retry < WorkRetryTime; retry++)
                 {
@@ -1005,7 +1005,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
                     while (timeout.ElapsedMilliseconds < WorkTimeOutTime)
                     {
                         if (GALMEZO5701_CmdReceiveBuf[0] == 0xAA &&
-                            GALMEZO5701_CmdReceiveBuf[1] == 0x82 &&
+                            GALMEZO5701_CmdReceiveBuf[1] == (byte)CommandName.GALMEZO5701_WriteReg &&
                             GALMEZO5701_CmdReceiveBuf[4] == CalculateCRC(GALMEZO5701_CmdReceiveBuf) >> 8 &&
                             GALMEZO5701_CmdReceiveBuf[5] == (byte)CalculateCRC(GALMEZO5701_CmdReceiveBuf))
                         {
@@ -1036,7 +1036,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
             {
                 ClearSendBuf();
                 ClearGALMEZO5701CmdReceiveBuf();
-                FillSendBuf(0x83, regAddr, 0x00, 0x00);
+                FillSendBuf((byte)CommandName.GALMEZO5701_ReadReg, regAddr, 0x00, 0x00);
 
                 for (int retry = 0; retry < WorkRetryTime; retry++)
                 {
@@ -1046,7 +1046,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
                     while (timeout.ElapsedMilliseconds < WorkTimeOutTime)
                     {
                         if (GALMEZO5701_CmdReceiveBuf[0] == 0xAA &&
-                            GALMEZO5701_CmdReceiveBuf[1] == 0x83 &&
+                            GALMEZO5701_CmdReceiveBuf[1] == (byte)CommandName.GALMEZO5701_ReadReg &&
                             GALMEZO5701_CmdReceiveBuf[5] == CalculateCRC5(GALMEZO5701_CmdReceiveBuf) >> 8 &&
                             GALMEZO5701_CmdReceiveBuf[6] == (byte)CalculateCRC5(GALMEZO5701_CmdReceiveBuf))
                         {
@@ -1082,7 +1082,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
             {
                 ClearSendBuf();
                 ClearGALMEZO5701CmdReceiveBuf();
-                FillSendBuf(0x84, 0x00, 0x00, 0x00);
+                FillSendBuf((byte)CommandName.GALMEZO5701_ReadChipId, 0x00, 0x00, 0x00);
 
                 for (int retry = 0; retry < WorkRetryTime; retry++)
                 {
@@ -1092,7 +1092,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
                     while (timeout.ElapsedMilliseconds < WorkTimeOutTime)
                     {
                         if (GALMEZO5701_CmdReceiveBuf[0] == 0xAA &&
-                            GALMEZO5701_CmdReceiveBuf[1] == 0x84 &&
+                            GALMEZO5701_CmdReceiveBuf[1] == (byte)CommandName.GALMEZO5701_ReadChipId &&
                             GALMEZO5701_CmdReceiveBuf[5] == CalculateCRC5(GALMEZO5701_CmdReceiveBuf) >> 8 &&
                             GALMEZO5701_CmdReceiveBuf[6] == (byte)CalculateCRC5(GALMEZO5701_CmdReceiveBuf))
                         {
@@ -1128,7 +1128,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
             {
                 ClearSendBuf();
                 ClearGALMEZO5701CmdReceiveBuf();
-                FillSendBuf(0x85, 0x00, 0x00, 0x00);
+                FillSendBuf((byte)CommandName.GALMEZO5701_SoftReset, 0x00, 0x00, 0x00);
 
                 for (int retry = 0; retry < WorkRetryTime; retry++)
                 {
@@ -1138,7 +1138,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
                     while (timeout.ElapsedMilliseconds < WorkTimeOutTime)
                     {
                         if (GALMEZO5701_CmdReceiveBuf[0] == 0xAA &&
-                            GALMEZO5701_CmdReceiveBuf[1] == 0x85 &&
+                            GALMEZO5701_CmdReceiveBuf[1] == (byte)CommandName.GALMEZO5701_SoftReset &&
                             GALMEZO5701_CmdReceiveBuf[4] == CalculateCRC(GALMEZO5701_CmdReceiveBuf) >> 8 &&
                             GALMEZO5701_CmdReceiveBuf[5] == (byte)CalculateCRC(GALMEZO5701_CmdReceiveBuf))
                         {
@@ -1169,14 +1169,14 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
             {
                 ClearSendBuf();
                 ClearGALMEZO5701CmdReceiveBuf();
-                FillSendBuf(0x86, selMask, (byte)(intervalMs >> 8), (byte)intervalMs);
+                FillSendBuf((byte)CommandName.GALMEZO5701_Continuous, selMask, (byte)(intervalMs >> 8), (byte)intervalMs);
                 HID_Write(GALMEZO5791_Command);
 
                 Stopwatch timeout = Stopwatch.StartNew();
                 while (timeout.ElapsedMilliseconds < 300)
                 {
                     if (GALMEZO5701_CmdReceiveBuf[0] == 0xAA &&
-                        GALMEZO5701_CmdReceiveBuf[1] == 0x86 &&
+                        GALMEZO5701_CmdReceiveBuf[1] == (byte)CommandName.GALMEZO5701_Continuous &&
                         GALMEZO5701_CmdReceiveBuf[4] == CalculateCRC(GALMEZO5701_CmdReceiveBuf) >> 8 &&
                         GALMEZO5701_CmdReceiveBuf[5] == (byte)CalculateCRC(GALMEZO5701_CmdReceiveBuf))
                     {
@@ -1201,7 +1201,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
             {
                 ClearSendBuf();
                 ClearGALMEZO5701CmdReceiveBuf();
-                FillSendBuf(0x87, selMask, 0x00, 0x00);
+                FillSendBuf((byte)CommandName.GALMEZO5701_Single, selMask, 0x00, 0x00);
 
                 for (int retry = 0; retry < WorkRetryTime; retry++)
                 {
@@ -1209,7 +1209,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
                     Stopwatch timeout = Stopwatch.StartNew();
                     while (timeout.ElapsedMilliseconds < 200)
                     {
-                        if (GALMEZO5701_CmdReceiveBuf[0] == 0xAA && GALMEZO5701_CmdReceiveBuf[1] == 0x87 && GALMEZO5701_CmdReceiveBuf.Length >= 6)
+                        if (GALMEZO5701_CmdReceiveBuf[0] == 0xAA && GALMEZO5701_CmdReceiveBuf[1] == (byte)CommandName.GALMEZO5701_Single && GALMEZO5701_CmdReceiveBuf.Length >= 6)
                         {
                             if (GALMEZO5701_CmdReceiveBuf[2] == 0)
                             {
@@ -1261,7 +1261,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
             {
                 ClearSendBuf();
                 ClearGALMEZO5701CmdReceiveBuf();
-                FillSendBuf(0x88, selMask, 0x00, 0x00);
+                FillSendBuf((byte)CommandName.GALMEZO5701_Wakeup, selMask, 0x00, 0x00);
 
                 for (int retry = 0; retry < WorkRetryTime; retry++)
                 {
@@ -1271,7 +1271,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
                     while (timeout.ElapsedMilliseconds < WorkTimeOutTime)
                     {
                         if (GALMEZO5701_CmdReceiveBuf[0] == 0xAA &&
-                            GALMEZO5701_CmdReceiveBuf[1] == 0x88 &&
+                            GALMEZO5701_CmdReceiveBuf[1] == (byte)CommandName.GALMEZO5701_Wakeup &&
                             GALMEZO5701_CmdReceiveBuf[4] == CalculateCRC(GALMEZO5701_CmdReceiveBuf) >> 8 &&
                             GALMEZO5701_CmdReceiveBuf[5] == (byte)CalculateCRC(GALMEZO5701_CmdReceiveBuf))
                         {
@@ -1302,14 +1302,14 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
             {
                 ClearSendBuf();
                 ClearGALMEZO5701CmdReceiveBuf();
-                FillSendBuf(0x89, 0x00, 0x00, 0x00);
+                FillSendBuf((byte)CommandName.GALMEZO5701_Idle, 0x00, 0x00, 0x00);
                 HID_Write(GALMEZO5791_Command);
 
                 Stopwatch timeout = Stopwatch.StartNew();
                 while (timeout.ElapsedMilliseconds < 300)
                 {
                     if (GALMEZO5701_CmdReceiveBuf[0] == 0xAA &&
-                        GALMEZO5701_CmdReceiveBuf[1] == 0x89 &&
+                        GALMEZO5701_CmdReceiveBuf[1] == (byte)CommandName.GALMEZO5701_Idle &&
                         GALMEZO5701_CmdReceiveBuf[4] == CalculateCRC(GALMEZO5701_CmdReceiveBuf) >> 8 &&
                         GALMEZO5701_CmdReceiveBuf[5] == (byte)CalculateCRC(GALMEZO5701_CmdReceiveBuf))
                     {
@@ -1334,7 +1334,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
             {
                 ClearSendBuf();
                 ClearGALMEZO5701CmdReceiveBuf();
-                FillSendBuf(0x8A, selMask, 0x00, 0x00);
+                FillSendBuf((byte)CommandName.GALMEZO5701_ReadFrame, selMask, 0x00, 0x00);
 
                 for (int retry = 0; retry < WorkRetryTime; retry++)
                 {
@@ -1342,7 +1342,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
                     Stopwatch timeout = Stopwatch.StartNew();
                     while (timeout.ElapsedMilliseconds < WorkTimeOutTime)
                     {
-                        if (GALMEZO5701_CmdReceiveBuf[0] == 0xAA && GALMEZO5701_CmdReceiveBuf[1] == 0x8A && GALMEZO5701_CmdReceiveBuf.Length >= 6)
+                        if (GALMEZO5701_CmdReceiveBuf[0] == 0xAA && GALMEZO5701_CmdReceiveBuf[1] == (byte)CommandName.GALMEZO5701_ReadFrame && GALMEZO5701_CmdReceiveBuf.Length >= 6)
                         {
                             if (GALMEZO5701_CmdReceiveBuf[2] == 0)
                             {

@@ -98,7 +98,7 @@ namespace NordaRen.ViewModels.Dialogs
                             resetEvent.WaitOne();
                             //读取芯片状态，判断芯片是否退出校准状态
                             //退出校准状态
-                            if (galmeZo5791.ReadRegister(0x02, ref Galmezo5791_Status) && Galmezo5791_Status == 0)
+                            if (galmeZo5791.ReadRegister((byte)Register_ADD.Status_ADD, ref Galmezo5791_Status) && Galmezo5791_Status == (ushort)Chip_Status.Idle)
                             {
                                 //刷新按钮
                                 CalibrateBtnName = "开始校准";
