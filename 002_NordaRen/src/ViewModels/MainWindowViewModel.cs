@@ -55,12 +55,12 @@ namespace NordaRen.ViewModels
         private readonly IDialogService dialogService;
         private readonly IEventAggregator eventAggregator;
         private readonly IUserService userService;
-        private readonly GALMEZO5791Context galmeZo5791;
+        private readonly GALMEZO5791Context _galmezo5791Context;
         private bool _isPolling;
         private string _currentView;
 
         private bool _isGALMEZO5791Connected;
-        private string _galmeZo5791Status = "未连接";
+        private string _galmezo5791Status = "未连接";
         private ushort _planeMagneticField;
         private short _xMagneticField;
         private short _yMagneticField;
@@ -73,7 +73,7 @@ namespace NordaRen.ViewModels
             this.dialogService = dialogService;
             this.eventAggregator = eventAggregator;
             this.userService = userService;
-            galmeZo5791 = GALMEZO5791Context.GetInstance();
+            _galmezo5791Context = GALMEZO5791Context.GetInstance();
 
             RegisterInfos = LoadRegisterInfos();
             NavigateCommand = new DelegateCommand<MenuBar>(Navigate);
@@ -102,8 +102,8 @@ namespace NordaRen.ViewModels
         /// </summary>
         public string GALMEZO5791Status
         {
-            get => _galmeZo5791Status;
-            set => SetProperty(ref _galmeZo5791Status, value);
+            get => _galmezo5791Status;
+            set => SetProperty(ref _galmezo5791Status, value);
         }
 
         /// <summary>
@@ -191,7 +191,7 @@ namespace NordaRen.ViewModels
             {
                 if (_currentView == "GALMEZO5701ScreeningView" || _currentView == "GALMEZO5701AngleErrorView")
                 {
-                    eventAggregator.GetEvent<SCBModeSyncEvent>().Publish(galmeZo5791.GALMEZO5701_Enable(0));
+                    eventAggregator.GetEvent<SCBModeSyncEvent>().Publish(_galmezo5791Context.GALMEZO5701_Enable(0));
                 }
                 else
                 {
@@ -215,13 +215,13 @@ namespace NordaRen.ViewModels
                     // 只有芯片通信在锁内，属性更新在锁外
                     if (!ReadChipIDResetEvent.RunPass(() =>
                     {
-                        connected = galmeZo5791.ReadRegister((byte)Register_ADD.Chip_Type_ADD, ref chipType)
+                        connected = _galmezo5791Context.ReadRegister((byte)Register_ADD.Chip_Type_ADD, ref chipType)
                             && chipType == (ushort)Chip_Type.GALMEZO5791;
                         if (connected)
                         {
-                            statusRead = galmeZo5791.ReadRegister((byte)Register_ADD.Status_ADD, ref status);
-                            magRead = galmeZo5791.GetMagneticField(ref xMag, ref yMag);
-                            planeRead = galmeZo5791.ReadRegister((byte)Register_ADD.PlaneOrXMag_ADD, ref planeMag);
+                            statusRead = _galmezo5791Context.ReadRegister((byte)Register_ADD.Status_ADD, ref status);
+                            magRead = _galmezo5791Context.GetMagneticField(ref xMag, ref yMag);
+                            planeRead = _galmezo5791Context.ReadRegister((byte)Register_ADD.PlaneOrXMag_ADD, ref planeMag);
                         }
                     }))
                     {
@@ -283,7 +283,7 @@ namespace NordaRen.ViewModels
             foreach (var registerInfo in RegisterInfos)
             {
                 ushort data = 0;
-                registerInfo.Status = galmeZo5791.ReadRegister(registerInfo.Address, ref data);
+                registerInfo.Status = _galmezo5791Context.ReadRegister(registerInfo.Address, ref data);
                 if (registerInfo.Status)
                 {
                     registerInfo.Value = data;
@@ -304,7 +304,7 @@ namespace NordaRen.ViewModels
             var bitsInfo = RegisterInfos.SelectMany(r => r.RegisterBitsList).First(b => b.Address == field.Address && b.BitBias == field.BitBias);
             bitsInfo.Value = args.Data;
             ReadChipIDResetEvent.Reset();
-            bitsInfo.RegisterInfo.Status = galmeZo5791.WriteRegister(bitsInfo.Address, bitsInfo.RegisterInfo.Value);
+            bitsInfo.RegisterInfo.Status = _galmezo5791Context.WriteRegister(bitsInfo.Address, bitsInfo.RegisterInfo.Value);
             ReadChipIDResetEvent.Set();
         }
 
@@ -383,7 +383,7 @@ namespace NordaRen.ViewModels
         private void Logout()
         {
             ReadChipIDResetEvent.Reset();
-            galmeZo5791.DisConnected();
+            _galmezo5791Context.DisConnected();
             SerialPortService.GetSerialPortInstance().Close();
             userService.Logout();
             dialogService.ShowDialog("LoginView", null, result =>

@@ -677,10 +677,10 @@ namespace NordaRen.ViewModels
                 Register_ADD.CalStatus_ADD, Register_ADD.FirstGain_ADD, Register_ADD.FirstXOffset_ADD, Register_ADD.FirstYOffset_ADD,
                 Register_ADD.SecondGain_ADD, Register_ADD.SecondXOffset_ADD, Register_ADD.SecondYOffset_ADD
             };
-            var v = new ushort[addresses.Length];
+            var values = new ushort[addresses.Length];
             for (int i = 0; i < addresses.Length; i++)
             {
-                if (!_galmezo5791Context.ReadRegister((byte)addresses[i], ref v[i]))
+                if (!_galmezo5791Context.ReadRegister((byte)addresses[i], ref values[i]))
                 {
                     AddLogItem(LogLevel.Error, $"读取寄存器{(byte)addresses[i]}失败", TestStep.RegisterSave);
                     return false;
@@ -689,9 +689,9 @@ namespace NordaRen.ViewModels
 
             var registerStruct = new RegisterStruct
             {
-                reg_config = v[0], reg_config2 = v[1], reg_config3 = v[2], reg_config4 = v[3], reg_cal_status = v[4],
-                reg_FirstGain = v[5], reg_FirstXOffset = v[6], reg_FirstYOffset = v[7],
-                reg_SecondGain = v[8], reg_SecondXOffset = v[9], reg_SecondYOffset = v[10]
+                reg_config = values[0], reg_config2 = values[1], reg_config3 = values[2], reg_config4 = values[3], reg_cal_status = values[4],
+                reg_FirstGain = values[5], reg_FirstXOffset = values[6], reg_FirstYOffset = values[7],
+                reg_SecondGain = values[8], reg_SecondXOffset = values[9], reg_SecondYOffset = values[10]
             };
             if (_galmezo5791Context.RegisterParaSave(registerStruct)) return true;
             AddLogItem(LogLevel.Error, "寄存器参数保存失败", TestStep.RegisterSave);

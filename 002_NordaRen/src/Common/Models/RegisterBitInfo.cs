@@ -20,7 +20,7 @@ namespace NordaRen.Common.Models
         /// <summary>
         /// GALMEZO5791状态机上下文实例
         /// </summary>
-        private GALMEZO5791Context galmeZo5791;
+        private GALMEZO5791Context _galmezo5791Context;
 
         /// <summary>
         /// 位改变命令
@@ -64,7 +64,7 @@ namespace NordaRen.Common.Models
             BitLocation = bitLocation;
             _bitValue = bitValue;
 
-            galmeZo5791 = GALMEZO5791Context.GetInstance();
+            _galmezo5791Context = GALMEZO5791Context.GetInstance();
 
             this.BitChangeCommand = new DelegateCommand(BitChange);
         }
@@ -74,7 +74,7 @@ namespace NordaRen.Common.Models
         private void BitChange()
         {
             MainWindowViewModel.ReadChipIDResetEvent.Reset();
-            this.RegisterBitsInfo.RegisterInfo.Status = this.galmeZo5791.WriteRegister(this.RegisterBitsInfo.Address, this.RegisterBitsInfo.RegisterInfo.Value);
+            this.RegisterBitsInfo.RegisterInfo.Status = this._galmezo5791Context.WriteRegister(this.RegisterBitsInfo.Address, this.RegisterBitsInfo.RegisterInfo.Value);
             MainWindowViewModel.ReadChipIDResetEvent.Set();
         }
     }

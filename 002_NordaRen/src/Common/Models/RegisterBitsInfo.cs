@@ -96,14 +96,14 @@ namespace NordaRen.Common.Models
         /// <summary>
         /// 状态机上下文实例
         /// </summary>
-        GALMEZO5791Context galmeZo5791;
+        GALMEZO5791Context _galmezo5791Context;
 
         /// <summary>
         /// 构造函数
         /// </summary>
         public RegisterBitsInfo()
         {
-            this.galmeZo5791 = GALMEZO5791Context.GetInstance();
+            this._galmezo5791Context = GALMEZO5791Context.GetInstance();
             this.UserBitsEnterCommand = new DelegateCommand<string>(UserBitsEnter);
         }
         /// <summary>
@@ -121,7 +121,7 @@ namespace NordaRen.Common.Models
                 {
                     this.Value = userValue;
                     MainWindowViewModel.ReadChipIDResetEvent.Reset();
-                    this.RegisterInfo.Status = this.galmeZo5791.WriteRegister(this.Address, this.RegisterInfo.Value);
+                    this.RegisterInfo.Status = this._galmezo5791Context.WriteRegister(this.Address, this.RegisterInfo.Value);
                     MainWindowViewModel.ReadChipIDResetEvent.Set();
                 }
             }

@@ -12,13 +12,13 @@ namespace NordaRen.Common.Models
   {
     private ushort _value;
     private bool _status;
-    private Chip.GALMEZO5791StateMachine.GALMEZO5791Context galmeZo5791;
+    private Chip.GALMEZO5791StateMachine.GALMEZO5791Context _galmezo5791Context;
 
     [DataMember]
     public ObservableCollection<RegisterBitsInfo> RegisterBitsList { get; set; } = new ObservableCollection<RegisterBitsInfo>();
     public RegisterInfo()
     {
-      galmeZo5791 = Chip.GALMEZO5791StateMachine.GALMEZO5791Context.GetInstance();
+      _galmezo5791Context = Chip.GALMEZO5791StateMachine.GALMEZO5791Context.GetInstance();
 
       UserEnterCommand = new DelegateCommand<string>(UserEnter);
       UserHexEnterCommand = new DelegateCommand<string>(UserHexEnter);
@@ -33,7 +33,7 @@ namespace NordaRen.Common.Models
         Value = data;
         ViewModel.ReadChipIDResetEvent.Reset();
 
-        Status = galmeZo5791.WriteRegister(Address, data);
+        Status = _galmezo5791Context.WriteRegister(Address, data);
         ViewModel.ReadChipIDResetEvent.Set();
       }
     }
@@ -45,7 +45,7 @@ namespace NordaRen.Common.Models
         Value = result;
         ViewModel.ReadChipIDResetEvent.Reset();
 
-        Status = galmeZo5791.WriteRegister(Address, result);
+        Status = _galmezo5791Context.WriteRegister(Address, result);
         ViewModel.ReadChipIDResetEvent.Set();
       }
     }

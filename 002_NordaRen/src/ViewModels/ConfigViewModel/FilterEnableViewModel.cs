@@ -34,18 +34,18 @@ namespace NordaRen.ViewModels.ConfigViewModel
         /// </summary>
         private void FilterEnableChanged()
         {
-            UInt16 num = 0;
+            UInt16 value = 0;
             if (FilterEnable)
             {
-                num = 1;
+                value = 1;
             }
             else
             {
-                num = 0;
+                value = 0;
             }
             eventAggregator.GetEvent<TransUshortDataEvent>().Publish(new UshortDataEventArgs() 
             {
-                Data = num,
+                Data = value,
                 Source = "FilterEnableView"
             });
         }

@@ -33,18 +33,18 @@ namespace NordaRen.ViewModels.ConfigViewModel
         /// </summary>
         private void IntervalOutChanged()
         {
-            UInt16 num = 0;
+            UInt16 value = 0;
             if (IsABOutSelected)
             {
-                num |= 0x1;//ABOut
+                value = 1;//ABOut
             }
             else
             {
-                num &= 0;//Angle
+                value = 0;//Angle
             }
             eventAggregator.GetEvent<TransUshortDataEvent>().Publish(new UshortDataEventArgs()
             {
-                Data = num,
+                Data = value,
                 Source = "IntervalOutMethodView"
             });
         }

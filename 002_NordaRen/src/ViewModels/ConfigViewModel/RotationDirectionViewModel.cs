@@ -36,18 +36,18 @@ namespace NordaRen.ViewModels.ConfigViewModel
         /// </summary>
         private void RotationDirectionChanged()
         {
-            UInt16 num = 0;
+            UInt16 value = 0;
             if (IsRotationReverse)
             {
-                num = 1 ;
+                value = 1 ;
             }
             else
             {
-                num = 0;
+                value = 0;
             }
             eventAggregator.GetEvent<TransUshortDataEvent>().Publish(new UshortDataEventArgs()
             {
-                Data = num,
+                Data = value,
                 Source = "RotationDirectionView"
             });
         }

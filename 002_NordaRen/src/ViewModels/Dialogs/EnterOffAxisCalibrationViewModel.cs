@@ -15,10 +15,10 @@ namespace NordaRen.ViewModels.Dialogs
     internal class EnterOffAxisCalibrationViewModel : BindableBase, IDialogAware
     {
         //离轴校准相关参数
-        private GALMEZO5791Context galmeZo5791;
+        private GALMEZO5791Context _galmezo5791Context;
         private CancellationTokenSource tokenSource;
         private ManualResetEvent resetEvent;
-        private UInt16 Galmezo5791_Status;
+        private UInt16 _chipStatus;
 
         public DelegateCommand CalibrationBeginCommand { get; init; }
         private string _imagePath = @"pack://application:,,,/Resources/Chartridge046_small.jpg";
@@ -60,7 +60,7 @@ namespace NordaRen.ViewModels.Dialogs
         private readonly IEventAggregator eventAggregator;
         public EnterOffAxisCalibrationViewModel(IEventAggregator eventAggregator)
         {
-            galmeZo5791 = GALMEZO5791Context.GetInstance();
+            _galmezo5791Context = GALMEZO5791Context.GetInstance();
             this.eventAggregator = eventAggregator;
             CalibrationBeginCommand = new DelegateCommand(CalibrationBegin);
 
@@ -73,7 +73,7 @@ namespace NordaRen.ViewModels.Dialogs
                 //启动读取状态点状态线程时复位，以便阻断读取线程，直到本次校准完成
                 MainWindowViewModel.ReadChipIDResetEvent.Reset();
                 //进入离轴校准状态
-                if (galmeZo5791.CalibrateStart())
+                if (_galmezo5791Context.CalibrateStart())
                 {
                     //刷新按钮内容，指示为退出校准状态
                     CalibrateBtnName = "停止校准";
@@ -98,7 +98,7 @@ namespace NordaRen.ViewModels.Dialogs
                             resetEvent.WaitOne();
                             //读取芯片状态，判断芯片是否退出校准状态
                             //退出校准状态
-                            if (galmeZo5791.ReadRegister((byte)Register_ADD.Status_ADD, ref Galmezo5791_Status) && Galmezo5791_Status == (ushort)Chip_Status.Idle)
+                            if (_galmezo5791Context.ReadRegister((byte)Register_ADD.Status_ADD, ref _chipStatus) && _chipStatus == (ushort)Chip_Status.Idle)
                             {
                                 //刷新按钮
                                 CalibrateBtnName = "开始校准";
@@ -139,7 +139,7 @@ namespace NordaRen.ViewModels.Dialogs
 
 
                 //退出离轴校准状态
-                if (!galmeZo5791.CalibrateStop())
+                if (!_galmezo5791Context.CalibrateStop())
                 {
                     MessageBox.Show("芯片未能回到到空闲状态，请确认芯片是否正常连接", "提示");
                 }
@@ -157,7 +157,7 @@ namespace NordaRen.ViewModels.Dialogs
                 else
                 {
                     tokenSource.Cancel();
-                    galmeZo5791.CalibrateStop();
+                    _galmezo5791Context.CalibrateStop();
                     //退出校准状态时释放通讯权利
                     //这里不需要放弃状态点读取的线程，退出时，上层主窗口关闭时会自动调用的主窗口清理函数开启线程
                     MainWindowViewModel.ReadChipIDResetEvent.Set();
@@ -180,8 +180,7 @@ namespace NordaRen.ViewModels.Dialogs
 
         private void CalibrationComplete(StringDataEventArgs args)
         {
-            string str = args.Source;
-            switch (str)
+            switch (args.Source)
             {
                 case "GALMEZO5791USBMode":
                 case "GALMEZO5791UARTMode":

@@ -20,7 +20,7 @@ namespace NordaRen.ViewModels.Dialogs
         private bool _isFirmwareFileExists;
         private bool _isDownloadBtnEnable = true;
         private double _IAPProgress;
-        private GALMEZO5791Context galmeZo5791;
+        private GALMEZO5791Context _galmezo5791Context;
         public DelegateCommand DownloadCommand { get; init; }
 
         #region 属性
@@ -66,7 +66,7 @@ namespace NordaRen.ViewModels.Dialogs
 
         public FirmwareUpdateViewModel(IEventAggregator eventAggregator)
         {
-            galmeZo5791 = GALMEZO5791Context.GetInstance();
+            _galmezo5791Context = GALMEZO5791Context.GetInstance();
 
             eventAggregator.GetEvent<TransProgressDataEvent>().Subscribe(ProgressUpdate);
             // 初始化命令
@@ -134,8 +134,7 @@ namespace NordaRen.ViewModels.Dialogs
 
         private void ProgressUpdate(ProgressDataEventArgs args)
         {
-            string str = args.Source;
-            switch (str)
+            switch (args.Source)
             {
                 case "GALMEZO5791USBMode":
                 case "GALMEZO5791UARTMode":
@@ -154,7 +153,7 @@ namespace NordaRen.ViewModels.Dialogs
         {
             
             byte[] bytes= new byte[] { };
-            FileStream fileStream1;
+            FileStream fileStream;
             try
             {
                 // 检查文件是否存在
@@ -166,7 +165,7 @@ namespace NordaRen.ViewModels.Dialogs
                     return false;
                 }
                 
-                fileStream1 = new FileStream(loadPath, FileMode.Open, FileAccess.Read);
+                fileStream = new FileStream(loadPath, FileMode.Open, FileAccess.Read);
             }
             catch (Exception ex)
             {
@@ -176,20 +175,20 @@ namespace NordaRen.ViewModels.Dialogs
                 return false;
             }
 
-            BinaryReader reader1 = new BinaryReader(fileStream1);
-            int fileSize = (int)fileStream1.Length;
+            BinaryReader reader = new BinaryReader(fileStream);
+            int fileSize = (int)fileStream.Length;
 
-            bytes = reader1.ReadBytes(fileSize);
+            bytes = reader.ReadBytes(fileSize);
             
-            reader1.Close();
-            fileStream1.Close();
+            reader.Close();
+            fileStream.Close();
 
             try
             {
                 //发送跳转bootloader
-                galmeZo5791.SCB_Enter_IAP();
+                _galmezo5791Context.SCB_Enter_IAP();
                 //发送 IAP擦除 命令
-                if (galmeZo5791.SCB_IAP_Start() < 0)
+                if (_galmezo5791Context.SCB_IAP_Start() < 0)
                 {
                     MessageBox.Show("SCB IAP启动失败！\r\n请不要移除设备，再次尝试 或者 重启上位机进行固件更新！！！", "更新失败", 
                         MessageBoxButton.OK, MessageBoxImage.Error);
@@ -197,7 +196,7 @@ namespace NordaRen.ViewModels.Dialogs
                 }
 
                 //发送 IAP写入 命令
-                if (galmeZo5791.SCB_IAP_Write(bytes) < 0)
+                if (_galmezo5791Context.SCB_IAP_Write(bytes) < 0)
                 {
                     MessageBox.Show("SCB IAP写入异常！\r\n请不要移除设备，再次尝试 或者 重启上位机进行固件更新！！！", "更新失败", 
                         MessageBoxButton.OK, MessageBoxImage.Error);
@@ -205,7 +204,7 @@ namespace NordaRen.ViewModels.Dialogs
                 }
 
                 //发送 IAP结束 命令
-                if (galmeZo5791.SCB_IAP_End() < 0)
+                if (_galmezo5791Context.SCB_IAP_End() < 0)
                 {
                     MessageBox.Show("SCB IAP结束异常！\r\n请不要移除设备，再次尝试 或者 重启上位机进行固件更新！！！", "更新失败", 
                         MessageBoxButton.OK, MessageBoxImage.Error);
@@ -213,7 +212,7 @@ namespace NordaRen.ViewModels.Dialogs
                 }
 
                 //发送 IAP校验 命令
-                if (galmeZo5791.SCB_IAP_Check(bytes) < 0)
+                if (_galmezo5791Context.SCB_IAP_Check(bytes) < 0)
                 {
                     MessageBox.Show("SCB IAP数据校验异常！\r\n请不要移除设备，再次尝试 或者 重启上位机进行固件更新！！！", "更新失败", 
                         MessageBoxButton.OK, MessageBoxImage.Error);
@@ -221,7 +220,7 @@ namespace NordaRen.ViewModels.Dialogs
                 }
 
                 //发送跳转APP
-                if (galmeZo5791.SCB_Quit_IAP() < 0)
+                if (_galmezo5791Context.SCB_Quit_IAP() < 0)
                 {
                     return false;
                 }

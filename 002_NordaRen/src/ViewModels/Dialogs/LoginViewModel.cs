@@ -34,7 +34,7 @@ namespace NordaRen.ViewModels.Dialogs
         private bool _isUSBSelected;
 
         // 芯片操作引用
-        private GALMEZO5791Context galmeZo5791;
+        private GALMEZO5791Context _galmezo5791Context;
         private SerialPort _serialPort;
         
         // 服务依赖
@@ -230,7 +230,7 @@ namespace NordaRen.ViewModels.Dialogs
         {
             this.containerProvider = containerProvider;
             _serialPort = SerialPortService.GetSerialPortInstance();
-            galmeZo5791 = GALMEZO5791Context.GetInstance();
+            _galmezo5791Context = GALMEZO5791Context.GetInstance();
             
             // 初始化服务
             _userService = containerProvider.Resolve<IUserService>();
@@ -270,19 +270,19 @@ namespace NordaRen.ViewModels.Dialogs
             }
 
             // 释放旧连接
-            try { galmeZo5791.DisConnected(); galmeZo5791._GALMEZO5791.Dispose(); } catch { }
+            try { _galmezo5791Context.DisConnected(); _galmezo5791Context._GALMEZO5791.Dispose(); } catch { }
             
             // 配置通信模式
             if (IsUARTNorUSB)
             {
                 // 使用UART模式
-                galmeZo5791.ChangeCommunicationMode(containerProvider.Resolve<GALMEZO5791UARTMode>());
+                _galmezo5791Context.ChangeCommunicationMode(containerProvider.Resolve<GALMEZO5791UARTMode>());
         
             }
             else
             {
                 // 使用USB模式
-                galmeZo5791.ChangeCommunicationMode(containerProvider.Resolve<GALMEZO5791USBMode>());
+                _galmezo5791Context.ChangeCommunicationMode(containerProvider.Resolve<GALMEZO5791USBMode>());
             }
             
             // 保存用户偏好设置
