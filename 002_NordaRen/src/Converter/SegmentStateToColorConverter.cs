@@ -20,9 +20,9 @@ namespace NordaRen.Converter
             {
                 return state switch
                 {
-                    SegmentState.Pending => new SolidColorBrush(Color.FromRgb((byte)189, (byte)189, (byte)189)),  // #BDBDBD 灰色 等待中
-                    SegmentState.Tracking => new SolidColorBrush(Color.FromRgb((byte)255, (byte)193, (byte)7)),   // #FFC107 黄色 正在探测
-                    SegmentState.Captured => new SolidColorBrush(Color.FromRgb((byte)76, (byte)175, (byte)80)),   // #4CAF50 绿色 已捕获
+                    SegmentState.Pending => new SolidColorBrush(Color.FromRgb(189, 189, 189)),  // #BDBDBD 灰色 等待中
+                    SegmentState.Tracking => new SolidColorBrush(Color.FromRgb(255, 193, 7)),   // #FFC107 黄色 正在探测
+                    SegmentState.Captured => new SolidColorBrush(Color.FromRgb(76, 175, 80)),   // #4CAF50 绿色 已捕获
                     _ => Brushes.Gray
                 };
             }

@@ -59,8 +59,7 @@ public class ConfigurationConverter : IConfigurationConverter
         register0x03 |= (ushort)(wakeUpThresholdValue << 11);
 
         // 0x03 - Bit[15:14] - 平面选择 (0x61)
-        byte planeValue;
-        if (_planeSelectionMap.TryGetValue(productionConfig.PlaneSelection, out planeValue))
+        if (_planeSelectionMap.TryGetValue(productionConfig.PlaneSelection, out byte planeValue))
         {
             register0x03 |= (ushort)(planeValue << 14);
         }
@@ -95,8 +94,7 @@ public class ConfigurationConverter : IConfigurationConverter
         ushort register0x06 = 0; // 初始化为0
 
         // Bit[1:0] - 工作采样频率
-        byte workingSampleFrequencyValue;
-        if (_workingSampleFrequencyMap.TryGetValue(productionConfig.WorkingSampleFrequency, out workingSampleFrequencyValue))
+        if (_workingSampleFrequencyMap.TryGetValue(productionConfig.WorkingSampleFrequency, out byte workingSampleFrequencyValue))
         {
             register0x06 |= workingSampleFrequencyValue;
         }
@@ -180,7 +178,7 @@ public ProductionConfig ConvertFromRegisterConfig(Dictionary<byte, ushort> regis
         productionConfig.SleepSettings.IsSleepEnabled = (register0x04 & (1 << 7)) != 0;
 
         // Bit[13:8] - 睡眠采样时间
-        productionConfig.SleepSettings.SleepSampleTime = (byte)((register0x04 >> 8) & 0x3F);
+        productionConfig.SleepSettings.SleepSampleTime = (register0x04 >> 8) & 0x3F;
 
         // Bit[15:14] - 死区大小
         byte deathRangeValue = (byte)((register0x04 >> 14) & 0x03);

@@ -14,8 +14,8 @@ namespace NordaRen.ValidationRules
             {
                 if (uint.TryParse(value.ToString(), out uint uintValue) && byte.TryParse(Params.Data.ToString(), out byte bitLength))
                 {
-                    uint maxLength = (uint)Math.Pow(2, bitLength) - 1;
-                    if (uintValue >= 0 && uintValue <= maxLength)
+                    uint maxValue = (uint)Math.Pow(2, bitLength) - 1;
+                    if (uintValue >= 0 && uintValue <= maxValue)
                     {
                         return new ValidationResult(true, null);
                     }

@@ -112,12 +112,10 @@ namespace NordaRen.Common.Models
         /// <param name="obj">输入值</param>
         void UserBitsEnter(string obj)
         {
-            UInt16 userValue;
-            if (!string.IsNullOrEmpty(obj) && UInt16.TryParse(obj, out userValue))
+            if (!string.IsNullOrEmpty(obj) && UInt16.TryParse(obj, out UInt16 userValue))
             {
-                double pow;
-                pow = Math.Pow(2, this.BitNum);
-                if (userValue < pow)
+                double fieldLimit = Math.Pow(2, this.BitNum);
+                if (userValue < fieldLimit)
                 {
                     this.Value = userValue;
                     MainWindowViewModel.ReadChipIDResetEvent.Reset();

@@ -25,7 +25,7 @@ namespace NordaRen.Common.Models
     }
     private void UserHexEnter(string obj)
     {
-      string pattern = $"^[0-9a-fA-F]{{1,4}}$";
+      string pattern = "^[0-9a-fA-F]{1,4}$";
 
       if (!string.IsNullOrEmpty(obj) && Regex.IsMatch(obj, pattern))
       {

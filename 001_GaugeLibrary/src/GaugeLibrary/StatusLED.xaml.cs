@@ -15,10 +15,10 @@ namespace GaugeLibrary
             Repaint();
         }
 
-        #region property TrueFirstColor
+        #region property TrueColorFirst
         public static readonly DependencyProperty TrueColorFirstProperty =
                 DependencyProperty.Register("TrueColorFirst", typeof(Brush), typeof(StatusLED),
-                new PropertyMetadata((Brush)new BrushConverter().ConvertFromString("#2eac20"), new PropertyChangedCallback(ValueChanged)));
+                new PropertyMetadata(new BrushConverter().ConvertFromString("#2eac20"), new PropertyChangedCallback(ValueChanged)));
         public Brush TrueColorFirst
         {
             get { return (Brush)GetValue(TrueColorFirstProperty); }
@@ -29,7 +29,7 @@ namespace GaugeLibrary
         #region property TrueColorSecond
         public static readonly DependencyProperty TrueColorSecondProperty =
                 DependencyProperty.Register("TrueColorSecond", typeof(Brush), typeof(StatusLED),
-                new PropertyMetadata((Brush)new BrushConverter().ConvertFromString("#6fe162"), new PropertyChangedCallback(ValueChanged)));
+                new PropertyMetadata(new BrushConverter().ConvertFromString("#6fe162"), new PropertyChangedCallback(ValueChanged)));
         public Brush TrueColorSecond
         {
             get { return (Brush)GetValue(TrueColorSecondProperty); }
@@ -40,7 +40,7 @@ namespace GaugeLibrary
         #region property FalseColorFirst
         public static readonly DependencyProperty FalseColorFirstProperty =
                 DependencyProperty.Register("FalseColorFirst", typeof(Brush), typeof(StatusLED),
-                new PropertyMetadata((Brush)new BrushConverter().ConvertFromString("#dc1701"), new PropertyChangedCallback(ValueChanged)));
+                new PropertyMetadata(new BrushConverter().ConvertFromString("#dc1701"), new PropertyChangedCallback(ValueChanged)));
         public Brush FalseColorFirst
         {
             get { return (Brush)GetValue(FalseColorFirstProperty); }
@@ -51,7 +51,7 @@ namespace GaugeLibrary
         #region property FalseColorSecond
         public static readonly DependencyProperty FalseColorSecondProperty =
                 DependencyProperty.Register("FalseColorSecond", typeof(Brush), typeof(StatusLED),
-                new PropertyMetadata((Brush)new BrushConverter().ConvertFromString("#fe4834"), new PropertyChangedCallback(ValueChanged)));
+                new PropertyMetadata(new BrushConverter().ConvertFromString("#fe4834"), new PropertyChangedCallback(ValueChanged)));
         public Brush FalseColorSecond
         {
             get { return (Brush)GetValue(FalseColorSecondProperty); }
@@ -71,15 +71,15 @@ namespace GaugeLibrary
         #endregion
 
         #region private functions
-        private static RotateTransform _RotateTransform1 = new RotateTransform() { CenterX = 12.5, CenterY = 12.5, Angle = 90 };
+        private static RotateTransform _rotateTransform = new RotateTransform() { CenterX = 12.5, CenterY = 12.5, Angle = 90 };
 
         private static void ValueChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
-            StatusLED status = d as StatusLED;
+            StatusLED led = d as StatusLED;
 
-            if (status != null)
+            if (led != null)
             {
-                status.Repaint();
+                led.Repaint();
             }
         }
 
@@ -100,7 +100,7 @@ namespace GaugeLibrary
 
             LinearGradientBrush linear = new LinearGradientBrush()
             {
-                Transform = _RotateTransform1,
+                Transform = _rotateTransform,
                 GradientStops = { new GradientStop(color1, 0.33), new GradientStop(color2, 0.66) }
             };
 
