@@ -279,7 +279,7 @@ namespace NordaRen.ViewModels
             // 阻止扫描线程：重置事件为未触发，阻止读取ID和磁场数据
             MainWindowViewModel.ReadChipIDResetEvent?.Reset();
 
-            Thread.Sleep(LogTrimCount);
+            Thread.Sleep(100);
 
             // 执行Enable握手（只发Enable，不Disable）
             if (!_galmezo5791Context.GALMEZO5701_Enable())
@@ -363,7 +363,7 @@ namespace NordaRen.ViewModels
                     Filter = "JSON文件(*.json)|*.json",
                     RestoreDirectory = true,
                     Title = "导出筛选参数配置",
-                    FileName = $"GALMEZO5701_ScreeningConfig.json"
+                    FileName = "GALMEZO5701_ScreeningConfig.json"
                 };
 
                 if (dialog.ShowDialog() == true)
@@ -765,12 +765,12 @@ namespace NordaRen.ViewModels
                         Thread.Sleep(300);
                         ct.ThrowIfCancellationRequested();
 
-                        ushort chipId2 = 0;
-                        if (_galmezo5791Context.GALMEZO5701_ReadChipId(ref chipId2))
+                        ushort confirmedChipId = 0;
+                        if (_galmezo5791Context.GALMEZO5701_ReadChipId(ref confirmedChipId))
                         {
-                            _currentChipId = $"0x{chipId2:X4}";
+                            _currentChipId = $"0x{confirmedChipId:X4}";
                             UpdateChipConnectionStatus("已连接");
-                            AddLogItem(LogLevel.Info, $"检测到芯片");
+                            AddLogItem(LogLevel.Info, "检测到芯片");
                             return true;
                         }
                     }
@@ -778,7 +778,7 @@ namespace NordaRen.ViewModels
                 catch { }
 
                 ct.ThrowIfCancellationRequested();
-                Thread.Sleep(MaxLogItems);
+                Thread.Sleep(200);
             }
             return false;
         }
@@ -793,7 +793,7 @@ namespace NordaRen.ViewModels
                     return false;
                 }
 
-                Thread.Sleep(MaxStatusErrors);
+                Thread.Sleep(10);
 
                 if (!WriteAndVerifyReg(Register_ADD_GALMEZO5701.CONFIG1, 0x04B1)) return false;
                 if (!WriteAndVerifyReg(Register_ADD_GALMEZO5701.CONFIG2, 0x0180)) return false;
@@ -813,7 +813,7 @@ namespace NordaRen.ViewModels
         {
             if (!_galmezo5791Context.GALMEZO5701_WriteReg((byte)reg, expectedValue))
             {
-                AddLogItem(LogLevel.Error, $"配置失败，正在重试");
+                AddLogItem(LogLevel.Error, "配置失败，正在重试");
                 return false;
             }
 
@@ -822,13 +822,13 @@ namespace NordaRen.ViewModels
             ushort readBack = 0;
             if (!_galmezo5791Context.GALMEZO5701_ReadReg((byte)reg, ref readBack))
             {
-                AddLogItem(LogLevel.Error, $"配置失败，正在重试");
+                AddLogItem(LogLevel.Error, "配置失败，正在重试");
                 return false;
             }
 
             if (readBack != expectedValue)
             {
-                AddLogItem(LogLevel.Error, $"配置失败，正在重试");
+                AddLogItem(LogLevel.Error, "配置失败，正在重试");
                 return false;
             }
             return true;
@@ -880,8 +880,8 @@ namespace NordaRen.ViewModels
                 {
                     ushort xVal = (ushort)((data[2] << 8) | data[3]);
                     ushort yVal = (ushort)((data[4] << 8) | data[5]);
-                    double dx = (double)xVal - 32768.0;
-                    double dy = (double)yVal - 32768.0;
+                    double dx = xVal - 32768.0;
+                    double dy = yVal - 32768.0;
                     double angle = Math.Atan2(dy, dx) * 180.0 / Math.PI;
                     if (angle < 0) angle += 360.0;
 
@@ -928,11 +928,10 @@ namespace NordaRen.ViewModels
 
             _galmezo5791Context.GALMEZO5701_RegisterDataCallback(_dataCallback);
 
-            byte sel = 0x06;
-            _currentSelMask = sel;
+            _currentSelMask = 0x06;
             _statusErrorCount = 0;
             _invalidFrameCount = 0;
-            if (!_galmezo5791Context.GALMEZO5701_Continuous(sel, 0x04))
+            if (!_galmezo5791Context.GALMEZO5701_Continuous(_currentSelMask, 4))
             {
                 _galmezo5791Context.GALMEZO5701_UnregisterDataCallback(_dataCallback);
                 _dataCallback = null;
@@ -1204,7 +1203,7 @@ namespace NordaRen.ViewModels
                 {
                     if (!_isCurrentView) return;
                     MainWindowViewModel.ReadChipIDResetEvent?.Reset();
-                    Thread.Sleep(LogTrimCount);
+                    Thread.Sleep(100);
                     _galmezo5791Context.GALMEZO5701_Enable();
                     UpdateMainWindowChipStatus(true);
                 }
