@@ -277,7 +277,7 @@ namespace NordaRen.ViewModels
                 return;
             }
 
-            _currentSelMask = 0x06;
+            _currentSelMask = (byte)(GALMEZO5701_SelMask.X | GALMEZO5701_SelMask.Y);
             if (!_galmezo5791Context.GALMEZO5701_Continuous(_currentSelMask, 4))
             {
                 AddLogItem(LogLevel.Error, "启动 GALMEZO5701 持续模式失败");
@@ -712,10 +712,10 @@ namespace NordaRen.ViewModels
                 return;
 
             byte cmdStatusByte = data[1];
-            bool status = (cmdStatusByte & 0x80) != 0;
-            byte channel = (byte)(cmdStatusByte & 0x0F);
+            bool isDRDYReady = (cmdStatusByte & 0x80) != 0;
+            byte drdySel = (byte)(cmdStatusByte & 0x0F);
 
-            if (!status || channel != _currentSelMask)
+            if (!isDRDYReady || drdySel != _currentSelMask)
             {
                 _statusErrorCount++;
                 if (_statusErrorCount > MaxStatusErrors)
@@ -1020,7 +1020,7 @@ namespace NordaRen.ViewModels
             sb.AppendLine(".summary{background:#f5f5f5;padding:15px;margin:15px 0;border-radius:5px;}");
             sb.AppendLine("h2{color:#333;}");
             sb.AppendLine("</style></head><body>");
-            sb.AppendLine($"<h2>GALMEZO5701 角度误差对比报告</h2>");
+            sb.AppendLine("<h2>GALMEZO5701 角度误差对比报告</h2>");
             sb.AppendLine($"<p>测试时间: {DateTime.Now:yyyy-MM-dd HH:mm:ss}</p>");
             sb.AppendLine("<div class='summary'>");
             sb.AppendLine("<h3>补偿参数</h3>");

@@ -928,7 +928,7 @@ namespace NordaRen.ViewModels
 
             _galmezo5791Context.GALMEZO5701_RegisterDataCallback(_dataCallback);
 
-            _currentSelMask = 0x06;
+            _currentSelMask = (byte)(GALMEZO5701_SelMask.X | GALMEZO5701_SelMask.Y);
             _statusErrorCount = 0;
             _invalidFrameCount = 0;
             if (!_galmezo5791Context.GALMEZO5701_Continuous(_currentSelMask, 4))

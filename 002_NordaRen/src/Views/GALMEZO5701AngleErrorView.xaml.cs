@@ -133,7 +133,7 @@ public partial class GALMEZO5701AngleErrorView : UserControl
     {
         for (int i = 0; i < 24; i++)
         {
-            if ((int?)_viewModel?.CirclePoints.Count > i)
+            if (_viewModel?.CirclePoints.Count > i)
             {
                 _viewModel!.CirclePoints[i].PropertyChanged -= OnCirclePointChanged;
             }

@@ -4,7 +4,6 @@ namespace NordaRen.Common.Models
 
     /// <summary>
     /// 角度段独立跟踪器 - 跟踪单个理论段的探测状态
-    /// MVVM标准：提取为独立模型，遵循单一职责原则
     /// </summary>
     public class AngleTracker
     {

@@ -4,7 +4,7 @@ namespace NordaRen.Common.Models
 
     /// <summary>
     /// 角度-原始值数据点
-    /// MVVM标准：模型层数据结构体
+    /// 模型层数据结构体
     /// </summary>
     public struct DataPoint
     {

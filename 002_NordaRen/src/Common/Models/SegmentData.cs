@@ -4,7 +4,7 @@ namespace NordaRen.Common.Models
 
     /// <summary>
     /// 环形图段数据 - 每个段存储1度的角度范围产生的数据
-    /// MVVM标准：继承BindableBase实现属性变更通知
+    /// 继承BindableBase实现属性变更通知
     /// </summary>
     public class SegmentData : BindableBase
     {
