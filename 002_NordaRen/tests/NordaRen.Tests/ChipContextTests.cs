@@ -93,6 +93,18 @@ namespace NordaRen.Tests
         }
 
         [Fact]
+        public void PowerCommandThrowsWhenTheBoardIsUnplugged()
+        {
+            // 串口仍开着而板子已拔下：写入异常须传给调用方（产测的芯片重置步骤据此判失败），不能当作已断电
+            var unplugged = new SensorControlBoard();
+            SerialPortService.GetSerialPortInstance().Close();
+            SerialPortService.GetSerialPortInstance().PortName = unplugged.PortName;
+            context.ConnectVDD(VDD_Index.VDD1_Index, Power_Index.Power3V3);
+            unplugged.Dispose();
+            Assert.ThrowsAny<Exception>(() => context.DisconnectVDD(VDD_Index.VDD1_Index));
+        }
+
+        [Fact]
         public void SavedParametersAreReadBack()
         {
             var registers = new RegisterStruct { reg_config = 0x1234, reg_config4 = 0x0003, reg_cal_status = 0x0001, reg_SecondYOffset = 0xFF10 };

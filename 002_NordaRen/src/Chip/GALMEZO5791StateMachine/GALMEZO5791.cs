@@ -419,7 +419,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
         }
         catch
         {
-          return true;
+          return false;
         }
       }
       return true;

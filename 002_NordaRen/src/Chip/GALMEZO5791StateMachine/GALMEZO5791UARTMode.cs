@@ -33,11 +33,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
             ClearSendBuf();
             FillSendBuf((byte)CommandName.ConnectVDD, (byte)vddIndex, (byte)powerIndex, 0x00);
 
-            try
-            {
-                _SerialPort.Write(GALMEZO5791_Command, 0, GALMEZO5791_Command.Length);
-            }
-            catch { }
+            _SerialPort.Write(GALMEZO5791_Command, 0, GALMEZO5791_Command.Length);
         }
 
         /// <summary>
@@ -54,11 +50,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
             ClearSendBuf();
             FillSendBuf((byte)CommandName.ConnectVSPI, (byte)vddIndex, 0x00, 0x00);
 
-            try
-            {
-                _SerialPort.Write(GALMEZO5791_Command, 0, GALMEZO5791_Command.Length);
-            }
-            catch { }
+            _SerialPort.Write(GALMEZO5791_Command, 0, GALMEZO5791_Command.Length);
         }
 
         /// <summary>
@@ -74,11 +66,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
 
             ClearSendBuf();
             FillSendBuf((byte)CommandName.DisconnectVDD, (byte)vddIndex, 0x00, 0x00);
-            try
-            {
-                _SerialPort.Write(GALMEZO5791_Command, 0, GALMEZO5791_Command.Length);
-            }
-            catch { }
+            _SerialPort.Write(GALMEZO5791_Command, 0, GALMEZO5791_Command.Length);
         }
 
         /// <summary>
@@ -94,11 +82,7 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
 
             ClearSendBuf();
             FillSendBuf((byte)CommandName.ChangeProtocol, (byte)commMethod, 0x00, 0x00);
-            try
-            {
-                _SerialPort.Write(GALMEZO5791_Command, 0, GALMEZO5791_Command.Length);
-            }
-            catch { }
+            _SerialPort.Write(GALMEZO5791_Command, 0, GALMEZO5791_Command.Length);
         }
 
         /// <summary>

@@ -22,56 +22,36 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
         {
             if (!USBOpen())
                 return;
-            try
-            {
-                ClearSendBuf();
-                FillSendBuf((byte)CommandName.ConnectVDD, (byte)vddIndex,(byte) powerIndex, 0);
-                HID_Write(GALMEZO5791_Command);
-
-            }
-            catch
-            { }
+            ClearSendBuf();
+            FillSendBuf((byte)CommandName.ConnectVDD, (byte)vddIndex,(byte) powerIndex, 0);
+            HID_Write(GALMEZO5791_Command);
         }
 
         public override void ConnectVSPI(VDD_Index vddIndex)
         {
             if (!USBOpen())
                 return;
-            try
-            {
-                ClearSendBuf();
-                FillSendBuf((byte)CommandName.ConnectVSPI, (byte)vddIndex, 0, 0);
-                HID_Write(GALMEZO5791_Command);
-            }
-            catch
-            { }
+            ClearSendBuf();
+            FillSendBuf((byte)CommandName.ConnectVSPI, (byte)vddIndex, 0, 0);
+            HID_Write(GALMEZO5791_Command);
         }
 
         public override void DisconnectVDD(VDD_Index vddIndex)
         {
             if (!USBOpen())
                 return;
-            try
-            {
-                ClearSendBuf();
-                FillSendBuf((byte)CommandName.DisconnectVDD, (byte)vddIndex, 0, 0); //关闭外部VDD供电
-                HID_Write(GALMEZO5791_Command);
-            }
-            catch
-            { }
+            ClearSendBuf();
+            FillSendBuf((byte)CommandName.DisconnectVDD, (byte)vddIndex, 0, 0); //关闭外部VDD供电
+            HID_Write(GALMEZO5791_Command);
         }
 
         public override void ChangeProtocol(GALMEZO5791CommMethod commMethod)
         {
             if (!USBOpen())
                 return;
-            try
-            {
-                ClearSendBuf();
-                FillSendBuf((byte)CommandName.ChangeProtocol, (byte)commMethod, 0, 0);
-                HID_Write(GALMEZO5791_Command);
-            }
-            catch { }
+            ClearSendBuf();
+            FillSendBuf((byte)CommandName.ChangeProtocol, (byte)commMethod, 0, 0);
+            HID_Write(GALMEZO5791_Command);
         }
 
         public override bool WriteRegister(byte registerAddress, ushort data)
