@@ -490,6 +490,7 @@ namespace NordaRen.ViewModels
                                 if (currentTrackingSegment >= 0 && segments[currentTrackingSegment].State == SegmentState.Tracking)
                                 {
                                     segments[currentTrackingSegment].State = SegmentState.Pending;
+                                    UpdateCirclePoint(currentTrackingSegment, SegmentState.Pending, 0);
                                 }
                                 currentTrackingSegment = segmentIndex;
                                 seg.State = SegmentState.Tracking;

@@ -59,7 +59,7 @@ public partial class GALMEZO5701AngleErrorView : UserControl
                 UnsubscribeCirclePointChanges();
                 ClearCircleVisuals();
                 SubscribeCirclePointChanges();
-                RefreshAllCircleVisuals();
+                CreateCirclePoints();
             }));
         }
     }
@@ -78,6 +78,7 @@ public partial class GALMEZO5701AngleErrorView : UserControl
     
     private void CreateCirclePoints()
     {
+        CircleCanvas.Children.Clear();
         for (int i = 0; i < 24; i++)
         {
             var pt = _viewModel!.CirclePoints[i];
