@@ -871,6 +871,7 @@ namespace NordaRen.ViewModels
                     if (_statusErrorCount >= MaxStatusErrors)
                     {
                         AddLogItem(LogLevel.Error, "芯片通信异常: 状态字节连续验证失败");
+                        completeEvent.Set();
                     }
                     return;
                 }

@@ -341,6 +341,7 @@ namespace NordaRen.ViewModels
             var config = CurrentConfig;
             if (IsTesting || config == null) return;
 
+            _testCts?.Dispose();
             _testCts = new CancellationTokenSource();
             var ct = _testCts.Token;
             IsTesting = true;
