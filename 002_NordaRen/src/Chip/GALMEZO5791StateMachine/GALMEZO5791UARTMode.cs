@@ -694,17 +694,17 @@ namespace NordaRen.Chip.GALMEZO5791StateMachine
             if (_SerialPort.BytesToRead == ReceiveBuf.Length)
             {
                 _SerialPort.Read(ReceiveBuf, 0, ReceiveBuf.Length);
-            }
 
-            //判断接收到的数据是否满足规定的格式
-            if (ReceiveBuf[0] == 0xAB)
-            {
-                //系统发布KTH5791芯片结果数据
-                eventAggregator.GetEvent<TransIntDataEvent>().Publish(new IntDataEventArgs()
+                //判断接收到的数据是否满足规定的格式
+                if (ReceiveBuf[0] == 0xAB)
                 {
-                    Data = (sbyte)(ReceiveBuf[3]),
-                    Source = "GALMEZO5791UARTMode" 
-                });
+                    //系统发布KTH5791芯片结果数据
+                    eventAggregator.GetEvent<TransIntDataEvent>().Publish(new IntDataEventArgs()
+                    {
+                        Data = (sbyte)(ReceiveBuf[3]),
+                        Source = "GALMEZO5791UARTMode" 
+                    });
+                }
             }
         }
     }
