@@ -106,7 +106,7 @@ namespace NordaRen.ViewModels
             StartCalibrationCommand = new DelegateCommand(StartCalibration, CanStartCalibration).ObservesProperty(() => IsCalibrating);
             StopCalibrationCommand = new DelegateCommand(StopCalibration, CanStopCalibration).ObservesProperty(() => IsCalibrating);
             ClearLogCommand = new DelegateCommand(ClearLog);
-            ClearResultsCommand = new DelegateCommand(ClearResults);
+            ClearResultsCommand = new DelegateCommand(ClearResults, CanStartCalibration).ObservesProperty(() => IsCalibrating);
             ExportConfigCommand = new DelegateCommand(ExportConfig);
             ImportConfigCommand = new DelegateCommand(ImportConfig);
             ExportReportCommand = new DelegateCommand(ExportReport);
